@@ -1,0 +1,27 @@
+using System.Text.Json.Serialization;
+using SeltaRel.Core.Models;
+using SeltaRel.Core.Services;
+
+namespace SeltaRel.Core.Serialization;
+
+[JsonSourceGenerationOptions(
+  PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase,
+  PropertyNameCaseInsensitive = true,
+  DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+  WriteIndented = false)]
+[JsonSerializable(typeof(HomeFeed))]
+[JsonSerializable(typeof(WatchProgress))]
+[JsonSerializable(typeof(List<WatchProgress>))]
+[JsonSerializable(typeof(List<MediaItem>))]
+[JsonSerializable(typeof(FavoriteSyncSnapshot))]
+[JsonSerializable(typeof(FavoriteSyncState))]
+[JsonSerializable(typeof(List<FavoriteSyncItem>))]
+[JsonSerializable(typeof(List<string>))]
+[JsonSerializable(typeof(ChannelVisibilitySnapshot))]
+[JsonSerializable(typeof(ChannelNumberingSnapshot))]
+[JsonSerializable(typeof(ProfilePreferencesSnapshot))]
+[JsonSerializable(typeof(List<EventReminder>))]
+[JsonSerializable(typeof(SyncAccountDto))]
+public sealed partial class SeltaRelJsonContext : JsonSerializerContext
+{
+}
