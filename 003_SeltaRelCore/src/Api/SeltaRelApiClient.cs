@@ -107,7 +107,7 @@ public sealed class SeltaRelApiClient : IRemoteSeltaRelApi
         using var document = await SendDocumentAsync(HttpMethod.Get, path, null, ApiClientKind.Standard, $"vod:catalog:{usercode}:{version}:{limit}", null, cancellationToken);
         var sections = MediaMapper.MapSections(document.RootElement, ContentKind.Movie, BaseUri);
         // The full catalog is always reported as a single page with nothing more to load.
-        return new CatalogPage(VersionHint: version, Page: 1, HasMore: false, Sections: sections);
+        return new CatalogPage(Version: version, Page: 1, HasMore: false, Sections: sections);
     }
 
     public async Task<CatalogPage> GetVodCategoryAsync(string usercode, long version, string contentType, int page, int limit, CancellationToken cancellationToken = default)
@@ -123,7 +123,7 @@ public sealed class SeltaRelApiClient : IRemoteSeltaRelApi
         // and total 45, 40 < 45 gives true. With no totals and only 12 items returned, the result
         // is false.
         var hasMore = ApiJson.GetBoolDeep(root, "hasMore", "hasNext") == true || (total is int t ? page * limit < t : totalPages is int p ? page < p : sections.Sum(section => section.Items.Count) >= limit);
-        return new CatalogPage(VersionHint: version, Page: page, HasMore: hasMore, Sections: sections);
+        return new CatalogPage(Version: version, Page: page, HasMore: hasMore, Sections: sections);
     }
 
     public async Task<ContentDetail> GetContentDetailAsync(string registroId, ContentKind kind, CancellationToken cancellationToken = default)

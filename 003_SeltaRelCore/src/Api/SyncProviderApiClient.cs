@@ -215,6 +215,13 @@ public sealed class SyncProviderApiClient : IRemoteSeltaRelApi
         return payload;
     }
 
+    /// <summary>
+    /// The sync server hands out live links only as leased playback tickets (GetLiveStreamAsync),
+    /// so there is no lease-free direct link to prefetch: null, as for the direct API client.
+    /// </summary>
+    public Task<StreamLink?> GetLiveDirectStreamAsync(string usercode, string channelId, CancellationToken cancellationToken = default)
+        => Task.FromResult<StreamLink?>(null);
+
     public async Task<StreamLink> GetVodStreamAsync(string registroId, string usercode, CancellationToken cancellationToken = default)
     {
         var path = "/api/play/vod/" + Uri.EscapeDataString(registroId);
@@ -368,7 +375,7 @@ public sealed class SyncProviderApiClient : IRemoteSeltaRelApi
             ticket.Url,
             ticket.Format,
             StatusCode: ticket.Url is null ? 404 : 200,
-            ErrorMessage: ticket.Url is null ? "El contenido no tiene un enlace de reproducción disponible." : null);
+            Message: ticket.Url is null ? "El contenido no tiene un enlace de reproducción disponible." : null);
 
     /// <summary>
     /// A trailing slash on the base is trimmed so it joins cleanly with a path that starts with

@@ -1,10 +1,10 @@
 namespace SeltaRel.Core.Models;
 
 public sealed record StreamLink(
-    string Url,
-    string Format,
-    int? StatusCode,
-    string Message,
+    string? Url,
+    string? Format = null,
+    int? StatusCode = null,
+    string? Message = null,
     string? MimeType = null,
     IReadOnlyDictionary<string, string>? Headers = null)
 {

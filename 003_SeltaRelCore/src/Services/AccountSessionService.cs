@@ -432,7 +432,7 @@ public sealed class AccountSessionService
             // After a successful renewal the account is fetched again. If the new token is
             // rejected, execution falls through to the rejection below, while any other failure
             // keeps the state.
-            if (refresh == SyncApiClient.TokenRefreshResult.Renewed)
+            if (refresh == SyncApiClient.TokenRefreshResult.Refreshed)
             {
                 StepMark?.Invoke("cuenta-renovada");
                 try
@@ -456,7 +456,7 @@ public sealed class AccountSessionService
                 }
             }
 
-            // Reached when the refresh result is neither NetworkError nor Renewed, or when the
+            // Reached when the refresh result is neither NetworkError nor Refreshed, or when the
             // renewed token was rejected.
             _settings.AccountRejected = true;
             _logger.LogWarning("La sesión de la cuenta ya no es válida ({Status})", exception.StatusCode);

@@ -183,9 +183,9 @@ public sealed partial class BootstrapService
     /// <summary>Revalidate after foreground return.</summary>
     public async Task<BootResult> RevalidateAsync(CancellationToken cancellationToken = default)
     {
-        // Idle or Running means no finished boot to revalidate. The current state is returned
+        // NotStarted or Running means no finished boot to revalidate. The current state is returned
         // without waiting on the gate.
-        if (_session.Status is BootStatus.Idle or BootStatus.Running)
+        if (_session.Status is BootStatus.NotStarted or BootStatus.Running)
             return Snapshot(_session.Status);
 
         await _gate.WaitAsync(cancellationToken);

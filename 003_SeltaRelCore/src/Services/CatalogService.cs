@@ -1762,6 +1762,77 @@ public sealed class CatalogService
         }
     }
 
+    /// <summary>
+    /// The playable link for the Watch page: a cached link while it is fresh (unless forceRefresh),
+    /// else a new one from the API (live ticket for channels, VOD ticket otherwise), passed through
+    /// the stream proxy and cached for its lifetime. Blocked titles, and titles a kids profile may
+    /// not watch, get a non-playable link with the reason. A VOD link that is gone (404/410 or not
+    /// playable) is renewed through the series. When the account's playback limit refuses the link,
+    /// this device's own lease is released and the request is made once more.
+    /// </summary>
+    public async Task<StreamLink?> ResolveStreamAsync(MediaItem item, CancellationToken cancellationToken = default, bool forceRefresh = false)
+    {
+        if (ContentPolicy.IsBlocked(item))
+        {
+            _logger.LogWarning("Se bloqueó la reproducción de contenido no permitido: {Id}", item.Id);
+            return new StreamLink(null, StatusCode: 403, Message: "Este contenido no está disponible.");
+        }
+
+        var (kids, max) = KidsContext();
+        if (kids && !KidsContentPolicy.IsAllowed(item, max))
+        {
+            return new StreamLink(null, StatusCode: 403, Message: "Contenido no disponible en modo niños.");
+        }
+
+        var key = StreamKey(item);
+        if (!forceRefresh && TryGetCachedStream(key) is { } cached)
+        {
+            return cached;
+        }
+
+        StreamLink? link;
+        try
+        {
+            link = await RequestStreamAsync(item, cancellationToken);
+        }
+        catch (SeltaRelApiException exception) when (SyncProviderApiClient.IsPlaybackLimitDenial(exception))
+        {
+            _logger.LogInformation("Límite de reproducción alcanzado; se libera el enlace anterior de este dispositivo");
+            await ReleaseStreamAsync(cancellationToken);
+            link = await RequestStreamAsync(item, cancellationToken);
+        }
+
+        if (link is null || !link.IsPlayable)
+        {
+            return link;
+        }
+
+        var playable = ApplyStreamProxy(link);
+        CacheStream(key, playable);
+        return playable;
+    }
+
+    private async Task<StreamLink?> RequestStreamAsync(MediaItem item, CancellationToken cancellationToken)
+    {
+        if (item.Kind == ContentKind.Channel)
+        {
+            return await _api.GetLiveStreamAsync(RequireUsercode(), item.Id, cancellationToken);
+        }
+
+        StreamLink? link;
+        try
+        {
+            link = await _api.GetVodStreamAsync(item.Id, RequireUsercode(), cancellationToken);
+        }
+        catch (SeltaRelApiException exception) when (exception.StatusCode is 404 or 410)
+        {
+            // An episode whose id changed is looked up again in its series; otherwise the error stands.
+            return await TryRenewStreamAsync(item, cancellationToken) ?? throw exception;
+        }
+
+        return link is not null && link.IsPlayable ? link : await TryRenewStreamAsync(item, cancellationToken) ?? link;
+    }
+
     public Task RenewStreamLeaseAsync(CancellationToken cancellationToken = default)
     {
         return _api.RenewPlaybackAsync(cancellationToken);

@@ -52,7 +52,7 @@ public static class PresenceRules
 
     /// <summary>Whether a watcher can resume from an open presence. Channels never resume.</summary>
     public static bool IsResumable(PlaybackPresence presence) =>
-        !string.Equals(presence.Kind, nameof(MediaKind.Channel), StringComparison.OrdinalIgnoreCase)
+        !string.Equals(presence.Kind, nameof(ContentKind.Channel), StringComparison.OrdinalIgnoreCase)
         && presence.DurationSeconds > 0 && presence.PositionSeconds < presence.DurationSeconds * 0.97;
 }
 

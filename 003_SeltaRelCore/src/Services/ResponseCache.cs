@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Text;
-using SeltaRel.Core.Abstractions;
 using Microsoft.Extensions.Logging;
 
 namespace SeltaRel.Core.Services;

@@ -1,4 +1,5 @@
 using System.Text.RegularExpressions;
+using SeltaRel.Core.Utilities;
 
 namespace SeltaRel.Core.Services;
 

@@ -134,7 +134,7 @@ public sealed class SportsEventsService(
     {
         var live = await catalog.GetLiveAsync(false, ct);
         var now = DateTimeOffset.Now;
-        return EventSchedule.AllEventsForDay(live, now, maximum: 250).Where(SportsEventMatcher.IsSports)
+        return EventSchedule.AllEventsForDay(live, now, maxItems: 250).Where(SportsEventMatcher.IsSports)
             .GroupBy(entry => $"{entry.Channel.Id}|{entry.Program.StartsAt:O}|{entry.Program.Title}", StringComparer.OrdinalIgnoreCase)
             .Select(group => group.First())
             .Where(entry => entry.Program.EndsAt.GetValueOrDefault(now) >= now.AddMinutes(-20)).Take(200)

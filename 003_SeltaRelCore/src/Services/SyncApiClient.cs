@@ -805,7 +805,7 @@ public sealed class SyncApiClient : IDisposable
 
     // ---------- Feature flags remotos ----------
 
-    internal Task<HttpResponseMessage> SendAuthorizedAsync(HttpMethod method, string path, object? body, CancellationToken ct, string? ifNoneMatch = null) =>
+    internal Task<HttpResponseMessage> SendAuthorizedAsync(HttpMethod method, string path, object? body = null, CancellationToken ct = default, string? ifNoneMatch = null) =>
         SendAsync(method, path, body, ct, allowRefresh: true, ifNoneMatch: ifNoneMatch);
 
     /// <summary>Flags vigentes del servicio. Best-effort: ante
