@@ -126,7 +126,7 @@ public partial class App : Application
             var result = await _bootstrap.RevalidateAsync(_resumeCts.Token);
             // The sync runs whatever status the revalidation returned.
             await EnsureRemoteSyncAsync(_resumeCts.Token);
-            if (result.Status == BootStatus.CaducadoOError)
+            if (result.Status == BootStatus.NeedsLogin)
             {
                 _logger.LogInformation(
                     "La revalidación al volver al primer plano requiere un código nuevo");

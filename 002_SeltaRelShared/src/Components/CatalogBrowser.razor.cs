@@ -273,7 +273,7 @@ public class CatalogBrowser : ComponentBase, IAsyncDisposable
         var id = Uri.EscapeDataString(item.Id);
         // Live items link to the player. Others carry title, images, year and category in the
         // query, each escaped; null values are sent as empty, and a null year as "year=".
-        return item.Kind == ContentKind.Live
+        return item.Kind == ContentKind.Channel
             ? $"/watch/live/{id}"
             : $"/title/{item.Kind.ToString().ToLowerInvariant()}/{id}" +
               $"?title={Uri.EscapeDataString(item.Title)}&poster={Uri.EscapeDataString(item.PosterUrl ?? string.Empty)}" +
@@ -876,7 +876,7 @@ public class CatalogBrowser : ComponentBase, IAsyncDisposable
 
         RenderGroupLink(builder, 5, "/search", "search", "Búsqueda");
         RenderGroupButton(builder, 6, IsActive(null), OpenAllAsync, "grid", "Todo", CatalogTotal);
-        RenderGroupLink(builder, 7, "/my-list", "list", "Mi lista");
+        RenderGroupLink(builder, 7, "/mylist", "list", "Mi lista");
         RenderGroupButton(builder, 8, IsActive("trending"), () => OpenTrendingAsync("week"), "stats", "Tendencias", null);
 
         foreach (var group in _collections)

@@ -287,7 +287,7 @@ public class MediaCard : ComponentBase
         builder.CloseElement();
 
         // Live events get no hide button, and on TV none of the hover-only controls are rendered.
-        if (!Device.IsTv && Item.Kind != ContentKind.LiveEvent)
+        if (!Device.IsTv && Item.Kind != ContentKind.Event)
         {
             builder.OpenElement(82, "button");
             builder.AddAttribute(83, "class", "media-card__hide");
@@ -516,7 +516,7 @@ public class MediaCard : ComponentBase
         {
             // A card counts as an event either by its kind or by an "event" key in Extra. A
             // managed "time" value overrides the parsed start and end.
-            if (Item.Kind != ContentKind.LiveEvent && !Item.Extra.ContainsKey("event")) return null;
+            if (Item.Kind != ContentKind.Event && !Item.Extra.ContainsKey("event")) return null;
             if (Item.Extra.TryGetValue("time", out var managedTime) && !string.IsNullOrWhiteSpace(managedTime))
             {
                 return managedTime;
@@ -542,7 +542,7 @@ public class MediaCard : ComponentBase
     {
         get
         {
-            if (Item.Kind != ContentKind.LiveEvent && !Item.Extra.ContainsKey("event")) return null;
+            if (Item.Kind != ContentKind.Event && !Item.Extra.ContainsKey("event")) return null;
             if (!Item.Extra.TryGetValue("homeTeam", out var home) ||
                 !Item.Extra.TryGetValue("awayTeam", out var away) ||
                 string.IsNullOrWhiteSpace(home) ||
@@ -588,7 +588,7 @@ public class MediaCard : ComponentBase
             : string.Concat(words.Select(word => char.ToUpperInvariant(word[0])));
     }
 
-    private string? EventDetail => Item.Kind == ContentKind.LiveEvent && !string.IsNullOrWhiteSpace(Item.Subtitle)
+    private string? EventDetail => Item.Kind == ContentKind.Event && !string.IsNullOrWhiteSpace(Item.Subtitle)
         ? Item.Subtitle
         : null;
 
@@ -618,7 +618,7 @@ public class MediaCard : ComponentBase
             // other items to the kind's display name, so the meta line is not left blank.
             if (parts.Count == 0)
             {
-                parts.Add(Item.Kind == ContentKind.SeriesEpisode &&
+                parts.Add(Item.Kind == ContentKind.Episode &&
                           !string.IsNullOrWhiteSpace(Item.Subtitle)
                     ? Item.Subtitle
                     : Item.Kind.DisplayName());
@@ -642,8 +642,8 @@ public class MediaCard : ComponentBase
             var id = Uri.EscapeDataString(Item.Id);
             return Item.Kind switch
             {
-                ContentKind.LiveEvent => $"/watch/live/{id}",
-                ContentKind.SeriesEpisode => EpisodeLink,
+                ContentKind.Event => $"/watch/live/{id}",
+                ContentKind.Episode => EpisodeLink,
                 _ => $"/title/{Item.Kind.ToString().ToLowerInvariant()}/{id}?title={Uri.EscapeDataString(Item.Title)}&poster={Uri.EscapeDataString(Item.PosterUrl ?? string.Empty)}&backdrop={Uri.EscapeDataString(Item.BackdropUrl ?? string.Empty)}&year={Item.Year}&category={Uri.EscapeDataString(Item.CategoryName ?? string.Empty)}"
             };
         }

@@ -276,7 +276,7 @@ public class SportsStandingsPanel : ComponentBase, IDisposable
         StateHasChanged();
         try
         {
-            var info = await SyncApi.GetSportsStandingsAsync(key, cancellationToken: _cts.Token);
+            var info = await SyncApi.GetSportsStandingsAsync(key, ct: _cts.Token);
             // A null result is not cached, so the next selection of this league fetches again. It
             // still shows as unavailable.
             if (info is not null)

@@ -371,7 +371,7 @@ public class SpotlightCarousel : ComponentBase, IDisposable
     private static string ActionLabel(MediaItem item)
         => item.Extra.TryGetValue("actionLabel", out var action) && !string.IsNullOrWhiteSpace(action)
             ? action
-            : item.Kind == ContentKind.LiveChannel ? "Ver en vivo" : "Ver ficha";
+            : item.Kind == ContentKind.Channel ? "Ver en vivo" : "Ver ficha";
 
     /// <summary>
     /// Precedence: explicit kicker, then the sports kicker, then the category name, then the kind's
@@ -424,7 +424,7 @@ public class SpotlightCarousel : ComponentBase, IDisposable
         // Escaped because the id is placed in a path segment.
         var id = Uri.EscapeDataString(item.Id);
 
-        if (item.Kind == ContentKind.LiveChannel)
+        if (item.Kind == ContentKind.Channel)
         {
             // A data: URL can't safely travel in a query string, so it is
             // dropped and the channel's default artwork is used instead.

@@ -76,7 +76,7 @@ public class TopBar : ComponentBase, IDisposable
                 __builder.CloseElement();
 
                 // El chip de sincronización solo aparece cuando hay algo pendiente o que revisar.
-                if (SyncCoordinator.State is ProfileSyncState.Pending or ProfileSyncState.Failed)
+                if (SyncCoordinator.State is ProfileSyncState.Pending or ProfileSyncState.Error)
                 {
                     __builder.OpenElement(39, "a"); __builder.AddAttribute(40, "class", "sync-chip sync-chip--" + SyncStateClass); __builder.AddAttribute(41, "href", "/settings/sync"); __builder.AddAttribute(42, "title", "Estado de sincronización"); __builder.AddAttribute(43, "aria-label", "Estado de sincronización");
                     {
@@ -168,18 +168,18 @@ public class TopBar : ComponentBase, IDisposable
     // Clase y etiqueta del chip de sincronización (al día / pendiente / revisar).
     private string SyncStateClass => SyncCoordinator.State switch
     {
-        ProfileSyncState.UpToDate => "ok",
-        ProfileSyncState.Failed => "danger",
+        ProfileSyncState.Synchronized => "ok",
+        ProfileSyncState.Error => "danger",
         ProfileSyncState.Syncing => "syncing",
         _ => "warn",
     };
 
     private string SyncStateLabel => SyncCoordinator.State switch
     {
-        ProfileSyncState.UpToDate => "Al día",
+        ProfileSyncState.Synchronized => "Al día",
         ProfileSyncState.Syncing => "Sincronizando",
         ProfileSyncState.Pending => "Pendiente",
-        ProfileSyncState.Failed => "Revisar",
+        ProfileSyncState.Error => "Revisar",
         _ => "Sin sincronizar",
     };
 

@@ -86,24 +86,24 @@ public partial class Activation : IDisposable
 
     private string PageHeading => Session.Account?.Status switch
     {
-        AccountStatus.Suspended => "Renueva tu acceso",
-        AccountStatus.Unauthorized => "Vuelve a iniciar sesión",
+        AccountStatus.Expired => "Renueva tu acceso",
+        AccountStatus.Rejected => "Vuelve a iniciar sesión",
         _ => IsChanging ? "Cambiar de cuenta" : "Inicia sesión"
     };
 
     private string AsideHeading => Session.Account?.Status switch
     {
-        AccountStatus.Suspended => "Tu cuenta venció. Renueva y vuelve a entrar.",
-        AccountStatus.Unauthorized => "La sesión ya no es válida.",
+        AccountStatus.Expired => "Tu cuenta venció. Renueva y vuelve a entrar.",
+        AccountStatus.Rejected => "La sesión ya no es válida.",
         _ => IsChanging ? "Cambia la cuenta de este dispositivo." : "Tu cuenta, en todos tus dispositivos",
     };
 
     private string AsideText => Session.Account?.Status switch
     {
-        AccountStatus.Suspended =>
+        AccountStatus.Expired =>
             "La vigencia se controla por cuenta. Cuando tu distribuidor la renueve, entra de nuevo " +
             "con tus credenciales.",
-        AccountStatus.Unauthorized =>
+        AccountStatus.Rejected =>
             "Si crees que se trata de un error, contacta con tu distribuidor antes de volver a intentarlo.",
         _ when IsChanging =>
             "Introduce las credenciales de otra cuenta. Los perfiles y las cachés locales se limpian " +
@@ -188,7 +188,7 @@ public partial class Activation : IDisposable
         _qrMessage = null;
         _qrExpired = false;
 
-        await Bootstrap.BootAsync(force: true, _cts.Token);
+        await Bootstrap.BootAsync(forceRefresh: true, _cts.Token);
         if (Device.IsTv && Sync.HasBaseUrl) await StartQrAsync();
     }
 
@@ -213,7 +213,7 @@ public partial class Activation : IDisposable
         _messageIsError = false;
         try
         {
-            var result = await Accounts.LoginAsync(_username, _password, cancellationToken: _cts.Token);
+            var result = await Accounts.LoginAsync(_username, _password, ct: _cts.Token);
 
             if (!result.Success)
             {
@@ -236,7 +236,7 @@ public partial class Activation : IDisposable
 
             // A forced boot loads the new account's data. Only Ready and UpdateRequired leave this
             // page.
-            var boot = await Bootstrap.BootAsync(force: true, _cts.Token);
+            var boot = await Bootstrap.BootAsync(forceRefresh: true, _cts.Token);
             switch (boot.Status)
             {
                 case BootStatus.Ready:
@@ -246,12 +246,12 @@ public partial class Activation : IDisposable
                 case BootStatus.UpdateRequired:
                     Nav.NavigateTo("/update");
                     break;
-                case BootStatus.NetworkError:
+                case BootStatus.Error:
                     _message = boot.ErrorMessage
                         ?? "La cuenta entró, pero el contenido aún no está disponible.";
                     _messageIsError = true;
                     break;
-                case BootStatus.NoUsableCatalog:
+                case BootStatus.NeedsLogin:
                     _message = boot.ErrorMessage
                         ?? "La cuenta entró, pero no se pudo comprobar el contenido.";
                     _messageIsError = true;
@@ -363,7 +363,7 @@ public partial class Activation : IDisposable
                         _qrMessage = poll.Message;
                         await SafeStateChangedAsync();
                         return;
-                    case DeviceLinkLoginStatus.SlowDown:
+                    case DeviceLinkLoginStatus.Error:
                         _qrMessage = poll.Message;
                         break;
                     default:
@@ -395,7 +395,7 @@ public partial class Activation : IDisposable
         _messageIsError = false;
         try
         {
-            var boot = await Bootstrap.BootAsync(force: true, _cts.Token);
+            var boot = await Bootstrap.BootAsync(forceRefresh: true, _cts.Token);
             switch (boot.Status)
             {
                 case BootStatus.Ready:
@@ -405,13 +405,13 @@ public partial class Activation : IDisposable
                 case BootStatus.UpdateRequired:
                     Nav.NavigateTo("/update");
                     break;
-                case BootStatus.NetworkError:
+                case BootStatus.Error:
                     _message = boot.ErrorMessage
                         ?? "La cuenta entró, pero el contenido aún no está disponible.";
                     _messageIsError = true;
                     ShowQrBootError();
                     break;
-                case BootStatus.NoUsableCatalog:
+                case BootStatus.NeedsLogin:
                     _message = boot.ErrorMessage
                         ?? "La cuenta entró, pero no se pudo comprobar el contenido.";
                     _messageIsError = true;
@@ -492,7 +492,7 @@ public partial class Activation : IDisposable
         // Both flags are set before the boot so it starts in demo mode.
         Settings.DemoMode = true;
         Settings.DemoLicenseValid = true;
-        await Bootstrap.BootAsync(force: true, _cts.Token);
+        await Bootstrap.BootAsync(forceRefresh: true, _cts.Token);
         Toasts.Success("Modo demostración activado.");
         Nav.NavigateTo("/home");
     }

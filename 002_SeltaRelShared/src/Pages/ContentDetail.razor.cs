@@ -105,7 +105,7 @@ public class ContentDetail : ComponentBase, IAsyncDisposable
     {
         get
         {
-            if (_item?.Kind == ContentKind.Live)
+            if (_item?.Kind == ContentKind.Channel)
             {
                 return "Ver en vivo";
             }
@@ -142,7 +142,7 @@ public class ContentDetail : ComponentBase, IAsyncDisposable
             var playId = Uri.EscapeDataString(_item.Kind == ContentKind.Movie && _titleProgress is not null && ContinueWatching.IsResumable(_titleProgress)
                 ? _titleProgress.Id
                 : _item.Id);
-            if (_item.Kind == ContentKind.Live)
+            if (_item.Kind == ContentKind.Channel)
             {
                 return $"/watch/live/{playId}?name={Uri.EscapeDataString(_item.Title)}&logo={Uri.EscapeDataString(_item.PosterUrl ?? string.Empty)}&backdrop={Uri.EscapeDataString(_item.BackdropUrl ?? string.Empty)}&category={Uri.EscapeDataString(_item.CategoryName ?? string.Empty)}";
             }
@@ -1194,7 +1194,7 @@ public class ContentDetail : ComponentBase, IAsyncDisposable
             {
                 "pelicula" or "película" => ContentKind.Movie,
                 "serie" => ContentKind.Series,
-                "canal" or "live" => ContentKind.Live,
+                "canal" or "live" => ContentKind.Channel,
                 "episodio" or "episode" => ContentKind.Episode,
                 _ => ContentKind.Movie
             };

@@ -135,7 +135,7 @@ public class Discover : ComponentBase
         _loading = true;
         try
         {
-            _sections = await Catalog.GetDiscoverySectionsAsync(moodFilter: _mood, pages: 1);
+            _sections = await Catalog.GetDiscoverySectionsAsync(mood: _mood, page: 1);
         }
         catch (Exception)
         {

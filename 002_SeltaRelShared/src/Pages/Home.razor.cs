@@ -609,7 +609,7 @@ public class Home : ComponentBase, IDisposable
         _pickBusy = true;
         try
         {
-            var live = await Catalog.GetLiveAsync(ct: _cts.Token);
+            var live = await Catalog.GetLiveAsync(cancellationToken: _cts.Token);
             await LoadHiddenAsync();
             live = VisibleCatalog(live);
             var taste = await Workspace.GetTasteAsync(_cts.Token);
@@ -674,7 +674,7 @@ public class Home : ComponentBase, IDisposable
     {
         try
         {
-            var live = await Catalog.GetLiveAsync(ct: _cts.Token);
+            var live = await Catalog.GetLiveAsync(cancellationToken: _cts.Token);
             await LoadHiddenAsync();
             live = VisibleCatalog(live);
             var taste = await Workspace.GetTasteAsync(_cts.Token);
@@ -702,7 +702,7 @@ public class Home : ComponentBase, IDisposable
     {
         try
         {
-            await Catalog.GetLiveAsync(ct: _cts.Token);
+            await Catalog.GetLiveAsync(cancellationToken: _cts.Token);
             await LoadNowRailAsync();
         }
         catch (Exception)
@@ -1181,10 +1181,10 @@ public class Home : ComponentBase, IDisposable
                 case ReminderChange.PermissionDenied:
                     Toasts.Warning("Activa las notificaciones de RaltaTec en los ajustes del dispositivo.");
                     break;
-                case ReminderChange.AlreadyStarted:
+                case ReminderChange.TooLate:
                     Toasts.Warning("Este evento ya ha empezado.");
                     break;
-                case ReminderChange.Unsupported:
+                case ReminderChange.NotSupported:
                     Toasts.Warning("Este dispositivo no admite avisos de eventos.");
                     break;
                 default:
@@ -1312,7 +1312,7 @@ public class Home : ComponentBase, IDisposable
     {
         try
         {
-            await History.RemoveSeriesAsync(item.Id, syncWithServer: true, _cts.Token);
+            await History.RemoveSeriesAsync(item.Id, removeFromServer: true, _cts.Token);
             _history = await History.GetAllAsync(_cts.Token);
             BuildHistory();
             Toasts.Success($"“{item.Title}” eliminado de Seguir viendo.");
@@ -1367,7 +1367,7 @@ public class Home : ComponentBase, IDisposable
             return "/series";
         }
 
-        if (section.Items.All(item => item.Kind is ContentKind.Movie or ContentKind.Catchup))
+        if (section.Items.All(item => item.Kind is ContentKind.Movie))
         {
             return "/movies";
         }

@@ -21,7 +21,7 @@ namespace SeltaRel.Shared.Pages
             __builder.AddMarkupContent(3, "\n\n");
             __builder.OpenComponent<CatalogBrowser>(4);
             // Kind restricts the shared catalog browser to series entries.
-            __builder.AddComponentParameter(5, "Kind", ContentKind.Serie);
+            __builder.AddComponentParameter(5, "Kind", ContentKind.Series);
             __builder.AddComponentParameter(6, "Heading", "Series");
             __builder.AddComponentParameter(7, "Subtitle", "Temporadas completas, episodios y historias para maratón.");
             __builder.AddComponentParameter(8, "Icon", "series");

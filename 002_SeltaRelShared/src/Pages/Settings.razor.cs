@@ -121,9 +121,9 @@ public class Settings : ComponentBase, IDisposable
 	/// <summary>Vista legible del estado de sincronización.</summary>
 	private string SyncStateLabel => Sync.State switch
 	{
-		ProfileSyncState.Synced => "Sincronizado",
+		ProfileSyncState.Synchronized => "Sincronizado",
 		ProfileSyncState.Syncing => "Sincronizando…",
-		ProfileSyncState.Failed => "Error temporal",
+		ProfileSyncState.Error => "Error temporal",
 		ProfileSyncState.Pending => "Pendiente de sincronización",
 		_ => "Sin sincronizar"
 	};
@@ -305,7 +305,7 @@ public class Settings : ComponentBase, IDisposable
         builder.OpenElement(9, "small");
         builder.AddAttribute(10, "class", "profile-sync-state");
         builder.OpenElement(11, "span");
-        builder.AddAttribute(12, "class", "status-dot " + (Sync.State == ProfileSyncState.Synced ? "status-dot--ok" : "status-dot--warn"));
+        builder.AddAttribute(12, "class", "status-dot " + (Sync.State == ProfileSyncState.Synchronized ? "status-dot--ok" : "status-dot--warn"));
         builder.CloseElement();
         builder.AddContent(13, SyncStateLabel);
         builder.CloseElement();
@@ -1254,7 +1254,7 @@ public class Settings : ComponentBase, IDisposable
             // render is requested only at the end.
             _profileLists = await Workspace.GetListsAsync(_cts.Token);
             _profileStats = await Workspace.GetStatisticsAsync(_cts.Token);
-            _profileBookmarks = (await Workspace.GetBookmarksAsync(cancellationToken: _cts.Token)).Count;
+            _profileBookmarks = (await Workspace.GetBookmarksAsync(ct: _cts.Token)).Count;
             var notifications = await Workspace.GetNotificationsAsync(_cts.Token);
             _profileNotifications = notifications.Count(item => !item.IsRead);
             var taste = await Workspace.GetTasteAsync(_cts.Token);
@@ -1398,7 +1398,7 @@ public class Settings : ComponentBase, IDisposable
             {
                 case AccountStatus.Active:
                     Toasts.Success("Cuenta actualizada correctamente.");
-                    await Bootstrap.BootAsync(force: true, cancellationToken: _cts.Token);
+                    await Bootstrap.BootAsync(forceRefresh: true, cancellationToken: _cts.Token);
                     break;
                 case AccountStatus.Expired:
                     Toasts.Warning("Tu cuenta venció. Pide a tu distribuidor que la renueve.");
@@ -1426,7 +1426,7 @@ public class Settings : ComponentBase, IDisposable
             await Accounts.LogoutAsync(_cts.Token);
             _confirmLogout = false;
             Profiles.ClearAll();
-            var result = await Bootstrap.BootAsync(force: true, cancellationToken: _cts.Token);
+            var result = await Bootstrap.BootAsync(forceRefresh: true, cancellationToken: _cts.Token);
             // A required update takes priority over sending the user to activation.
             if (result.Status == BootStatus.UpdateRequired)
             {
@@ -1638,14 +1638,14 @@ public class Settings : ComponentBase, IDisposable
         await RunBusyAsync(async () =>
         {
             Toasts.Show(message, ToastKind.Info);
-            var result = await Bootstrap.BootAsync(force: true, cancellationToken: _cts.Token);
+            var result = await Bootstrap.BootAsync(forceRefresh: true, cancellationToken: _cts.Token);
             // Statuses not listed here leave the user on this page without navigating.
             switch (result.Status)
             {
                 case BootStatus.Ready: Nav.NavigateTo("/home"); break;
-                case BootStatus.ActivationRequired: Nav.NavigateTo("/activation"); break;
+                case BootStatus.NeedsLogin: Nav.NavigateTo("/activation"); break;
                 case BootStatus.UpdateRequired: Nav.NavigateTo("/update"); break;
-                case BootStatus.Failed: Toasts.Error(result.ErrorMessage ?? "No se pudo aplicar el cambio."); break;
+                case BootStatus.Error: Toasts.Error(result.ErrorMessage ?? "No se pudo aplicar el cambio."); break;
             }
         });
     }
@@ -1674,7 +1674,7 @@ public class Settings : ComponentBase, IDisposable
                 var watch = Stopwatch.StartNew();
                 try
                 {
-                    await Api.GetVersionAsync(cancellationToken: _cts.Token);
+                    await Api.GetVersionAsync(beta: false, cancellationToken: _cts.Token);
                     watch.Stop();
                     _connectionOk = true;
                     _connectionResult = $"Servidor accesible · {watch.ElapsedMilliseconds} ms";
@@ -1795,7 +1795,7 @@ public class Settings : ComponentBase, IDisposable
         _checkingUpdates = true;
         try
         {
-            var info = await Updates.CheckAsync(Device.PlatformName, Device.AppVersion, force: true, _cts.Token);
+            var info = await Updates.CheckAsync(Device.PlatformName, Device.AppVersion, forceRefresh: true, _cts.Token);
             // A null result means the check could not be done. A result without an update means
             // the app is current.
             if (info is not null && info.HasUpdate)

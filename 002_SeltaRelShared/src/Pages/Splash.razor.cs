@@ -241,11 +241,11 @@ public class Splash : ComponentBase, IDisposable
                     await Task.Delay(80, _cts.Token);
                     Nav.NavigateTo(StartScreenRoute);
                     break;
-                case BootStatus.NeedsActivation:
+                case BootStatus.NeedsLogin:
                     await Task.Delay(60, _cts.Token);
                     Nav.NavigateTo("/activation");
                     break;
-                case BootStatus.NeedsUpdate:
+                case BootStatus.UpdateRequired:
                     await Task.Delay(60, _cts.Token);
                     Nav.NavigateTo("/update");
                     break;

@@ -6,6 +6,7 @@ using SeltaRel.Core.Models;
 using SeltaRel.Core.Services;
 using SeltaRel.Shared.Components;
 using SeltaRel.Shared.Services;
+using SportsMatchModel = SeltaRel.Core.Models.SportsMatch;
 
 namespace SeltaRel.Shared.Pages;
 
@@ -21,15 +22,15 @@ public class Sports : ComponentBase, IDisposable
     /// </summary>
     private readonly CancellationTokenSource _cts = new();
     private readonly Dictionary<int, SportsMatchDay> _days = new();
-    private IReadOnlyList<SportsMatch> _matches = Array.Empty<SportsMatch>();
-    private List<SportsMatch> _visible = new();
+    private IReadOnlyList<SportsMatchModel> _matches = Array.Empty<SportsMatchModel>();
+    private List<SportsMatchModel> _visible = new();
     private IReadOnlyList<FavoriteTeamInfo> _favorites = Array.Empty<FavoriteTeamInfo>();
     private List<MediaItem> _ticker = new();
     private List<MediaItem> _featured = new();
     private List<Row> _rows = new();
     private List<(string Name, IReadOnlyList<MediaItem> Matches)> _teamRows = new();
     private List<(string Key, string Label, string Icon, int Count)> _sportFilters = new();
-    private readonly Dictionary<string, SportsMatch> _byId = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, SportsMatchModel> _byId = new(StringComparer.Ordinal);
     private string _sport = "all";
     private string _league = "all";
     private List<(string Name, int Count)> _leagues = new();
@@ -432,7 +433,7 @@ public class Sports : ComponentBase, IDisposable
                     builder.AddComponentParameter(217, "Title", "Tu equipo · " + name);
                     builder.AddComponentParameter(218, "Subtitle", $"{items.Count} partido{(items.Count == 1 ? string.Empty : "s")} {DayWord}");
                     builder.AddComponentParameter(219, "Matches", MatchesOf(items));
-                    builder.AddComponentParameter(220, "HrefOf", new Func<SportsMatch, string>(match => MatchHref(match.Id)));
+                    builder.AddComponentParameter(220, "HrefOf", new Func<SportsMatchModel, string>(match => MatchHref(match.Id)));
                     builder.CloseComponent();
                 }
             }
@@ -459,7 +460,7 @@ public class Sports : ComponentBase, IDisposable
                 builder.AddComponentParameter(232, "Title", row.Title);
                 builder.AddComponentParameter(233, "Subtitle", row.Subtitle);
                 builder.AddComponentParameter(234, "Matches", MatchesOf(row.Items));
-                builder.AddComponentParameter(235, "HrefOf", new Func<SportsMatch, string>(match => MatchHref(match.Id)));
+                builder.AddComponentParameter(235, "HrefOf", new Func<SportsMatchModel, string>(match => MatchHref(match.Id)));
                 builder.CloseComponent();
             }
 
@@ -512,12 +513,12 @@ public class Sports : ComponentBase, IDisposable
         _ => "🏅"
     };
 
-    private static string LeagueOf(SportsMatch match) =>
+    private static string LeagueOf(SportsMatchModel match) =>
         string.IsNullOrWhiteSpace(match.League) ? "Otros" : match.League;
 
     /// <summary>Jornada mostrada. Conserva siempre la última correcta si una carga falla.</summary>
     private SportsMatchDay Current =>
-        _days.TryGetValue(_day, out var day) ? day : new SportsMatchDay(_day, Array.Empty<SportsMatch>(), DateTimeOffset.Now, false);
+        _days.TryGetValue(_day, out var day) ? day : new SportsMatchDay(_day, Array.Empty<SportsMatchModel>(), DateTimeOffset.Now, false);
 
     private string DayWord => _day switch { -1 => "ayer", 1 => "mañana", _ => "hoy" };
 
@@ -786,7 +787,7 @@ public class Sports : ComponentBase, IDisposable
     /// <summary>
     /// An empty list adds nothing, so no row heading ever shows without cards.
     /// </summary>
-    private void AddRow(string title, string? subtitle, IReadOnlyList<SportsMatch> matches, string cssClass = "")
+    private void AddRow(string title, string? subtitle, IReadOnlyList<SportsMatchModel> matches, string cssClass = "")
     {
         if (matches.Count > 0)
         {
@@ -800,7 +801,7 @@ public class Sports : ComponentBase, IDisposable
     /// Items keep their incoming start-time order. Blank leagues are grouped here as "Otros
     /// deportes".
     /// </summary>
-    private IEnumerable<Row> ByLeague(IEnumerable<SportsMatch> matches) =>
+    private IEnumerable<Row> ByLeague(IEnumerable<SportsMatchModel> matches) =>
         matches
             .GroupBy(item => string.IsNullOrWhiteSpace(item.League) ? "Otros deportes" : item.League)
             .OrderBy(group => group.Key, StringComparer.CurrentCultureIgnoreCase)
@@ -814,7 +815,7 @@ public class Sports : ComponentBase, IDisposable
     /// <summary>
     /// Blank team names are skipped before normalizing, so they never count as a favourite.
     /// </summary>
-    private static bool Matches(SportsMatch match, string key) =>
+    private static bool Matches(SportsMatchModel match, string key) =>
         (!string.IsNullOrWhiteSpace(match.HomeTeam) && SportsTeamFavoritesService.Normalize(match.HomeTeam) == key) ||
         (!string.IsNullOrWhiteSpace(match.AwayTeam) && SportsTeamFavoritesService.Normalize(match.AwayTeam) == key);
 
@@ -822,10 +823,10 @@ public class Sports : ComponentBase, IDisposable
     /// Blank kinds count as "generic" and show under "Otros". A kind missing from KindCatalog gets
     /// no sidebar filter but still appears under "all".
     /// </summary>
-    private static string KindOf(SportsMatch match) =>
+    private static string KindOf(SportsMatchModel match) =>
         string.IsNullOrWhiteSpace(match.SportKind) ? "generic" : match.SportKind;
 
-    private MediaItem ToItem(SportsMatch match)
+    private MediaItem ToItem(SportsMatchModel match)
     {
         var eventInfo = SportsMatchBuilder.ToEventInfo(match);
         var schedule = TimeDisplay.Clock(match.StartsAt);
@@ -871,7 +872,7 @@ public class Sports : ComponentBase, IDisposable
     /// <summary>
     /// Uses the match's own poster as backdrop when one is set, otherwise a generated one.
     /// </summary>
-    private MediaItem BannerItem(SportsMatch match)
+    private MediaItem BannerItem(SportsMatchModel match)
     {
         var eventInfo = SportsMatchBuilder.ToEventInfo(match);
         // Extra is replaced with a new dictionary, so the banner keys added below go only into
@@ -910,8 +911,8 @@ public class Sports : ComponentBase, IDisposable
     /// Items whose id is not in _byId are dropped, and order is kept. _byId must come from the same
     /// Rebuild that produced the items.
     /// </summary>
-    private IReadOnlyList<SportsMatch> MatchesOf(IReadOnlyList<MediaItem> items) =>
-        items.Select(item => _byId.TryGetValue(item.Id, out var match) ? match : null).OfType<SportsMatch>().ToList();
+    private IReadOnlyList<SportsMatchModel> MatchesOf(IReadOnlyList<MediaItem> items) =>
+        items.Select(item => _byId.TryGetValue(item.Id, out var match) ? match : null).OfType<SportsMatchModel>().ToList();
 
     /// <summary>
     /// Order matters. Live with a signal wins, then finished, then no signal, so a live match

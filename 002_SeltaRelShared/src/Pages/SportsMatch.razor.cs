@@ -956,21 +956,21 @@ public class SportsMatch : ComponentBase, IDisposable
             // just inform the user.
             switch (change)
             {
-                case ReminderChange.Set:
+                case ReminderChange.Added:
                     _reminded = true;
                     Toasts.Success($"Te avisaremos cuando empiece {match.Title}.");
                     break;
-                case ReminderChange.Cleared:
+                case ReminderChange.Removed:
                     _reminded = false;
                     Toasts.Show("Aviso cancelado.", ToastKind.Info);
                     break;
                 case ReminderChange.PermissionDenied:
                     Toasts.Warning("Activa las notificaciones de JadaTv en los ajustes del dispositivo.");
                     break;
-                case ReminderChange.AlreadyStarted:
+                case ReminderChange.TooLate:
                     Toasts.Warning("Este partido ya ha empezado.");
                     break;
-                case ReminderChange.Unsupported:
+                case ReminderChange.NotSupported:
                     Toasts.Warning("Este dispositivo no admite avisos de eventos.");
                     break;
                 // Any other result is reported as a failure to schedule.

@@ -17,7 +17,7 @@ namespace SeltaRel.Shared.Pages
         /// The page's own caught error wins. The session client's error shows only while the
         /// coordinator is in the Failed state.
         /// </summary>
-        private Core.Models.ClientErrorInfo? VisibleError => _lastError ?? (Coordinator.State == Core.Services.ProfileSyncState.Failed ? ProfileSession.LastError : null);
+        private Core.Models.ClientErrorInfo? VisibleError => _lastError ?? (Coordinator.State == Core.Services.ProfileSyncState.Error ? ProfileSession.LastError : null);
 
         /// <summary>
         /// Gates all three sync buttons: demo sessions and sessions without an access token cannot
@@ -49,10 +49,10 @@ namespace SeltaRel.Shared.Pages
         /// </summary>
         private string SyncStateLabel => Coordinator.State switch
         {
-            ProfileSyncState.Ready => "Sincronizado",
+            ProfileSyncState.Synchronized => "Sincronizado",
             ProfileSyncState.Syncing => "Sincronizando…",
-            ProfileSyncState.Dirty => "Cambios pendientes",
-            ProfileSyncState.Failed => "Error temporal",
+            ProfileSyncState.Pending => "Cambios pendientes",
+            ProfileSyncState.Error => "Error temporal",
             _ => "Sin sincronizar",
         };
 
@@ -96,8 +96,8 @@ namespace SeltaRel.Shared.Pages
             // share the warning colour.
             var dotModifier = Coordinator.State switch
             {
-                ProfileSyncState.Ready => "status-dot--ok",
-                ProfileSyncState.Failed => "status-dot--danger",
+                ProfileSyncState.Synchronized => "status-dot--ok",
+                ProfileSyncState.Error => "status-dot--danger",
                 _ => "status-dot--warn",
             };
             builder.OpenElement(10, "span");
@@ -216,7 +216,7 @@ namespace SeltaRel.Shared.Pages
 
             // The retry button only appears in the Failed state and runs the same handler as
             // "Sincronizar ahora".
-            if (Coordinator.State == ProfileSyncState.Failed)
+            if (Coordinator.State == ProfileSyncState.Error)
             {
                 builder.OpenElement(93, "button");
                 builder.AddAttribute(94, "class", "btn btn--subtle btn--sm");

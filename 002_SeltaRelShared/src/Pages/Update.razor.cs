@@ -365,7 +365,7 @@ namespace SeltaRel.Shared.Pages;
                         _busy = true;
                         try
                         {
-                            var result = await Bootstrap.BootAsync(force: true);
+                            var result = await Bootstrap.BootAsync(forceRefresh: true);
                             if (result.Status != BootStatus.UpdateRequired)
                                 Toasts.Success("La aplicación ya está actualizada.");
                             else
@@ -384,10 +384,10 @@ namespace SeltaRel.Shared.Pages;
                         // the user stays where they are.
                         string? where = result.Status switch
                         {
-                            BootStatus.Authenticated => "/home",
+                            BootStatus.Ready => "/home",
                             BootStatus.NeedsLogin => "/activation",
                             BootStatus.UpdateRequired => onlyWhenDifferent ? null : "/update",
-                            BootStatus.Failed => "/",
+                            BootStatus.Error => "/",
                             _ => null
                         };
                         if (where is not null) Nav.NavigateTo(where);

@@ -742,7 +742,7 @@ public class Watch : ComponentBase, IAsyncDisposable
             {
                 Id = id,
                 Title = string.IsNullOrWhiteSpace(ChannelName) ? "Canal en vivo" : ChannelName!,
-                Kind = ContentKind.LiveChannel,
+                Kind = ContentKind.Channel,
                 PosterUrl = EmptyToNull(ChannelLogo),
                 BackdropUrl = EmptyToNull(Backdrop) ?? EmptyToNull(ChannelLogo),
                 CategoryName = EmptyToNull(Category),
@@ -1254,7 +1254,7 @@ public class Watch : ComponentBase, IAsyncDisposable
 
     private async Task LoadMovieMetadataAsync(CancellationToken token)
     {
-        if (_item is null || _item.Kind == ContentKind.LiveChannel)
+        if (_item is null || _item.Kind == ContentKind.Channel)
         {
             return;
         }

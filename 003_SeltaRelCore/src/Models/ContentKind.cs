@@ -10,5 +10,6 @@ public enum ContentKind
     Movie,
     Series,
     Channel,
-    Episode
+    Episode,
+    Event
 }
