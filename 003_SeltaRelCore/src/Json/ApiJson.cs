@@ -12,11 +12,13 @@ public static class ApiJson
 {
     private const int MaxDepth = 8;
     private static readonly string[] EnvelopeNames = ["data", "result", "payload", "response"];
+    private static readonly string[] StatusNames = ["success", "status", "ok", "code", "message", "msg", "error", "statusCode"];
 
     /// <summary>
     /// Peels response envelopes such as {"success":true,"data":{…}}: an object whose only
-    /// structured property is data/result/payload/response gives that value, repeatedly. Anything
-    /// else comes back unchanged.
+    /// structured property is data/result/payload/response gives that value, repeatedly. An array
+    /// inside is taken only when the other properties are status fields, so paging numbers beside
+    /// a list ({"data":[…],"total":50}) stay readable. Anything else comes back unchanged.
     /// </summary>
     public static JsonElement Unwrap(JsonElement element)
     {
@@ -24,13 +26,18 @@ public static class ApiJson
         {
             JsonElement? inner = null;
             var structured = 0;
+            var onlyStatus = true;
             foreach (var property in element.EnumerateObject())
             {
-                if (property.Value.ValueKind is not (JsonValueKind.Object or JsonValueKind.Array)) continue;
+                if (property.Value.ValueKind is not (JsonValueKind.Object or JsonValueKind.Array))
+                {
+                    onlyStatus &= StatusNames.Contains(property.Name, StringComparer.OrdinalIgnoreCase);
+                    continue;
+                }
                 structured++;
                 if (inner is null && EnvelopeNames.Contains(property.Name, StringComparer.OrdinalIgnoreCase)) inner = property.Value;
             }
-            if (inner is null || structured != 1) break;
+            if (inner is null || structured != 1 || inner.Value.ValueKind == JsonValueKind.Array && !onlyStatus) break;
             element = inner.Value;
         }
         return element;

@@ -1827,7 +1827,9 @@ public sealed class CatalogService
         catch (SeltaRelApiException exception) when (exception.StatusCode is 404 or 410)
         {
             // An episode whose id changed is looked up again in its series; otherwise the error stands.
-            return await TryRenewStreamAsync(item, cancellationToken) ?? throw exception;
+            var renewed = await TryRenewStreamAsync(item, cancellationToken);
+            if (renewed is null) throw;
+            return renewed;
         }
 
         return link is not null && link.IsPlayable ? link : await TryRenewStreamAsync(item, cancellationToken) ?? link;
