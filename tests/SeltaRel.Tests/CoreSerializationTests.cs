@@ -3,6 +3,7 @@ using SeltaRel.Core.Json;
 using SeltaRel.Core.Models;
 using SeltaRel.Core.Serialization;
 using SeltaRel.Core.Services;
+using SeltaRel.Core.Utilities;
 using Xunit;
 
 namespace SeltaRel.Tests;
@@ -116,6 +117,37 @@ public sealed class CoreSerializationTests
         // The section's content type seeds the kind; an item's own kind is only inferred when it has none.
         Assert.Equal(ContentKind.Movie, section.Items[1].Kind);
         Assert.Equal((1, 2), (section.Items[1].SeasonNumber, section.Items[1].EpisodeNumber));
+    }
+
+    [Theory]
+    [InlineData("03/07 20:00 - Final de copa", "Final de copa")]
+    [InlineData("[21.30] Noticias", "Noticias")]
+    [InlineData("8:05 pm Película", "Película")]
+    [InlineData("1.000 maneras de morir", "1.000 maneras de morir")]
+    [InlineData("20:00", "")]
+    [InlineData("8:05 Amanecer", "Amanecer")]
+    public void EpgTextStripsLeadingClockTimes(string line, string expected)
+    {
+        Assert.Equal(expected, EpgText.StripTimePrefix(line));
+    }
+
+    [Fact]
+    public void TextHelpersNormaliseAsTheCatalogExpects()
+    {
+        Assert.Equal(["Final", "(ENG)"], EpgText.SplitLines(" Final \\n\r\n (ENG) "));
+        Assert.Equal("ENG", EpgText.ParenthesizedLabel("(ENG)"));
+        Assert.Null(EpgText.ParenthesizedLabel("Final (ENG)"));
+        Assert.Equal("LIGA MX", EpgText.CleanLeague("20:00 LIGA MX. (HD)"));
+        Assert.Null(EpgText.CleanLeague("Final", "final"));
+        Assert.Equal("accion-y-sci-fi", TextUtil.Slugify("Acción y Sci-Fi!"));
+        Assert.True("Cañón del Sumidero".ContainsNormalized("canon del"));
+        Assert.False(((string?)null).ContainsNormalized("a"));
+        Assert.Equal("1:02:03", TextUtil.FormatClock(TimeSpan.FromSeconds(3723)));
+        Assert.Equal("4:05", TextUtil.FormatClock(TimeSpan.FromSeconds(245)));
+        Assert.Equal("Top Movies", TextUtil.ToTitleCase("topMovies"));
+        Assert.Equal("MX", ChannelRegionTag.For(null, "MX| Canal 5 HD"));
+        Assert.Equal("EC", ChannelRegionTag.For("Canales de Ecuador", "Teleamazonas"));
+        Assert.Null(ChannelRegionTag.For("Deportes", "ESPN: Extra"));
     }
 
     [Fact]

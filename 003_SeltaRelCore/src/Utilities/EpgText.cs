@@ -71,7 +71,7 @@ public static partial class EpgText
 
     private static string CollapseSpaces(string value) => Spaces().Replace(value, " ").Trim();
 
-    [GeneratedRegex(@"^[\[(]?\s*(?:\d{1,2}/\d{1,2}(?:/\d{2,4})?\s+)?\d{1,2}[:.h]\d{2}(?:\s*(?:hs|hrs|h))?(?:\s*[ap]\.?\s?m\.?)?\s*[\])]?(?:\s*[-–—|:·.]+)?\s*", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
+    [GeneratedRegex(@"^[\[(]?\s*(?:\d{1,2}/\d{1,2}(?:/\d{2,4})?\s+)?\d{1,2}[:.h]\d{2}(?!\d)(?:\s*(?:hs|hrs|h)\b)?(?:\s*[ap]\.?\s?m\.?(?![a-z]))?\s*[\])]?(?:\s*[-–—|:·.]+)?\s*", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex TimePrefix();
 
     [GeneratedRegex(@"^(?:\((?<label>[^()]*)\)|\[(?<label>[^\[\]]*)\])$", RegexOptions.CultureInvariant)]
