@@ -7,5 +7,7 @@ public enum ProviderRouting
     /// Direct is the zero member, so an unset ProviderRouting means Direct.
     /// </summary>
     Direct,
-    Sync
+    Sync,
+    /// <summary>The sync-server routing under the name the app head sets.</summary>
+    BackendDistributed = Sync
 }
