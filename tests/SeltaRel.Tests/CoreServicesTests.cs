@@ -1,0 +1,417 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
+using SeltaRel.Core;
+using SeltaRel.Core.Api;
+using SeltaRel.Core.Configuration;
+using SeltaRel.Core.Http;
+using SeltaRel.Core.Models;
+using SeltaRel.Core.Services;
+using Xunit;
+
+namespace SeltaRel.Tests;
+
+public class CoreServicesTests
+{
+    // ---------- AddSeltaRelCore ----------
+
+    [Fact]
+    public async Task AddSeltaRelCore_ResolvesWhatPagesAndAppTake()
+    {
+        var services = new ServiceCollection();
+        var root = Directory.CreateTempSubdirectory("seltarel-di").FullName;
+        var calendar = new TestCalendar();
+        // What a head registers before the call (MauiProgram order), logging included.
+        services.AddSingleton(typeof(ILogger<>), typeof(NullLogger<>));
+        services.AddSingleton<IKeyValueStore>(new MemoryStore());
+        services.AddSingleton<IFileStore>(new DirectoryFileStore(Path.Combine(root, "data"), Path.Combine(root, "cache")));
+        services.AddSingleton<IDeviceIdentity, TestIdentity>();
+        services.AddSingleton<IDeviceEnvironment, TestEnvironment>();
+        services.AddSingleton<IExternalLauncher, TestLauncher>();
+        services.AddSingleton<ICalendarService>(calendar);
+        services.AddSeltaRelCore(options =>
+        {
+            options.SyncApiBaseUrl = "http://127.0.0.1:9/";
+            options.ProviderMode = ProviderRouting.BackendDistributed;
+        }, ServiceLifetime.Singleton);
+
+        await using var provider = services.BuildServiceProvider(new ServiceProviderOptions { ValidateOnBuild = true, ValidateScopes = true });
+        Type[] needed =
+        [
+            // 001 App
+            typeof(BootstrapService), typeof(AppLifecycleService), typeof(ProfileSessionClient), typeof(SyncCoordinator),
+            typeof(AppUpdateService), typeof(IAppUpdateInstaller), typeof(IDeviceEnvironment), typeof(IAppSettings), typeof(SeltaRelOptions),
+            // 002 pages and components
+            typeof(SessionState), typeof(SyncApiClient), typeof(CatalogService), typeof(ProfileWorkspaceService), typeof(UserProfileService),
+            typeof(WatchHistoryService), typeof(FavoritesService), typeof(SportsEventsService), typeof(IExternalLauncher), typeof(WatchedService),
+            typeof(NavigationRailState), typeof(AccountSessionService), typeof(TimezoneService), typeof(SyncOutboxService),
+            typeof(ImageCacheService), typeof(IKeyValueStore), typeof(EventReminderService), typeof(SportsTeamFavoritesService),
+            typeof(UnifiedSearchService), typeof(PresenceReporter), typeof(ISeltaRelApi), typeof(IScreenBrightness), typeof(IShareService),
+            typeof(ICalendarService), typeof(IApiTransport), typeof(DnsOverHttpsResolver), typeof(DeepLinkService),
+            typeof(ConnectionTestService), typeof(ChannelVisibilityService),
+        ];
+        foreach (var type in needed)
+            Assert.NotNull(provider.GetRequiredService(type));
+
+        Assert.Equal(ProviderRouting.Sync, provider.GetRequiredService<SeltaRelOptions>().ProviderMode);
+        Assert.IsType<SeltaRelApiRouter>(provider.GetRequiredService<ISeltaRelApi>());
+        Assert.IsType<SyncProviderApiClient>(provider.GetRequiredService<IRemoteSeltaRelApi>());
+        Assert.Same(calendar, provider.GetRequiredService<ICalendarService>());
+        Assert.False(provider.GetRequiredService<IAppUpdateInstaller>().IsSupported);
+        Assert.Same(provider.GetRequiredService<SessionState>(), provider.GetRequiredService<SessionState>());
+        Assert.Null(provider.GetService<HttpClient>());
+    }
+
+    // ---------- SportsTeamFavoritesService ----------
+
+    [Fact]
+    public void TeamNames_NormalizeToOneKey()
+    {
+        Assert.Equal(SportsTeamFavoritesService.Normalize("Club América"), SportsTeamFavoritesService.Normalize("  america "));
+        Assert.Equal(SportsTeamFavoritesService.Normalize("FC Bayern München"), SportsTeamFavoritesService.Normalize("bayern munich"));
+        Assert.Equal("paris saintgermain", SportsTeamFavoritesService.Normalize("PSG"));
+        Assert.Equal(string.Empty, SportsTeamFavoritesService.Normalize(null));
+    }
+
+    [Fact]
+    public async Task TeamToggle_WithoutServer_KeepsLocalCopyAndLimit()
+    {
+        var store = new MemoryStore();
+        var service = new SportsTeamFavoritesService(new SyncApiClient(store, new TestIdentity()), store);
+
+        Assert.True(await service.ToggleAsync(new FavoriteTeamInfo(" Club América ", "Liga MX", "soccer")));
+        var saved = Assert.Single(await service.GetAsync());
+        Assert.Equal("Club América", saved.Name);
+        Assert.False(await service.ToggleAsync(new FavoriteTeamInfo("America")));
+        Assert.Empty(await service.GetAsync());
+        Assert.False(await service.ToggleAsync(new FavoriteTeamInfo("  ")));
+
+        for (var i = 0; i < SportsTeamFavoritesService.MaxTeams; i++)
+            Assert.True(await service.ToggleAsync(new FavoriteTeamInfo("Equipo " + (char)('a' + i))));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => service.ToggleAsync(new FavoriteTeamInfo("Uno más")));
+
+        store.Set("seltarel.activeProfileId", "otro");
+        Assert.Empty(await service.GetAsync());
+    }
+
+    [Fact]
+    public async Task TeamToggle_WithServer_WritesThroughAndPushesOfflineChange()
+    {
+        var serverTeams = new List<FavoriteTeamInfo> { new("Toluca") };
+        var up = true;
+        await using var server = new LoopbackServer(async request =>
+        {
+            Assert.Equal("/api/account/sports/favorites", request.Url.AbsolutePath);
+            if (!up) return new Reply(503);
+            if (request.Method == "PUT")
+            {
+                using var body = JsonDocument.Parse(request.Body);
+                serverTeams = JsonSerializer.Deserialize<List<FavoriteTeamInfo>>(body.RootElement.GetProperty("teams"), JsonSerializerOptions.Web)!;
+                return new Reply(204);
+            }
+            return Reply.Json(JsonSerializer.Serialize(serverTeams, JsonSerializerOptions.Web));
+        });
+        var store = new MemoryStore();
+        var sync = new SyncApiClient(store, new TestIdentity());
+        sync.Configure(server.BaseUrl, "token");
+        var service = new SportsTeamFavoritesService(sync, store);
+
+        Assert.Equal("Toluca", Assert.Single(await service.GetAsync()).Name);
+        Assert.True(await service.ToggleAsync(new FavoriteTeamInfo("Pumas", "Liga MX")));
+        Assert.Equal(new[] { "Toluca", "Pumas" }, serverTeams.Select(team => team.Name));
+
+        up = false;
+        Assert.False(await service.ToggleAsync(new FavoriteTeamInfo("Toluca")));
+        Assert.Equal("Pumas", Assert.Single(await service.GetAsync()).Name);
+        up = true;
+        Assert.Equal("Pumas", Assert.Single(await service.GetAsync()).Name);
+        Assert.Equal("Pumas", Assert.Single(serverTeams).Name);
+    }
+
+    // ---------- ConnectionTestService ----------
+
+    [Fact]
+    public void ConnectionTest_LatencyIsMedianAndJitterMeanStep()
+    {
+        var (latency, jitter) = ConnectionTestService.Summarize([40, 20, 60, 30]);
+        Assert.Equal(35, latency);
+        Assert.Equal(30, jitter);
+        Assert.Equal(((int?)25, (int?)0), ConnectionTestService.Summarize([25]));
+        Assert.Equal(((int?)null, (int?)null), ConnectionTestService.Summarize([]));
+    }
+
+    // ---------- DnsOverHttpsResolver ----------
+
+    [Fact]
+    public async Task Doh_ParsesAnswerThroughBootstrapAndCaches()
+    {
+        var queries = 0;
+        await using var doh = new LoopbackServer(request =>
+        {
+            Interlocked.Increment(ref queries);
+            Assert.Equal("application/dns-message", request.Headers["Accept"]);
+            return Task.FromResult(DohReply(request));
+        });
+        var port = new Uri(doh.BaseUrl).Port;
+        // The provider's host name exists nowhere: only its bootstrap address reaches the server.
+        var resolver = Resolver(true, new DohProviderOptions("Local", $"http://doh.invalid:{port}/dns-query", ["127.0.0.1"]));
+
+        var addresses = await resolver.ResolveAsync("tv.example");
+        Assert.Equal(new[] { IPAddress.Parse("10.1.2.3"), IPAddress.Parse("2001:db8::7") }, addresses);
+        Assert.Equal(2, queries);
+        Assert.Equal(addresses, await resolver.ResolveAsync("TV.example"));
+        Assert.Equal(2, queries);
+        Assert.Equal(new[] { IPAddress.Loopback }, await resolver.ResolveAsync("127.0.0.1"));
+    }
+
+    [Fact]
+    public async Task Doh_FallsBackToNextProviderThenSystem()
+    {
+        await using var doh = new LoopbackServer(request => Task.FromResult(DohReply(request)));
+        var closed = $"http://127.0.0.1:{FreePort()}/dns-query";
+        var resolver = Resolver(true,
+            new DohProviderOptions("Caído", closed, ["127.0.0.1"]),
+            new DohProviderOptions("Local", doh.BaseUrl + "dns-query", []));
+        Assert.Contains(IPAddress.Parse("10.1.2.3"), await resolver.ResolveAsync("tv.example"));
+
+        var systemOnly = Resolver(true, new DohProviderOptions("Caído", closed, ["127.0.0.1"]));
+        Assert.All(await systemOnly.ResolveAsync("localhost"), address => Assert.True(IPAddress.IsLoopback(address)));
+        var disabled = Resolver(false, new DohProviderOptions("Local", doh.BaseUrl + "dns-query", []));
+        Assert.All(await disabled.ResolveAsync("localhost"), address => Assert.True(IPAddress.IsLoopback(address)));
+    }
+
+    [Fact]
+    public void Doh_AnswerParsing_SkipsOtherRecordsAndFailures()
+    {
+        var query = DnsOverHttpsResolver.BuildQuery("tv.example", 1);
+        Assert.Equal(new[] { IPAddress.Parse("10.1.2.3") }, DnsOverHttpsResolver.ParseAnswer(Answer(query), 1));
+        var nxdomain = (byte[])query.Clone();
+        nxdomain[2] |= 0x80;
+        nxdomain[3] = 0x83;
+        Assert.Empty(DnsOverHttpsResolver.ParseAnswer(nxdomain, 1));
+        Assert.ThrowsAny<Exception>(() => DnsOverHttpsResolver.ParseAnswer(Answer(query)[..^3], 1));
+    }
+
+    // ---------- ApiTransport ----------
+
+    [Fact]
+    public async Task Transport_FailsOverToAnsweringEndpointAndResolvesRelativePaths()
+    {
+        string? seen = null;
+        string? agent = null;
+        await using var server = new LoopbackServer(request =>
+        {
+            seen = request.Method + " " + request.Url.PathAndQuery;
+            agent = request.Headers["User-Agent"];
+            return Task.FromResult(Reply.Json("{\"ok\":true}"));
+        });
+        var down = new Uri($"http://127.0.0.1:{FreePort()}/api");
+        var up = new Uri(server.BaseUrl + "api");
+        using var clients = Clients(down, up);
+        var transport = new ApiTransport(clients.Options, clients.Provider);
+
+        Assert.Equal(SeltaRelOptions.ToBaseUri(down.ToString()), transport.ActiveBaseUri);
+        var response = await transport.SendAsync(HttpMethod.Post, "api/v3/search", "{}", ApiClientKind.V3, default);
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Equal("{\"ok\":true}", response.Body);
+        Assert.Equal("POST /api/api/v3/search", seen);
+        Assert.Equal("RaltaTec/9.9 (test)", agent);
+        Assert.Equal(SeltaRelOptions.ToBaseUri(up.ToString()), transport.ActiveBaseUri);
+    }
+
+    [Fact]
+    public async Task Transport_MapsFailuresToSeltaRelApiException()
+    {
+        await using var server = new LoopbackServer(_ => Task.FromResult(Reply.Json("{\"code\":\"not_found\"}", 404)));
+        using var clients = Clients(new Uri(server.BaseUrl));
+        var notFound = await Assert.ThrowsAsync<SeltaRelApiException>(() =>
+            new ApiTransport(clients.Options, clients.Provider).SendAsync(HttpMethod.Get, "vod/detail/1", null, ApiClientKind.Standard, default));
+        Assert.Equal(404, notFound.StatusCode);
+        Assert.Equal("not_found", notFound.Code);
+        Assert.False(notFound.IsNetworkError);
+        Assert.Equal("El contenido no está disponible.", notFound.UserMessage);
+
+        using var offline = Clients(new Uri($"http://127.0.0.1:{FreePort()}/"));
+        var network = await Assert.ThrowsAsync<SeltaRelApiException>(() =>
+            new ApiTransport(offline.Options, offline.Provider).SendAsync(HttpMethod.Get, "get/vodversion/", null, ApiClientKind.Light, default));
+        Assert.True(network.IsNetworkError);
+        Assert.Null(network.StatusCode);
+
+        using var none = Clients();
+        var empty = new ApiTransport(none.Options, none.Provider);
+        Assert.Null(empty.ActiveBaseUri);
+        Assert.True((await Assert.ThrowsAsync<SeltaRelApiException>(() => empty.SendAsync(HttpMethod.Get, "x", null, ApiClientKind.Light, default))).IsNetworkError);
+    }
+
+    // ---------- helpers and head stand-ins ----------
+
+    private static DnsOverHttpsResolver Resolver(bool enabled, params DohProviderOptions[] providers)
+    {
+        var options = new SeltaRelOptions { DohProviders = providers, DohQueryTimeout = TimeSpan.FromSeconds(3) };
+        var settings = new AppSettings(new MemoryStore(), options) { EnableDoh = enabled };
+        return new DnsOverHttpsResolver(options, settings);
+    }
+
+    private static TestClients Clients(params Uri[] endpoints)
+    {
+        var options = new SeltaRelOptions { BaseEndpoints = endpoints, UserAgent = "RaltaTec/9.9 (test)" };
+        var resolver = new DnsOverHttpsResolver(options, new AppSettings(new MemoryStore(), options));
+        return new TestClients(options, new HttpClientProvider(options, resolver));
+    }
+
+    private sealed record TestClients(SeltaRelOptions Options, HttpClientProvider Provider) : IDisposable
+    {
+        public void Dispose() => Provider.Dispose();
+    }
+
+    private static Reply DohReply(Request request)
+    {
+        var query = request.Query("dns")!.Replace('-', '+').Replace('_', '/');
+        return new Reply(200, "application/dns-message", Answer(Convert.FromBase64String(query.PadRight(query.Length + (4 - query.Length % 4) % 4, '='))));
+    }
+
+    /// <summary>
+    /// A reply to the query: a CNAME to the same name (ignored), then for A 10.1.2.3 or for AAAA
+    /// 2001:db8::7, each naming the question through a compression pointer.
+    /// </summary>
+    private static byte[] Answer(byte[] query)
+    {
+        var type = query[^3];
+        var reply = new List<byte>(query);
+        reply[2] = 0x81;
+        reply[3] = 0x80;
+        reply[7] = 2;
+        reply.AddRange([0xC0, 12, 0, 5, 0, 1, 0, 0, 0, 60, 0, 2, 0xC0, 12]);
+        byte[] data = type == 1 ? [10, 1, 2, 3] : IPAddress.Parse("2001:db8::7").GetAddressBytes();
+        reply.AddRange([0xC0, 12, 0, type, 0, 1, 0, 0, 0, 60, 0, (byte)data.Length]);
+        reply.AddRange(data);
+        return [.. reply];
+    }
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    private sealed record Request(string Method, Uri Url, Dictionary<string, string> Headers, byte[] Body)
+    {
+        public string? Query(string name) => System.Web.HttpUtility.ParseQueryString(Url.Query)[name];
+    }
+
+    private sealed record Reply(int Status, string ContentType = "application/json", byte[]? Body = null)
+    {
+        public static Reply Json(string json, int status = 200) => new(status, "application/json", Encoding.UTF8.GetBytes(json));
+    }
+
+    /// <summary>A one-request-per-connection HTTP/1.1 server on 127.0.0.1 that ignores the Host header.</summary>
+    private sealed class LoopbackServer : IAsyncDisposable
+    {
+        private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
+        private readonly Task _loop;
+
+        public LoopbackServer(Func<Request, Task<Reply>> handler)
+        {
+            _listener.Start();
+            BaseUrl = $"http://127.0.0.1:{((IPEndPoint)_listener.LocalEndpoint).Port}/";
+            _loop = Task.Run(async () =>
+            {
+                while (true)
+                {
+                    TcpClient client;
+                    try { client = await _listener.AcceptTcpClientAsync(); }
+                    catch (Exception) { return; }
+                    using (client)
+                    try
+                    {
+                        var stream = client.GetStream();
+                        var reader = new StreamReader(stream, Encoding.Latin1);
+                        var start = (await reader.ReadLineAsync() ?? string.Empty).Split(' ');
+                        var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                        for (var line = await reader.ReadLineAsync(); !string.IsNullOrEmpty(line); line = await reader.ReadLineAsync())
+                            headers[line[..line.IndexOf(':')]] = line[(line.IndexOf(':') + 1)..].Trim();
+                        var body = new StringBuilder();
+                        if (headers.TryGetValue("Content-Length", out var length) && int.Parse(length) > 0)
+                        {
+                            var buffer = new char[int.Parse(length)];
+                            await reader.ReadBlockAsync(buffer);
+                            body.Append(buffer);
+                        }
+                        else if (headers.TryGetValue("Transfer-Encoding", out var encoding) && encoding == "chunked")
+                        {
+                            for (var size = Convert.ToInt32(await reader.ReadLineAsync(), 16); size > 0; size = Convert.ToInt32(await reader.ReadLineAsync(), 16))
+                            {
+                                var buffer = new char[size];
+                                await reader.ReadBlockAsync(buffer);
+                                body.Append(buffer);
+                                await reader.ReadLineAsync();
+                            }
+                        }
+                        Reply reply;
+                        try { reply = await handler(new Request(start[0], new Uri(BaseUrl + start[1].TrimStart('/')), headers, Encoding.Latin1.GetBytes(body.ToString()))); }
+                        catch (Exception) { reply = new Reply(500); }
+                        var content = reply.Body ?? [];
+                        var head = $"HTTP/1.1 {reply.Status} X\r\nContent-Type: {reply.ContentType}\r\nContent-Length: {content.Length}\r\nConnection: close\r\n\r\n";
+                        await stream.WriteAsync(Encoding.ASCII.GetBytes(head));
+                        await stream.WriteAsync(content);
+                    }
+                    catch (IOException)
+                    {
+                        // The client gave up on this connection.
+                    }
+                }
+            });
+        }
+
+        public string BaseUrl { get; }
+
+        public async ValueTask DisposeAsync()
+        {
+            _listener.Stop();
+            await _loop;
+        }
+    }
+
+    private sealed class MemoryStore : IKeyValueStore
+    {
+        private readonly Dictionary<string, string> _values = new(StringComparer.Ordinal);
+        public string? Get(string key) { lock (_values) return _values.TryGetValue(key, out var value) && value.Length > 0 ? value : null; }
+        public void Set(string key, string value) { lock (_values) _values[key] = value; }
+        public void Remove(string key) { lock (_values) _values.Remove(key); }
+    }
+
+    private sealed class TestIdentity : IDeviceIdentity
+    {
+        public string Platform => "windows";
+        public Task<string> GetRawDeviceIdAsync(CancellationToken cancellationToken = default) => Task.FromResult("test-device");
+    }
+
+    private sealed class TestEnvironment : IDeviceEnvironment
+    {
+        public bool IsTv => false;
+        public bool IsDesktop => true;
+        public string PlatformName => "Windows";
+        public string? DeviceModel => "Test";
+        public string? DeviceName => "Test";
+        public string AppVersion => "1.0.0";
+        public string AppBuild => "1";
+    }
+
+    private sealed class TestLauncher : IExternalLauncher
+    {
+        public Task<bool> OpenAsync(string url, CancellationToken cancellationToken = default) => Task.FromResult(false);
+    }
+
+    private sealed class TestCalendar : ICalendarService
+    {
+        public bool IsSupported => true;
+        public Task<bool> AddAsync(CalendarEntry entry, CancellationToken cancellationToken = default) => Task.FromResult(true);
+    }
+}
