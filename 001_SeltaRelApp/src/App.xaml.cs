@@ -246,7 +246,7 @@ public partial class App : Application
             return;
         }
         var info = await _updates.CheckAsync(
-            _device.PlatformName, _device.AppVersion, force: true, ct);
+            _device.PlatformName, _device.AppVersion, forceRefresh: true, ct);
         if (info is null || !info.HasUpdate || string.IsNullOrWhiteSpace(info.Release.DownloadUrl))
         {
             return;
