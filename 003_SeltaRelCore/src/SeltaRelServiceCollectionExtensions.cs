@@ -27,6 +27,7 @@ public static class SeltaRelServiceCollectionExtensions
         services.TryAddSingleton<IScreenAwake, NullScreenAwake>();
         services.TryAddSingleton<IShareService, NullShareService>();
         services.TryAddSingleton<IExternalVideoPlayer, NullExternalVideoPlayer>();
+        services.TryAddSingleton<INativePlaybackService, NullNativePlaybackService>();
         services.TryAddSingleton<IAppUpdateInstaller, NullAppUpdateInstaller>();
         services.TryAddSingleton<ICalendarService, NullCalendarService>();
         services.TryAdd(ServiceDescriptor.Describe(typeof(DeepLinkService), typeof(DeepLinkService), lifetime));
