@@ -85,7 +85,8 @@ class Player {
             // hls.js reports its own failures; a media element error under hls.js is a decode fault.
             if (this.hls) return;
             const code = video.error ? video.error.code : 0;
-            this.fail(code === 4 || code === 3
+            // Code 4 covers an unreachable address as well as an unknown format.
+            this.fail(code === 3
                 ? 'El formato del video no es compatible con este reproductor.'
                 : 'No se pudo cargar la señal. Revisa tu conexión o inténtalo más tarde.');
         });
