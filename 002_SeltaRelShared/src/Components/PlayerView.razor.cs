@@ -886,7 +886,11 @@ public class PlayerView : ComponentBase, IAsyncDisposable
             builder.CloseComponent();
             builder.CloseElement();
         }
-        AddIconButton(builder, 50, "Ajustes de reproducción", "settings", () => ToggleMenu("settings"));
+        // Live streams without levels or tracks have nothing to set.
+        if (!IsLive || _levels.Count > 1 || _audio.Count > 1 || _subtitles.Count > 0)
+        {
+            AddIconButton(builder, 50, "Ajustes de reproducción", "settings", () => ToggleMenu("settings"));
+        }
         AddMarkupButton(builder, 51, "Pantalla completa", FullscreenSvg, () => CallAsync("toggleFullscreen"));
         builder.CloseElement();
 
