@@ -97,7 +97,6 @@ public partial class SportsMatchRow : ComponentBase
         builder.AddAttribute(1, "class", "mcard " + state);
         builder.AddAttribute(2, "href", HrefOf(match));
         builder.AddAttribute(3, "aria-label", (hasTeams ? match.HomeTeam + " contra " + match.AwayTeam : match.Title) + ", " + SportsTiming.MatchLabel(match, now));
-        builder.SetKey(match.Id);
 
         builder.OpenElement(4, "div");
         builder.AddAttribute(5, "class", "mcard__head");
