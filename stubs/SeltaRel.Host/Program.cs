@@ -44,6 +44,10 @@ builder.Services.AddSeltaRelCore(options =>
     options.ProviderMode = SeltaRel.Core.Configuration.ProviderRouting.BackendDistributed;
     options.FetchProviderKeyOnLogin = false;
     options.StreamProxyBaseUrl = Text("StreamProxyBaseUrl");
+    // Host-only key: the DoH providers point at this machine, never at the fixed public resolvers
+    // the options name.
+    if (configuration.GetSection("DohProviders").Get<List<SeltaRel.Core.Configuration.DohProviderOptions>>() is { } doh)
+        options.DohProviders = doh;
 }, ServiceLifetime.Singleton);
 builder.Services.AddScoped<SeltaRel.Shared.Services.InteropService>();
 builder.Services.AddScoped<SeltaRel.Shared.Services.ToastService>();

@@ -29,7 +29,7 @@ public sealed class SeltaRelOptions
     public int EpgWindowHours { get; init; } = 12;
     public int CatalogPageSize { get; init; } = 24;
     public int InitialCatalogLimit { get; init; } = 150;
-    public IReadOnlyList<DohProviderOptions> DohProviders { get; init; } =
+    public IReadOnlyList<DohProviderOptions> DohProviders { get; set; } =
     [
         new(
             "Cloudflare",
