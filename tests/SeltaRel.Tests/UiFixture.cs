@@ -1,0 +1,164 @@
+using Bunit;
+using Xunit;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
+using SeltaRel.Core;
+using SeltaRel.Core.Configuration;
+using SeltaRel.Core.Services;
+using SeltaRel.Host.Services;
+using SeltaRel.Shared;
+using SeltaRel.Shared.Services;
+
+namespace SeltaRel.Tests;
+
+/// <summary>
+/// The app as the Linux host joins it: the host's platform services over a temp data folder,
+/// AddSeltaRelCore, the scoped 002 services, and Routes rendered with bUnit at an address.
+/// </summary>
+internal static class Ui
+{
+    public static readonly TimeSpan Wait = TimeSpan.FromSeconds(15);
+
+    public static BunitContext Create(Action<SeltaRelOptions>? configure = null)
+    {
+        var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        // bUnit offers a placeholder HttpClient; a head registers none, so Core's clients make their own.
+        ctx.Services.RemoveAll<HttpClient>();
+        var data = Directory.CreateTempSubdirectory("seltarel-ui").FullName;
+        ctx.Services.AddSingleton(typeof(ILogger<>), typeof(NullLogger<>));
+        ctx.Services.AddSingleton<IKeyValueStore>(new JsonFileKeyValueStore(Path.Combine(data, "settings.json")));
+        ctx.Services.AddSingleton<IFileStore>(new HostFileStore(data));
+        ctx.Services.AddSingleton<DeepLinkService>();
+        ctx.Services.AddSingleton<IDeviceIdentity>(new HostDeviceIdentity(Path.Combine(data, "device-id")));
+        ctx.Services.AddSingleton<IDeviceEnvironment>(new HostDeviceEnvironment());
+        ctx.Services.AddSingleton<CircuitServicesAccessor>();
+        ctx.Services.AddSingleton<IExternalLauncher, HostExternalLauncher>();
+        ctx.Services.AddSeltaRelCore(options =>
+        {
+            options.ProviderMode = ProviderRouting.BackendDistributed;
+            options.FetchProviderKeyOnLogin = false;
+            options.ValidateAppVersion = false;
+            options.SyncApiBaseUrl = "http://127.0.0.1:9/";
+            configure?.Invoke(options);
+        }, ServiceLifetime.Singleton);
+        ctx.Services.AddScoped<InteropService>();
+        ctx.Services.AddScoped<ToastService>();
+        return ctx;
+    }
+
+    /// <summary>Demo mode as Splash's "Probar modo demostración" enters it: both flags, then the boot.</summary>
+    public static async Task<BunitContext> DemoAsync(Action<IServiceProvider>? arrange = null)
+    {
+        var ctx = Create();
+        var settings = ctx.Services.GetRequiredService<IAppSettings>();
+        settings.DemoMode = true;
+        settings.DemoLicenseValid = true;
+        arrange?.Invoke(ctx.Services);
+        await ctx.Services.GetRequiredService<BootstrapService>().BootAsync();
+        return ctx;
+    }
+
+    public static IRenderedComponent<Routes> Open(this BunitContext ctx, string path)
+    {
+        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo(path);
+        return ctx.Render<Routes>();
+    }
+
+    public static string At(this BunitContext ctx) =>
+        new Uri(ctx.Services.GetRequiredService<NavigationManager>().Uri).PathAndQuery;
+
+    public static T Get<T>(this BunitContext ctx) where T : notnull => ctx.Services.GetRequiredService<T>();
+
+    /// <summary>Waits for an element matching the selector and, when text is given, holding it.</summary>
+    public static AngleSharp.Dom.IElement Find(this IRenderedComponent<Routes> cut, string selector, string text)
+    {
+        AngleSharp.Dom.IElement? found = null;
+        cut.WaitForAssertion(() =>
+        {
+            found = cut.FindAll(selector).FirstOrDefault(e => e.TextContent.Contains(text, StringComparison.Ordinal));
+            Assert.NotNull(found);
+        }, Wait);
+        return found!;
+    }
+
+    /// <summary>
+    /// Waits for the element, then finds and clicks it on the renderer's context, so a background
+    /// render cannot replace its handler in between.
+    /// </summary>
+    public static async Task ClickAsync(this IRenderedComponent<Routes> cut, string selector, string text)
+    {
+        cut.Find(selector, text);
+        await cut.InvokeAsync(() => cut.Find(selector, text).ClickAsync(new Microsoft.AspNetCore.Components.Web.MouseEventArgs()));
+    }
+
+    /// <summary>
+    /// Signs in to the sync server stand-in as a user does on /activation. The licence check stays
+    /// in force (the stand-in refuses it), so the session state behind it is applied here.
+    /// </summary>
+    public static async Task<BunitContext> SignedInAsync(SyncStandIn server)
+    {
+        var ctx = Create(options => { options.SyncApiBaseUrl = server.Url; options.ValidateAppVersion = server.ValidateVersion; });
+        var login = await ctx.Get<AccountSessionService>().LoginAsync(SyncStandIn.User, SyncStandIn.Password);
+        Assert.True(login.Success, login.Message);
+        ctx.Get<SessionState>().Apply(new BootResult(BootStatus.Ready, null, null, null, null, false, Account: ctx.Get<AccountSessionService>().GetState()));
+        return ctx;
+    }
+}
+
+/// <summary>The sync/account server stand-in (stubs/SyncServer) on a free 127.0.0.1 port, over a data file of the test's own.</summary>
+internal sealed class SyncStandIn : IAsyncDisposable
+{
+    public const string User = "ana";
+    public const string Password = "clave-ana";
+    private readonly Microsoft.AspNetCore.Builder.WebApplication _app;
+
+    private SyncStandIn(Microsoft.AspNetCore.Builder.WebApplication app, string url, bool validateVersion)
+    {
+        _app = app;
+        Url = url;
+        ValidateVersion = validateVersion;
+    }
+
+    public string Url { get; }
+    public bool ValidateVersion { get; }
+    public SyncServer.ServerState State => _app.Services.GetRequiredService<SyncServer.ServerState>();
+
+    /// <summary>One account that has not expired, two profiles (one with a PIN) and, when given, a newer Windows release.</summary>
+    public static async Task<SyncStandIn> StartAsync(string? newerVersion = null)
+    {
+        var release = newerVersion is null ? "" :
+            $$"""{ "platform": "windows", "version": "{{newerVersion}}", "downloadUrl": "/download/windows/app-{{newerVersion}}.zip", "notes": "Mejoras." }""";
+        var provider = newerVersion is null ? "" : $$"""{ "version": "{{newerVersion}}", "downloadUrl": "/download/windows/app-{{newerVersion}}.zip", "notes": "Mejoras." }""";
+        var data = Path.Combine(Directory.CreateTempSubdirectory("seltarel-sync").FullName, "data.json");
+        await File.WriteAllTextAsync(data, $$"""
+            { "accounts": [ { "username": "{{User}}", "password": "{{Password}}", "displayName": "Ana", "expiresAt": "{{DateTimeOffset.UtcNow.AddYears(1):O}}",
+                "maxConnections": 2, "profiles": [ { "name": "Principal" }, { "name": "Peques", "isKids": true, "pin": "2468" } ] } ],
+              "announcements": [ { "id": "aviso", "title": "Mantenimiento", "message": "Esta noche habrá cortes breves.", "kind": "info" } ],
+              "releases": [ {{release}} ], "providerVersions": [ {{provider}} ] }
+            """);
+        var port = FreePort();
+        var url = $"http://127.0.0.1:{port}";
+        var app = SyncServer.SyncServerApp.Build(["--urls", url, "--data", data]);
+        await app.StartAsync();
+        return new SyncStandIn(app, url + "/", newerVersion is not null);
+    }
+
+    private static int FreePort()
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await _app.StopAsync();
+        await _app.DisposeAsync();
+    }
+}
