@@ -59,7 +59,7 @@ public class JobTests
         await using var ctx = await Ui.DemoAsync();
         var cut = ctx.Open("/title/series/demo-series-02");
         cut.Find(".episode-row__title", "Distrito 7");
-        await cut.ClickAsync(".filter-chip", "2");
+        await cut.ClickAsync(".filter-chip", "Temporada 2");
         var episode = cut.Find(".episode-row", "");
         var title = episode.QuerySelector(".episode-row__title")!.TextContent;
         episode.QuerySelector(".episode-row__seen")!.Click();
