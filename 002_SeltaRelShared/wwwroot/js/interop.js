@@ -345,8 +345,9 @@ export async function renderQrCode(selector, value) {
 
 let connectivityRef = null;
 
-function onConnectivity() {
-    if (connectivityRef) connectivityRef.invokeMethodAsync('OnConnectivityChanged', navigator.onLine).catch(() => { });
+// The event's own type tells the new state (navigator.onLine can lag behind it in some webviews).
+function onConnectivity(event) {
+    if (connectivityRef) connectivityRef.invokeMethodAsync('OnConnectivityChanged', event.type === 'online').catch(() => { });
 }
 
 export function watchConnectivity(dotNetRef) {
