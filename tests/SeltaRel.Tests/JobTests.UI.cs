@@ -153,6 +153,17 @@ public class JobTests
     }
 
     [Fact]
+    public async Task Job16_Settings_UpdateCheckOpensTheUpdatePageWithTheFoundRelease()
+    {
+        await using var server = await SyncStandIn.StartAsync(newerVersion: "9.9.0");
+        await using var ctx = await Ui.SignedInAsync(server);
+        var cut = ctx.Open("/settings");
+        await cut.ClickAsync("button", "Buscar actualización");
+        cut.Find(".version-compare__item--new", "v9.9.0");
+        Assert.Equal("/update", ctx.At());
+    }
+
+    [Fact]
     public async Task Job20_Apps_ShowsDownloadsWithTheInstalledVersion()
     {
         await using var ctx = await Ui.DemoAsync();

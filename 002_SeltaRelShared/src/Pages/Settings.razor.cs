@@ -1801,6 +1801,7 @@ public class Settings : ComponentBase, IDisposable
             if (info is not null && info.HasUpdate)
             {
                 Toasts.Success($"Hay una versión nueva: {info.Release.Version}.");
+                Session.SetVersion(new AppVersionInfo(info.Release.Version, info.Release.DownloadUrl, null, info.Release.Notes, info.IsRequired));
                 Nav.NavigateTo("/update");
             }
             else if (info is null)

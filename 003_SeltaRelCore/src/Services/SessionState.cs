@@ -116,6 +116,13 @@ public sealed class SessionState
         Changed?.Invoke();
     }
 
+    /// <summary>Holds a release found outside the boot (Settings' update check) for the update page.</summary>
+    public void SetVersion(AppVersionInfo version)
+    {
+        lock (_sync) Version = version;
+        Changed?.Invoke();
+    }
+
     internal void SetDemo(bool isDemo)
     {
         lock (_sync)
