@@ -162,7 +162,8 @@ export function focusTvContent(avoidTextInput) {
         const marked = [...root.querySelectorAll('[data-tv-autofocus]')].filter(el => isVisible(el) && allowed(el));
         const first = marked[0] || focusables(root).find(allowed)
             || [...document.querySelectorAll('[data-tv-autofocus]')].find(el => isVisible(el) && allowed(el));
-        if (first && !root.contains(document.activeElement)) focusEl(first);
+        const active = document.activeElement;
+        if (first && !(active && root.contains(active) && active.matches(FOCUSABLE))) focusEl(first);
     });
 }
 
@@ -171,17 +172,21 @@ const DIRECTIONS = { ArrowUp: [0, -1], ArrowDown: [0, 1], ArrowLeft: [-1, 0], Ar
 function nearest(from, direction, scope) {
     const [dx, dy] = direction;
     const a = from.getBoundingClientRect();
-    const ax = a.left + a.width / 2, ay = a.top + a.height / 2;
     let best = null, bestScore = Infinity;
     for (const el of focusables(scope)) {
-        if (el === from || from.contains(el)) continue;
+        if (el === from || from.contains(el) || el.contains(from)) continue;
         const b = el.getBoundingClientRect();
-        const bx = b.left + b.width / 2, by = b.top + b.height / 2;
-        const along = dx ? (bx - ax) * dx : (by - ay) * dy;
-        if (along <= 1) continue;
-        const across = dx ? Math.abs(by - ay) : Math.abs(bx - ax);
-        // Elements straight ahead win over closer ones far off to the side.
-        const score = along + across * 2.5;
+        // Gap from the edge we leave to the candidate's near edge; behind us is never a target.
+        const along = dx > 0 ? b.left - a.right : dx < 0 ? a.left - b.right : dy > 0 ? b.top - a.bottom : a.top - b.bottom;
+        const centreAlong = dx ? (b.left + b.width / 2 - (a.left + a.width / 2)) * dx : (b.top + b.height / 2 - (a.top + a.height / 2)) * dy;
+        if (along < -4 || centreAlong <= 0) continue;
+        // Sideways offset: zero when the two overlap across the direction of travel.
+        const across = dx
+            ? Math.max(0, b.top - a.bottom, a.top - b.bottom)
+            : Math.max(0, b.left - a.right, a.left - b.right);
+        const centreAcross = dx ? Math.abs(b.top + b.height / 2 - (a.top + a.height / 2)) : Math.abs(b.left + b.width / 2 - (a.left + a.width / 2));
+        // Elements in line with the focused one win over closer ones off to the side.
+        const score = (across > 0 ? 100000 : 0) + Math.max(0, along) + across * 2 + centreAcross * 0.05;
         if (score < bestScore) { bestScore = score; best = el; }
     }
     return best;
