@@ -17,7 +17,7 @@ public class LivePageTests
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(15);
 
     [Fact]
-    public async Task Groups_FollowTheCatalogue_AndOpenOnTheStartCategory()
+    public async Task Job10_LiveGuide_GroupsFollowTheCatalogueAndOpenOnTheStartCategory()
     {
         await using var ctx = Create();
         ctx.Services.GetRequiredService<IAppSettings>().LiveStartCategory = "noticias";

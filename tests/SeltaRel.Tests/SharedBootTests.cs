@@ -26,7 +26,7 @@ public class SharedBootTests
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(15);
 
     [Fact]
-    public async Task Root_WithNoAccount_BootsToActivation()
+    public async Task Job01_Start_WithNoAccountBootsToActivation()
     {
         await using var ctx = Create();
         var cut = RenderAt(ctx, "/");

@@ -160,7 +160,7 @@ public sealed class SyncServerTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task ProfileAndFavourite_MadeOnOneDevice_ArriveOnTheOther()
+    public async Task Job23_BackgroundSync_ProfileAndFavouriteMadeOnOneDeviceArriveOnTheOther()
     {
         await using var first = Device("pc-salon");
         await using var second = Device("pc-cuarto");

@@ -25,7 +25,7 @@ public sealed class WindowsHeadTests : IDisposable
     }
 
     [Fact]
-    public async Task FileStore_KeepsEachAreaUnderItsRoot_AndCreatesFolders()
+    public async Task Job27_PlatformServices_FileStoreKeepsEachAreaUnderItsRootAndCreatesFolders()
     {
         await _files.WriteTextAsync(StorageArea.Data, "profiles/p1/state/favorites.json", "datos");
         await _files.WriteTextAsync(StorageArea.Cache, "profiles/p1/state/favorites.json", "caché");
@@ -89,7 +89,7 @@ public sealed class WindowsHeadTests : IDisposable
     }
 
     [Fact]
-    public async Task CrashOutbox_UploadSendsInOrder_AndKeepsWhatTheServerDidNotTake()
+    public async Task Job26_CrashReporting_UploadSendsInOrderAndKeepsWhatTheServerDidNotTake()
     {
         for (var i = 1; i <= 3; i++)
         {
