@@ -1,6 +1,7 @@
 // Stand-in for the sync/account server: app-level endpoints. Notices, referrals and releases come
 // from the data file and the caller's account; crash reports, client metrics and connection tests
 // are accepted and kept in memory; the connection test also downloads a block of test bytes.
+using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
 
@@ -85,6 +86,21 @@ public static class AppEndpoints
                     return Api.Error(404, "release_not_found", "No hay descarga publicada para esta plataforma.");
                 return Results.Json(new { url = Api.Absolute(context.Request, url) });
             }
+        });
+
+        // A release's download path on this server: a small archive generated from the release.
+        app.MapGet("/download/{**file}", (HttpContext context, ServerState state) =>
+        {
+            var requested = Api.Absolute(context.Request, context.Request.Path.Value);
+            ReleaseData? release;
+            lock (state.Gate)
+                release = state.Data.Releases.FirstOrDefault(item => Api.Absolute(context.Request, item.DownloadUrl) == requested);
+            if (release is null) return Api.Error(404, "download_not_found", "No hay ninguna descarga publicada en esta dirección.");
+            using var archive = new MemoryStream();
+            using (var zip = new ZipArchive(archive, ZipArchiveMode.Create, leaveOpen: true))
+            using (var writer = new StreamWriter(zip.CreateEntry("LEEME.txt").Open()))
+                writer.Write($"Versión {release.Version} ({release.Platform}) del servidor stand-in.\n{release.Notes}\n");
+            return Results.File(archive.ToArray(), "application/zip", Path.GetFileName(context.Request.Path.Value));
         });
 
         app.MapPost("/api/crash", async (HttpContext context, ServerState state) =>

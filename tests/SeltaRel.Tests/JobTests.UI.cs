@@ -164,6 +164,16 @@ public class JobTests
     }
 
     [Fact]
+    public async Task Job16_Settings_UpdateCheckSaysUpToDateWithNoNewerRelease()
+    {
+        await using var server = await SyncStandIn.StartAsync(newerVersion: "1.0.0");
+        await using var ctx = await Ui.SignedInAsync(server);
+        var cut = ctx.Open("/settings");
+        await cut.ClickAsync("button", "Buscar actualización");
+        cut.Find(".toast", "Estás al día: v" + ctx.Get<IDeviceEnvironment>().AppVersion);
+    }
+
+    [Fact]
     public async Task Job20_Apps_ShowsDownloadsWithTheInstalledVersion()
     {
         await using var ctx = await Ui.DemoAsync();

@@ -147,7 +147,7 @@ public sealed class AppUpdateService
             }
 
             Store(platform, installedVersion, info);
-            return info.HasUpdate ? info : null;
+            return info;
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
