@@ -26,6 +26,10 @@ internal static class Ui
     {
         var ctx = new BunitContext();
         ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        // As in a browser, images wait for their visibility callback instead of loading at once.
+        var interop = ctx.JSInterop.SetupModule(InteropService.ModulePath);
+        interop.Mode = JSRuntimeMode.Loose;
+        interop.Setup<bool>("observeVisible", _ => true).SetResult(true);
         // bUnit offers a placeholder HttpClient; a head registers none, so Core's clients make their own.
         ctx.Services.RemoveAll<HttpClient>();
         var data = Directory.CreateTempSubdirectory("seltarel-ui").FullName;
