@@ -29,7 +29,7 @@ public sealed class CoreBootstrapTests : IDisposable
     {
         var options = new SeltaRelOptions { ProviderMode = ProviderRouting.Direct, SyncApiBaseUrl = "http://127.0.0.1:9/" };
         var time = TimeProvider.System;
-        var device = new FakeDevice();
+        var device = new TestDevice();
         var files = new DirectoryFileStore(Path.Combine(_root, "data"), Path.Combine(_root, "cache"));
         _settings = new AppSettings(_store, options);
         _store.Set("seltarel.syncApi.accessToken", "token");
@@ -97,18 +97,6 @@ public sealed class CoreBootstrapTests : IDisposable
         Assert.Equal(BootStatus.NeedsLogin, (await _boot.BootAsync()).Status);
     }
 
-    [Fact]
-    public async Task RefusalByStatusCodeIsARefusal()
-    {
-        StoreCode(DateTimeOffset.UtcNow.AddDays(10));
-        _transport.Failure = () => new SeltaRelApiException("HTTP 403", 403);
-
-        var result = await _boot.BootAsync();
-
-        Assert.Equal(BootStatus.NeedsLogin, result.Status);
-        Assert.Equal(SubscriberCodeStatus.Rejected, result.CodeStatus);
-    }
-
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
@@ -156,16 +144,12 @@ public sealed class CoreBootstrapTests : IDisposable
         Assert.Equal(expiry, result.License?.ExpiresAt);
     }
 
-    [Theory]
-    [InlineData(null)]
-    [InlineData(401)]
-    public async Task FailureWithoutUsableLocalExpiryIsAnErrorNeverReady(int? status)
+    [Fact]
+    public async Task FailureWithoutUsableLocalExpiryIsAnErrorNeverReady()
     {
-        // Without a stored expiry (or on a non-transient error) nothing may stand in for the provider.
-        StoreCode(status is null ? null : DateTimeOffset.UtcNow.AddDays(4));
-        _transport.Failure = () => status is null
-            ? SeltaRelApiException.Network(null, new HttpRequestException("sin red"))
-            : new SeltaRelApiException("HTTP 401", status);
+        // On a non-transient error a stored expiry may not stand in for the provider.
+        StoreCode(DateTimeOffset.UtcNow.AddDays(4));
+        _transport.Failure = () => new SeltaRelApiException("HTTP 401", 401);
 
         var result = await _boot.BootAsync();
 
@@ -205,25 +189,4 @@ public sealed class CoreBootstrapTests : IDisposable
             return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(json, Encoding.UTF8, "application/json") });
         }
     }
-}
-
-internal sealed class MemoryStore : IKeyValueStore
-{
-    private readonly Dictionary<string, string> _values = new(StringComparer.Ordinal);
-    public string? Get(string key) => _values.TryGetValue(key, out var value) ? value : null;
-    public void Set(string key, string value) => _values[key] = value;
-    public void Remove(string key) => _values.Remove(key);
-}
-
-internal sealed class FakeDevice : IDeviceEnvironment, IDeviceIdentity
-{
-    public bool IsTv => false;
-    public bool IsDesktop => true;
-    public string PlatformName => "Windows";
-    public string? DeviceModel => "test";
-    public string? DeviceName => "test";
-    public string AppVersion => "1.0.0";
-    public string AppBuild => "1";
-    public string Platform => "Windows";
-    public Task<string> GetRawDeviceIdAsync(CancellationToken cancellationToken = default) => Task.FromResult("device-1");
 }

@@ -1,6 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -29,8 +27,9 @@ public class CoreServicesTests
         services.AddSingleton(typeof(ILogger<>), typeof(NullLogger<>));
         services.AddSingleton<IKeyValueStore>(new MemoryStore());
         services.AddSingleton<IFileStore>(new DirectoryFileStore(Path.Combine(root, "data"), Path.Combine(root, "cache")));
-        services.AddSingleton<IDeviceIdentity, TestIdentity>();
-        services.AddSingleton<IDeviceEnvironment, TestEnvironment>();
+        var device = new TestDevice();
+        services.AddSingleton<IDeviceIdentity>(device);
+        services.AddSingleton<IDeviceEnvironment>(device);
         services.AddSingleton<IExternalLauncher, TestLauncher>();
         services.AddSingleton<ICalendarService>(calendar);
         services.AddSeltaRelCore(options =>
@@ -81,7 +80,7 @@ public class CoreServicesTests
     public async Task TeamToggle_WithoutServer_KeepsLocalCopyAndLimit()
     {
         var store = new MemoryStore();
-        var service = new SportsTeamFavoritesService(new SyncApiClient(store, new TestIdentity()), store);
+        var service = new SportsTeamFavoritesService(new SyncApiClient(store, new TestDevice()), store);
 
         Assert.True(await service.ToggleAsync(new FavoriteTeamInfo(" Club América ", "Liga MX", "soccer")));
         var saved = Assert.Single(await service.GetAsync());
@@ -116,7 +115,7 @@ public class CoreServicesTests
             return Reply.Json(JsonSerializer.Serialize(serverTeams, JsonSerializerOptions.Web));
         });
         var store = new MemoryStore();
-        var sync = new SyncApiClient(store, new TestIdentity());
+        var sync = new SyncApiClient(store, new TestDevice());
         sync.Configure(server.BaseUrl, "token");
         var service = new SportsTeamFavoritesService(sync, store);
 
@@ -172,7 +171,7 @@ public class CoreServicesTests
     public async Task Doh_FallsBackToNextProviderThenSystem()
     {
         await using var doh = new LoopbackServer(request => Task.FromResult(DohReply(request)));
-        var closed = $"http://127.0.0.1:{FreePort()}/dns-query";
+        var closed = $"http://127.0.0.1:{LoopbackServer.FreePort()}/dns-query";
         var resolver = Resolver(true,
             new DohProviderOptions("Caído", closed, ["127.0.0.1"]),
             new DohProviderOptions("Local", doh.BaseUrl + "dns-query", []));
@@ -209,7 +208,7 @@ public class CoreServicesTests
             agent = request.Headers["User-Agent"];
             return Task.FromResult(Reply.Json("{\"ok\":true}"));
         });
-        var down = new Uri($"http://127.0.0.1:{FreePort()}/api");
+        var down = new Uri($"http://127.0.0.1:{LoopbackServer.FreePort()}/api");
         var up = new Uri(server.BaseUrl + "api");
         using var clients = Clients(down, up);
         var transport = new ApiTransport(clients.Options, clients.Provider);
@@ -235,7 +234,7 @@ public class CoreServicesTests
         Assert.False(notFound.IsNetworkError);
         Assert.Equal("El contenido no está disponible.", notFound.UserMessage);
 
-        using var offline = Clients(new Uri($"http://127.0.0.1:{FreePort()}/"));
+        using var offline = Clients(new Uri($"http://127.0.0.1:{LoopbackServer.FreePort()}/"));
         var network = await Assert.ThrowsAsync<SeltaRelApiException>(() =>
             new ApiTransport(offline.Options, offline.Provider).SendAsync(HttpMethod.Get, "get/vodversion/", null, ApiClientKind.Light, default));
         Assert.True(network.IsNetworkError);
@@ -247,7 +246,7 @@ public class CoreServicesTests
         Assert.True((await Assert.ThrowsAsync<SeltaRelApiException>(() => empty.SendAsync(HttpMethod.Get, "x", null, ApiClientKind.Light, default))).IsNetworkError);
     }
 
-    // ---------- helpers and head stand-ins ----------
+    // ---------- helpers ----------
 
     private static DnsOverHttpsResolver Resolver(bool enabled, params DohProviderOptions[] providers)
     {
@@ -290,123 +289,6 @@ public class CoreServicesTests
         reply.AddRange([0xC0, 12, 0, type, 0, 1, 0, 0, 0, 60, 0, (byte)data.Length]);
         reply.AddRange(data);
         return [.. reply];
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
-    private sealed record Request(string Method, Uri Url, Dictionary<string, string> Headers, byte[] Body)
-    {
-        public string? Query(string name) => System.Web.HttpUtility.ParseQueryString(Url.Query)[name];
-    }
-
-    private sealed record Reply(int Status, string ContentType = "application/json", byte[]? Body = null)
-    {
-        public static Reply Json(string json, int status = 200) => new(status, "application/json", Encoding.UTF8.GetBytes(json));
-    }
-
-    /// <summary>A one-request-per-connection HTTP/1.1 server on 127.0.0.1 that ignores the Host header.</summary>
-    private sealed class LoopbackServer : IAsyncDisposable
-    {
-        private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
-        private readonly Task _loop;
-
-        public LoopbackServer(Func<Request, Task<Reply>> handler)
-        {
-            _listener.Start();
-            BaseUrl = $"http://127.0.0.1:{((IPEndPoint)_listener.LocalEndpoint).Port}/";
-            _loop = Task.Run(async () =>
-            {
-                while (true)
-                {
-                    TcpClient client;
-                    try { client = await _listener.AcceptTcpClientAsync(); }
-                    catch (Exception) { return; }
-                    using (client)
-                    try
-                    {
-                        var stream = client.GetStream();
-                        var reader = new StreamReader(stream, Encoding.Latin1);
-                        var start = (await reader.ReadLineAsync() ?? string.Empty).Split(' ');
-                        var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                        for (var line = await reader.ReadLineAsync(); !string.IsNullOrEmpty(line); line = await reader.ReadLineAsync())
-                            headers[line[..line.IndexOf(':')]] = line[(line.IndexOf(':') + 1)..].Trim();
-                        var body = new StringBuilder();
-                        if (headers.TryGetValue("Content-Length", out var length) && int.Parse(length) > 0)
-                        {
-                            var buffer = new char[int.Parse(length)];
-                            await reader.ReadBlockAsync(buffer);
-                            body.Append(buffer);
-                        }
-                        else if (headers.TryGetValue("Transfer-Encoding", out var encoding) && encoding == "chunked")
-                        {
-                            for (var size = Convert.ToInt32(await reader.ReadLineAsync(), 16); size > 0; size = Convert.ToInt32(await reader.ReadLineAsync(), 16))
-                            {
-                                var buffer = new char[size];
-                                await reader.ReadBlockAsync(buffer);
-                                body.Append(buffer);
-                                await reader.ReadLineAsync();
-                            }
-                        }
-                        Reply reply;
-                        try { reply = await handler(new Request(start[0], new Uri(BaseUrl + start[1].TrimStart('/')), headers, Encoding.Latin1.GetBytes(body.ToString()))); }
-                        catch (Exception) { reply = new Reply(500); }
-                        var content = reply.Body ?? [];
-                        var head = $"HTTP/1.1 {reply.Status} X\r\nContent-Type: {reply.ContentType}\r\nContent-Length: {content.Length}\r\nConnection: close\r\n\r\n";
-                        await stream.WriteAsync(Encoding.ASCII.GetBytes(head));
-                        await stream.WriteAsync(content);
-                    }
-                    catch (IOException)
-                    {
-                        // The client gave up on this connection.
-                    }
-                }
-            });
-        }
-
-        public string BaseUrl { get; }
-
-        public async ValueTask DisposeAsync()
-        {
-            _listener.Stop();
-            await _loop;
-        }
-    }
-
-    private sealed class MemoryStore : IKeyValueStore
-    {
-        private readonly Dictionary<string, string> _values = new(StringComparer.Ordinal);
-        public string? Get(string key) { lock (_values) return _values.TryGetValue(key, out var value) && value.Length > 0 ? value : null; }
-        public void Set(string key, string value) { lock (_values) _values[key] = value; }
-        public void Remove(string key) { lock (_values) _values.Remove(key); }
-    }
-
-    private sealed class TestIdentity : IDeviceIdentity
-    {
-        public string Platform => "windows";
-        public Task<string> GetRawDeviceIdAsync(CancellationToken cancellationToken = default) => Task.FromResult("test-device");
-    }
-
-    private sealed class TestEnvironment : IDeviceEnvironment
-    {
-        public bool IsTv => false;
-        public bool IsDesktop => true;
-        public string PlatformName => "Windows";
-        public string? DeviceModel => "Test";
-        public string? DeviceName => "Test";
-        public string AppVersion => "1.0.0";
-        public string AppBuild => "1";
-    }
-
-    private sealed class TestLauncher : IExternalLauncher
-    {
-        public Task<bool> OpenAsync(string url, CancellationToken cancellationToken = default) => Task.FromResult(false);
     }
 
     private sealed class TestCalendar : ICalendarService

@@ -3,10 +3,8 @@ using System.Reflection;
 using Bunit;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
-using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.JSInterop;
-using SeltaRel.Core;
 using SeltaRel.Core.Api;
 using SeltaRel.Core.Configuration;
 using SeltaRel.Core.Http;
@@ -26,7 +24,6 @@ namespace SeltaRel.Tests;
 public class InteropCallbackTests
 {
     private const string CatalogModule = "./_content/SeltaRel.Shared/js/catalog.js?v=5";
-    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
 
     [Fact]
     public async Task OnConnectivityChanged_ShowsAndHidesTheOfflineBanner()
@@ -41,10 +38,10 @@ public class InteropCallbackTests
         Assert.Empty(cut.FindAll(".offline-banner"));
 
         await cut.InvokeAsync(() => self.Value.OnConnectivityChanged(false));
-        cut.WaitForAssertion(() => Assert.Contains("Sin conexión", cut.Find(".offline-banner").TextContent), Wait);
+        cut.WaitForAssertion(() => Assert.Contains("Sin conexión", cut.Find(".offline-banner").TextContent), Ui.Wait);
 
         await cut.InvokeAsync(() => self.Value.OnConnectivityChanged(true));
-        cut.WaitForAssertion(() => Assert.Empty(cut.FindAll(".offline-banner")), Wait);
+        cut.WaitForAssertion(() => Assert.Empty(cut.FindAll(".offline-banner")), Ui.Wait);
     }
 
     [Fact]
@@ -73,7 +70,7 @@ public class InteropCallbackTests
         Assert.Equal(0, requests);
 
         await cut.InvokeAsync(() => self.Value.LoadWhenVisibleAsync());
-        cut.WaitForAssertion(() => Assert.Single(module.Invocations["setImage"]), Wait);
+        cut.WaitForAssertion(() => Assert.Single(module.Invocations["setImage"]), Ui.Wait);
         var call = module.Invocations["setImage"].Single().Arguments;
         Assert.Equal(src, call[1]);
         Assert.Equal(Convert.ToBase64String(png), call[2]);
@@ -84,18 +81,7 @@ public class InteropCallbackTests
     [Fact]
     public async Task OnSectionSentinel_ShowsTheNextPageUntilTheSectionIsWhole()
     {
-        await using var ctx = new BunitContext();
-        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-        ctx.Services.RemoveAll<HttpClient>();
-        var root = Directory.CreateTempSubdirectory("seltarel-interop").FullName;
-        ctx.Services.AddSingleton(typeof(ILogger<>), typeof(NullLogger<>));
-        ctx.Services.AddSingleton<IKeyValueStore>(new MemoryStore());
-        ctx.Services.AddSingleton<IFileStore>(new DirectoryFileStore(Path.Combine(root, "data"), Path.Combine(root, "cache")));
-        ctx.Services.AddSingleton<IDeviceIdentity, Device>();
-        ctx.Services.AddSingleton<IDeviceEnvironment, Device>();
-        ctx.Services.AddSeltaRelCore(options => options.SkipAppUpdates = true, ServiceLifetime.Singleton);
-        ctx.Services.AddScoped<InteropService>();
-        ctx.Services.AddScoped<ToastService>();
+        await using var ctx = Ui.Create();
         // The demo catalogue with one section of 60 films, more than two pages of 24.
         ctx.Services.Replace(ServiceDescriptor.Singleton<ISeltaRelApi>(sp =>
             LongCatalog.Wrap(new DemoSeltaRelApi(sp.GetRequiredService<IAppSettings>()))));
@@ -104,8 +90,8 @@ public class InteropCallbackTests
         catalog.Mode = JSRuntimeMode.Loose;
 
         var cut = ctx.Render<CatalogBrowser>(p => p.Add(x => x.Kind, ContentKind.Movie));
-        cut.WaitForAssertion(() => Assert.Equal(24, cut.FindAll(".catalog-section .media-card").Count), Wait);
-        cut.WaitForAssertion(() => Assert.NotEmpty(catalog.Invocations["watch"]), Wait);
+        cut.WaitForAssertion(() => Assert.Equal(24, cut.FindAll(".catalog-section .media-card").Count), Ui.Wait);
+        cut.WaitForAssertion(() => Assert.NotEmpty(catalog.Invocations["watch"]), Ui.Wait);
         var watch = catalog.Invocations["watch"].Last().Arguments;
         var sectionId = Assert.IsType<string>(watch[0]);
         Assert.Equal("catalog-more-" + sectionId, watch[1]);
@@ -113,12 +99,12 @@ public class InteropCallbackTests
         Assert.NotNull(cut.Find("#catalog-more-" + sectionId));
 
         await cut.InvokeAsync(() => self.Value.OnSectionSentinel(sectionId));
-        cut.WaitForAssertion(() => Assert.Equal(48, cut.FindAll(".catalog-section .media-card").Count), Wait);
+        cut.WaitForAssertion(() => Assert.Equal(48, cut.FindAll(".catalog-section .media-card").Count), Ui.Wait);
 
         await cut.InvokeAsync(() => self.Value.OnSectionSentinel(sectionId));
-        cut.WaitForAssertion(() => Assert.Equal(60, cut.FindAll(".catalog-section .media-card").Count), Wait);
+        cut.WaitForAssertion(() => Assert.Equal(60, cut.FindAll(".catalog-section .media-card").Count), Ui.Wait);
         Assert.Empty(cut.FindAll("#catalog-more-" + sectionId));
-        cut.WaitForAssertion(() => Assert.Contains(catalog.Invocations["unwatch"], i => Equals(i.Arguments[0], sectionId)), Wait);
+        cut.WaitForAssertion(() => Assert.Contains(catalog.Invocations["unwatch"], i => Equals(i.Arguments[0], sectionId)), Ui.Wait);
     }
 
     /// <summary>Passes every call to the demo API except the whole-catalogue page, which holds 60 films.</summary>
@@ -161,18 +147,5 @@ public class InteropCallbackTests
         public HttpClient V3 => _client;
         public HttpClient Images => _client;
         public HttpClient Downloads => _client;
-    }
-
-    private sealed class Device : IDeviceIdentity, IDeviceEnvironment
-    {
-        public string Platform => "windows";
-        public Task<string> GetRawDeviceIdAsync(CancellationToken cancellationToken = default) => Task.FromResult("test-device");
-        public bool IsTv => false;
-        public bool IsDesktop => true;
-        public string PlatformName => "Windows";
-        public string? DeviceModel => "Test";
-        public string? DeviceName => "Test";
-        public string AppVersion => "1.0.0";
-        public string AppBuild => "1";
     }
 }

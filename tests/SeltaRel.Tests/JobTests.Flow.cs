@@ -1,6 +1,5 @@
 using Bunit;
 using Xunit;
-using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Components;
 using SeltaRel.Core.Services;
 using SeltaRel.Shared;
@@ -13,11 +12,10 @@ public class JobFlowTests
     [Fact]
     public async Task Job02_Activation_TypedCredentialsSignInAndTheLicenceRefusalIsShown()
     {
-        var url = FreeUrl();
-        await using var server = await StartServerAsync(url);
-        await using var ctx = Ui.Create(options => options.SyncApiBaseUrl = url);
+        await using var server = await SyncStandIn.StartAsync();
+        await using var ctx = Ui.Create(options => options.SyncApiBaseUrl = server.Url);
         var cut = ctx.Open("/activation");
-        await SignInAsync(cut, "ana", "clave-ana");
+        await SignInAsync(cut, SyncStandIn.User, SyncStandIn.Password);
         cut.Find(".inline-message--error", "El proveedor no ha habilitado el contenido para esta cuenta.");
         Assert.Equal(AccountStatus.Active, ctx.Get<AccountSessionService>().GetState().Status);
         Assert.False(ctx.Get<SessionState>().IsActivated);
@@ -27,9 +25,8 @@ public class JobFlowTests
     [Fact]
     public async Task Activation_ShortInputWrongPasswordAndExpiredAccountAreRefused()
     {
-        var url = FreeUrl();
-        await using var server = await StartServerAsync(url);
-        await using var ctx = Ui.Create(options => options.SyncApiBaseUrl = url);
+        await using var server = await SyncStandIn.StartAsync();
+        await using var ctx = Ui.Create(options => options.SyncApiBaseUrl = server.Url);
         var cut = ctx.Open("/activation");
         await SignInAsync(cut, "ana", "corta");
         cut.Find(".inline-message--error", "Escribe tu usuario, correo o teléfono, y una contraseña de al menos 8 caracteres.");
@@ -47,13 +44,13 @@ public class JobFlowTests
     [InlineData("Probar modo demostración", "/home")]
     public async Task Splash_ErrorPanelButtonsBootAgain(string button, string expected)
     {
-        var url = FreeUrl();
+        var url = $"http://127.0.0.1:{LoopbackServer.FreePort()}/";
         await using var ctx = Ui.Create(options => options.SyncApiBaseUrl = url);
         ctx.Get<IAppSettings>().AccountUsername = "ana";
         ctx.Get<IKeyValueStore>().Set("seltarel.syncApi.accessToken", "token");
         var cut = ctx.Open("/");
         cut.Find(".error-panel", "No pudimos iniciar");
-        await using var server = await StartServerAsync(url);
+        await using var server = await SyncStandIn.StartAsync(url: url);
         await cut.ClickAsync(".error-panel__actions button", button);
         cut.WaitForAssertion(() => Assert.Equal(expected, ctx.At()), Ui.Wait);
     }
@@ -96,28 +93,5 @@ public class JobFlowTests
         cut.Find("#account-username", "").Input(username);
         cut.Find("#account-password", "").Input(password);
         await cut.InvokeAsync(() => cut.Find("form.code-form", "").SubmitAsync());
-    }
-
-    /// <summary>The sync stand-in at the given address over a data file of its own: ana's account runs a year more, luis's has run out.</summary>
-    private static async Task<WebApplication> StartServerAsync(string url)
-    {
-        var data = Path.Combine(Directory.CreateTempSubdirectory("seltarel-flow").FullName, "data.json");
-        await File.WriteAllTextAsync(data, $$"""
-            { "accounts": [
-                { "username": "ana", "password": "clave-ana", "displayName": "Ana", "expiresAt": "{{DateTimeOffset.UtcNow.AddYears(1):O}}", "maxConnections": 2, "profiles": [ { "name": "Principal" } ] },
-                { "username": "luis", "password": "clave-luis", "displayName": "Luis", "expiresAt": "2025-01-31T23:59:59Z", "maxConnections": 1, "profiles": [ { "name": "Principal" } ] } ] }
-            """);
-        var app = SyncServer.SyncServerApp.Build(["--urls", url.TrimEnd('/'), "--data", data]);
-        await app.StartAsync();
-        return app;
-    }
-
-    private static string FreeUrl()
-    {
-        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return $"http://127.0.0.1:{port}/";
     }
 }

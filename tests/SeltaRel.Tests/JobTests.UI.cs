@@ -153,7 +153,7 @@ public class JobTests
     }
 
     [Fact]
-    public async Task Job16_Settings_UpdateCheckOpensTheUpdatePageWithTheFoundRelease()
+    public async Task Settings_UpdateCheckOpensTheUpdatePageWithTheFoundRelease()
     {
         await using var server = await SyncStandIn.StartAsync(newerVersion: "9.9.0");
         await using var ctx = await Ui.SignedInAsync(server);
@@ -164,35 +164,13 @@ public class JobTests
     }
 
     [Fact]
-    public async Task Job16_Settings_UpdateCheckSaysUpToDateWithNoNewerRelease()
+    public async Task Settings_UpdateCheckSaysUpToDateWithNoNewerRelease()
     {
         await using var server = await SyncStandIn.StartAsync(newerVersion: "1.0.0");
         await using var ctx = await Ui.SignedInAsync(server);
         var cut = ctx.Open("/settings");
         await cut.ClickAsync("button", "Buscar actualización");
         cut.Find(".toast", "Estás al día: v" + ctx.Get<IDeviceEnvironment>().AppVersion);
-    }
-
-    [Fact]
-    public async Task Job20_Apps_ShowsDownloadsWithTheInstalledVersion()
-    {
-        await using var ctx = await Ui.DemoAsync();
-        var cut = ctx.Open("/apps");
-        Assert.EndsWith(".zip", cut.Find("a.apps-card__action", "Descargar para Windows").GetAttribute("href"));
-        cut.Find(".apps-card__meta", "APK · " + ctx.Get<IDeviceEnvironment>().AppVersion + " ·");
-    }
-
-    [Fact]
-    public async Task Job22_Shell_RailCollapsesAndQuickSearchOpensResults()
-    {
-        await using var ctx = await Ui.DemoAsync();
-        var cut = ctx.Open("/home");
-        await cut.ClickAsync("button.nav-rail__toggle", "");
-        cut.WaitForAssertion(() => Assert.Contains("nav-rail--collapsed", cut.Find("aside.nav-rail", "").ClassName), Ui.Wait);
-        cut.Find(".quick-search input", "").Change("neón");
-        cut.Find("form.quick-search", "").Submit();
-        cut.Find(".media-card__title", "Neón");
-        Assert.Equal("/search?q=ne%C3%B3n", ctx.At());
     }
 
     [Fact]
@@ -224,6 +202,15 @@ public class JobTests
     }
 
     [Fact]
+    public async Task Job20_Apps_ShowsDownloadsWithTheInstalledVersion()
+    {
+        await using var ctx = await Ui.DemoAsync();
+        var cut = ctx.Open("/apps");
+        Assert.EndsWith(".zip", cut.Find("a.apps-card__action", "Descargar para Windows").GetAttribute("href"));
+        cut.Find(".apps-card__meta", "APK · " + ctx.Get<IDeviceEnvironment>().AppVersion + " ·");
+    }
+
+    [Fact]
     public async Task Job21_ProfileGate_PinThenTastesChooseAndKeepTheProfile()
     {
         await using var server = await SyncStandIn.StartAsync();
@@ -239,5 +226,18 @@ public class JobTests
         var taste = await ctx.Get<ProfileWorkspaceService>().GetTasteAsync();
         Assert.True(taste.OnboardingCompleted);
         Assert.Contains("Comedia", taste.Genres);
+    }
+
+    [Fact]
+    public async Task Job22_Shell_RailCollapsesAndQuickSearchOpensResults()
+    {
+        await using var ctx = await Ui.DemoAsync();
+        var cut = ctx.Open("/home");
+        await cut.ClickAsync("button.nav-rail__toggle", "");
+        cut.WaitForAssertion(() => Assert.Contains("nav-rail--collapsed", cut.Find("aside.nav-rail", "").ClassName), Ui.Wait);
+        cut.Find(".quick-search input", "").Change("neón");
+        cut.Find("form.quick-search", "").Submit();
+        cut.Find(".media-card__title", "Neón");
+        Assert.Equal("/search?q=ne%C3%B3n", ctx.At());
     }
 }

@@ -1,12 +1,6 @@
 using Bunit;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging;
-using Microsoft.Extensions.Logging.Abstractions;
-using SeltaRel.Core;
-using SeltaRel.Core.Configuration;
 using SeltaRel.Core.Services;
 using SeltaRel.Shared.Pages;
-using SeltaRel.Shared.Services;
 using Xunit;
 
 namespace SeltaRel.Tests;
@@ -14,17 +8,15 @@ namespace SeltaRel.Tests;
 /// <summary>The /live page over the demo catalogue and the channel services AddSeltaRelCore registers.</summary>
 public class LivePageTests
 {
-    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(15);
-
     [Fact]
     public async Task Job10_LiveGuide_GroupsFollowTheCatalogueAndOpenOnTheStartCategory()
     {
-        await using var ctx = Create();
-        ctx.Services.GetRequiredService<IAppSettings>().LiveStartCategory = "noticias";
-        var catalog = await ctx.Services.GetRequiredService<CatalogService>().GetLiveAsync();
+        await using var ctx = await Ui.DemoAsync();
+        ctx.Get<IAppSettings>().LiveStartCategory = "noticias";
+        var catalog = await ctx.Get<CatalogService>().GetLiveAsync();
 
         var cut = ctx.Render<Live>();
-        cut.WaitForAssertion(() => Assert.NotEmpty(cut.FindAll(".live-main .channel-row")), Wait);
+        cut.WaitForAssertion(() => Assert.NotEmpty(cut.FindAll(".live-main .channel-row")), Ui.Wait);
 
         var groups = cut.FindAll(".lg-item__label").Select(label => label.TextContent).ToArray();
         Assert.Equal(["Todos los canales", "Mis canales"], groups[..2]);
@@ -38,67 +30,46 @@ public class LivePageTests
     [Fact]
     public async Task HiddenChannelsAndGroups_AreLeftOut()
     {
-        await using var ctx = Create();
-        var catalog = await ctx.Services.GetRequiredService<CatalogService>().GetLiveAsync();
-        var visibility = ctx.Services.GetRequiredService<ChannelVisibilityService>();
+        await using var ctx = await Ui.DemoAsync();
+        var catalog = await ctx.Get<CatalogService>().GetLiveAsync();
+        var visibility = ctx.Get<ChannelVisibilityService>();
         await visibility.ToggleGroupAsync("Deportes");
 
         var cut = ctx.Render<Live>();
-        cut.WaitForAssertion(() => Assert.NotEmpty(cut.FindAll(".live-main .channel-row")), Wait);
+        cut.WaitForAssertion(() => Assert.NotEmpty(cut.FindAll(".live-main .channel-row")), Ui.Wait);
         var shown = catalog.Channels.Where(channel => channel.CategoryName != "Deportes").Select(channel => channel.Id).ToArray();
         Assert.Equal(shown, Ids(cut));
         Assert.DoesNotContain("Deportes", cut.FindAll(".lg-item__label").Select(label => label.TextContent));
 
         cut.Find($"button[aria-label='Ocultar {catalog.Channels.First(channel => channel.Id == shown[0]).Name} de la guía']").Click();
-        cut.WaitForAssertion(() => Assert.Equal(shown[1..], Ids(cut)), Wait);
+        cut.WaitForAssertion(() => Assert.Equal(shown[1..], Ids(cut)), Ui.Wait);
         Assert.Contains(shown[0], await visibility.GetHiddenIdsAsync());
     }
 
     [Fact]
     public async Task MyChannels_KeepTheirOrder_AndNumbersLeadTheGuide()
     {
-        await using var ctx = Create();
-        var catalog = await ctx.Services.GetRequiredService<CatalogService>().GetLiveAsync();
-        var favorites = ctx.Services.GetRequiredService<ChannelFavoritesService>();
+        await using var ctx = await Ui.DemoAsync();
+        var catalog = await ctx.Get<CatalogService>().GetLiveAsync();
+        var favorites = ctx.Get<ChannelFavoritesService>();
         var (a, b, c) = (catalog.Channels[2].Id, catalog.Channels[5].Id, catalog.Channels[8].Id);
         foreach (var id in new[] { a, b, c })
             await favorites.ToggleAsync(id);
-        await ctx.Services.GetRequiredService<ChannelNumberingService>().SetNumberAsync(c, "1");
+        await ctx.Get<ChannelNumberingService>().SetNumberAsync(c, "1");
 
         var cut = ctx.Render<Live>();
-        cut.WaitForAssertion(() => Assert.Equal(c, Ids(cut).First()), Wait);
+        cut.WaitForAssertion(() => Assert.Equal(c, Ids(cut).First()), Ui.Wait);
         Assert.Equal("1", cut.Find(".live-main .channel-row__number").TextContent);
 
         cut.FindAll(".lg-item").First(item => item.TextContent.Contains("Mis canales")).Click();
-        cut.WaitForAssertion(() => Assert.Equal([a, b, c], Ids(cut)), Wait);
+        cut.WaitForAssertion(() => Assert.Equal([a, b, c], Ids(cut)), Ui.Wait);
         cut.FindAll(".live-page__actions button")[0].Click();
         cut.Find($"button[aria-label='Subir {catalog.Channels[8].Name}']").Click();
-        cut.WaitForAssertion(() => Assert.Equal([a, c, b], Ids(cut)), Wait);
+        cut.WaitForAssertion(() => Assert.Equal([a, c, b], Ids(cut)), Ui.Wait);
         Assert.Equal([a, c, b], await favorites.GetIdsAsync());
     }
 
     private static string[] Ids(IRenderedComponent<Live> cut) => cut.FindAll(".live-main .channel-row")
         .Select(row => Uri.UnescapeDataString(row.GetAttribute("href")!.Split('?')[0]["/watch/live/".Length..]))
         .ToArray();
-
-    private static BunitContext Create()
-    {
-        var ctx = new BunitContext();
-        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-        var root = Directory.CreateTempSubdirectory("seltarel-live").FullName;
-        var device = new FakeDevice();
-        ctx.Services.AddSingleton(typeof(ILogger<>), typeof(NullLogger<>));
-        ctx.Services.AddSingleton<IKeyValueStore>(new MemoryStore());
-        ctx.Services.AddSingleton<IFileStore>(new DirectoryFileStore(Path.Combine(root, "data"), Path.Combine(root, "cache")));
-        ctx.Services.AddSingleton<IDeviceIdentity>(device);
-        ctx.Services.AddSingleton<IDeviceEnvironment>(device);
-        ctx.Services.AddSeltaRelCore(options =>
-        {
-            options.SyncApiBaseUrl = "http://127.0.0.1:9/";
-            options.ProviderMode = ProviderRouting.BackendDistributed;
-        }, ServiceLifetime.Singleton);
-        ctx.Services.AddScoped<ToastService>();
-        ctx.Services.GetRequiredService<IAppSettings>().DemoMode = true;
-        return ctx;
-    }
 }

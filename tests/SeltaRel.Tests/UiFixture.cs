@@ -131,33 +131,39 @@ internal sealed class SyncStandIn : IAsyncDisposable
     public bool ValidateVersion { get; }
     public SyncServer.ServerState State => _app.Services.GetRequiredService<SyncServer.ServerState>();
 
-    /// <summary>One account that has not expired, two profiles (one with a PIN) and, when given, a newer Windows release.</summary>
-    public static async Task<SyncStandIn> StartAsync(string? newerVersion = null)
+    /// <summary>
+    /// ana: runs a year more, two connections, two profiles (Peques with a PIN); luis: has run out;
+    /// eva: runs a month more, one connection. A notice, a sports agenda with one live match and a
+    /// league table, and, when given, a newer Windows release. On a free port unless a URL is given.
+    /// </summary>
+    public static async Task<SyncStandIn> StartAsync(string? newerVersion = null, string? url = null)
     {
         var release = newerVersion is null ? "" :
             $$"""{ "platform": "windows", "version": "{{newerVersion}}", "downloadUrl": "/download/windows/app-{{newerVersion}}.zip", "notes": "Mejoras." }""";
         var provider = newerVersion is null ? "" : $$"""{ "version": "{{newerVersion}}", "downloadUrl": "/download/windows/app-{{newerVersion}}.zip", "notes": "Mejoras." }""";
+        var now = DateTimeOffset.UtcNow;
         var data = Path.Combine(Directory.CreateTempSubdirectory("seltarel-sync").FullName, "data.json");
         await File.WriteAllTextAsync(data, $$"""
-            { "accounts": [ { "username": "{{User}}", "password": "{{Password}}", "displayName": "Ana", "expiresAt": "{{DateTimeOffset.UtcNow.AddYears(1):O}}",
-                "maxConnections": 2, "profiles": [ { "name": "Principal" }, { "name": "Peques", "isKids": true, "pin": "2468" } ] } ],
+            { "accounts": [ { "username": "{{User}}", "password": "{{Password}}", "displayName": "Ana", "expiresAt": "{{now.AddYears(1):O}}",
+                "maxConnections": 2, "profiles": [ { "name": "Principal" }, { "name": "Peques", "isKids": true, "pin": "2468" } ] },
+                { "username": "luis", "password": "clave-luis", "displayName": "Luis", "expiresAt": "2025-01-31T23:59:59Z", "maxConnections": 1, "profiles": [ { "name": "Principal" } ] },
+                { "username": "eva", "password": "clave-eva", "displayName": "Eva", "expiresAt": "{{now.AddDays(30):O}}", "maxConnections": 1,
+                  "profiles": [ { "name": "Principal" }, { "name": "Invitados" } ] } ],
               "announcements": [ { "id": "aviso", "title": "Mantenimiento", "message": "Esta noche habrá cortes breves.", "kind": "info" } ],
+              "sports": { "utcOffset": "UTC", "leagues": [ { "key": "liga-prueba", "name": "Liga de Prueba", "sportKind": "soccer" } ],
+                "matches": [ { "id": "liga-prueba-1", "leagueKey": "liga-prueba", "startsAt": "{{now.AddMinutes(-30):O}}", "durationMinutes": 110,
+                  "homeTeam": "Locales", "awayTeam": "Visitantes", "homeScore": 1, "awayScore": 0,
+                  "channels": [ { "channelId": "c1", "channelName": "Canal 1", "channelNumber": "1" } ] } ],
+                "standings": [ { "league": "liga-prueba", "season": "2026", "groups": [ { "name": "General", "teams": [
+                  { "team": "Visitantes", "wins": 1, "ties": 0, "losses": 1, "goalsFor": 2, "goalsAgainst": 2 },
+                  { "team": "Locales", "wins": 2, "ties": 0, "losses": 0, "goalsFor": 4, "goalsAgainst": 1 } ] } ] } ] },
               "releases": [ {{release}} ], "providerVersions": [ {{provider}} ] }
             """);
-        var port = FreePort();
-        var url = $"http://127.0.0.1:{port}";
-        var app = SyncServer.SyncServerApp.Build(["--urls", url, "--data", data]);
+        var app = SyncServer.SyncServerApp.Build(["--urls", url?.TrimEnd('/') ?? "http://127.0.0.1:0", "--data", data]);
         await app.StartAsync();
-        return new SyncStandIn(app, url + "/", newerVersion is not null);
-    }
-
-    private static int FreePort()
-    {
-        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
+        var bound = app.Services.GetRequiredService<Microsoft.AspNetCore.Hosting.Server.IServer>()
+            .Features.Get<Microsoft.AspNetCore.Hosting.Server.Features.IServerAddressesFeature>()!.Addresses.First();
+        return new SyncStandIn(app, bound.TrimEnd('/') + "/", newerVersion is not null);
     }
 
     public async ValueTask DisposeAsync()
