@@ -49,7 +49,7 @@ public static class SportsEndpoints
             {
                 if (!Api.TryAuthenticate(context, state, out _)) return Api.Unauthorized();
                 var match = state.Data.Sports.Matches.FirstOrDefault(item =>
-                    item.Id.Equals(matchId, StringComparison.OrdinalIgnoreCase)
+                    ("espn-" + item.Id).Equals(matchId, StringComparison.OrdinalIgnoreCase)
                     && (league.Length == 0 || item.LeagueKey.Equals(league, StringComparison.OrdinalIgnoreCase)));
                 if (match?.Detail is not { } detail)
                     return Api.Error(404, "match_not_found", "No hay ficha de ese partido.");
@@ -154,7 +154,8 @@ public static class SportsEndpoints
         var minute = (int)(now - item.StartsAt).TotalMinutes;
         return new
         {
-            id = match.Id,
+            // The client finds a match by id only in its own forms: "espn-" + game id, or "p-" for panel matches.
+            id = (match.Source == "espn" ? "espn-" : "p-") + match.Id,
             title = Title(match),
             league = league?.Name ?? match.LeagueKey,
             sportKind = league?.SportKind ?? "soccer",
