@@ -241,6 +241,8 @@ public class SportsStandingsPanel : ComponentBase, IDisposable
         // "all" keeps every league. Any other value must equal the league's SportKind, ignoring
         // case.
         _offered = s_leagues.Where(league => Sport == "all" || string.Equals(league.SportKind, Sport, StringComparison.OrdinalIgnoreCase)).ToList();
+        // The client answers a missing session or a failed request with an empty list, so that is not kept either.
+        if (s_leagues.Count == 0) s_leagues = null;
         if (_offered.Count == 0)
         {
             return;
