@@ -22,6 +22,21 @@ public class JobFlowTests
         Assert.Equal("/activation", ctx.At());
     }
 
+    // The account's own expiry stands in for the licence only while the provider has not refused it.
+    [Fact]
+    public async Task Activation_RefusedLicenceIsNotPassedWhenTheServerIsDownAtTheNextBoot()
+    {
+        var server = await SyncStandIn.StartAsync();
+        await using var ctx = Ui.Create(options => options.SyncApiBaseUrl = server.Url);
+        var cut = ctx.Open("/activation");
+        await SignInAsync(cut, SyncStandIn.User, SyncStandIn.Password);
+        cut.Find(".inline-message--error", "El proveedor no ha habilitado el contenido para esta cuenta.");
+        await server.DisposeAsync();
+        var boot = await ctx.Get<BootstrapService>().BootAsync(forceRefresh: true);
+        Assert.NotEqual(BootStatus.Ready, boot.Status);
+        Assert.False(ctx.Get<SessionState>().IsActivated);
+    }
+
     [Fact]
     public async Task Activation_ShortInputWrongPasswordAndExpiredAccountAreRefused()
     {

@@ -46,7 +46,7 @@ public sealed partial class BootstrapService
             _logger.LogWarning("El proveedor rechazó la licencia (HTTP {Status})", ex.StatusCode);
             return Refuse(state, account, version, SubscriberCodeStatus.Rejected, null, RejectedMessage);
         }
-        catch (SeltaRelApiException ex) when (CanUseLocalExpiry(ex, state))
+        catch (SeltaRelApiException ex) when (!RefusedBefore() && CanUseLocalExpiry(ex, state))
         {
             _logger.LogWarning(ex, "Sin respuesta del proveedor; se usa la vigencia local hasta {ExpiresAt}", state.ExpiresAt);
             var offline = new LicenseStatus(true, "Licencia vigente según la última comprobación.", "offline", state.ExpiresAt);
@@ -105,6 +105,9 @@ public sealed partial class BootstrapService
         if (status == SubscriberCodeStatus.Rejected)
         {
             _subscriberCodes.Reject();
+            // In Sync mode no code is stored, so the refusal is kept in the settings until the
+            // account is read again.
+            if (_options.ProviderMode == ProviderRouting.Sync) _settings.SubscriberCodeRejected = true;
         }
         else
         {
@@ -122,6 +125,13 @@ public sealed partial class BootstrapService
         else
             _subscriberCodes.UpdateExpiry(expiresAt);
     }
+
+    /// <summary>
+    /// In Sync mode the local expiry is the account's, so a refusal or expiry the provider gave
+    /// before (kept until the account is read again) forbids falling back to it.
+    /// </summary>
+    private bool RefusedBefore() => _options.ProviderMode == ProviderRouting.Sync
+        && (_settings.SubscriberCodeRejected || _settings.SubscriberExpiresAt is { } until && until <= _time.GetUtcNow());
 
     private static bool IsExpiredStatus(string? status)
     {
