@@ -174,7 +174,7 @@ public sealed class CoreBootstrapTests : IDisposable
                 : relativePath.StartsWith("m_info", StringComparison.Ordinal) ? Subscriber?.Invoke()
                 : null;
             if (body is null) throw new SeltaRelApiException("HTTP 404", 404, new Uri(ActiveBaseUri, relativePath));
-            return Task.FromResult(new ApiResponse(HttpStatusCode.OK, body));
+            return Task.FromResult(new ApiResponse(body));
         }
     }
 

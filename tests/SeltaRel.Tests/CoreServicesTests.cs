@@ -215,7 +215,6 @@ public class CoreServicesTests
 
         Assert.Equal(SeltaRelOptions.ToBaseUri(down.ToString()), transport.ActiveBaseUri);
         var response = await transport.SendAsync(HttpMethod.Post, "api/v3/search", "{}", ApiClientKind.V3, default);
-        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         Assert.Equal("{\"ok\":true}", response.Body);
         Assert.Equal("POST /api/api/v3/search", seen);
         Assert.Equal("RaltaTec/9.9 (test)", agent);

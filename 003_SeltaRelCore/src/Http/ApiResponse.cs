@@ -1,9 +1,4 @@
-using System.Net;
-
 namespace SeltaRel.Core.Http;
 
-/// <summary>A completed API call: the HTTP status, the raw body and the address that answered.</summary>
-public sealed record ApiResponse(HttpStatusCode StatusCode, string? Body, Uri? Endpoint = null)
-{
-    public bool IsSuccess => (int)StatusCode is >= 200 and < 300;
-}
+/// <summary>A completed API call's raw body (failures are thrown by the transport, not returned).</summary>
+public sealed record ApiResponse(string? Body);

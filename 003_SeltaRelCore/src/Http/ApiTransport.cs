@@ -90,7 +90,7 @@ public sealed class ApiTransport : IApiTransport
         {
             var body = await response.Content.ReadAsStringAsync(cancellationToken);
             if (response.IsSuccessStatusCode)
-                return new ApiResponse(response.StatusCode, body, endpoint);
+                return new ApiResponse(body);
             var detail = body.Length > 300 ? body[..300] : body;
             throw new SeltaRelApiException(
                 string.IsNullOrWhiteSpace(detail) ? $"HTTP {(int)response.StatusCode}" : detail,
