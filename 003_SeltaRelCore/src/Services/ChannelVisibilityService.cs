@@ -68,17 +68,20 @@ public sealed class ChannelVisibilityService
     public Task<bool> ToggleGroupAsync(string group, CancellationToken cancellationToken = default) =>
         ToggleAsync(_groups, group, cancellationToken);
 
-    /// <summary>Replaces the hidden channel ids; blank ids are dropped.</summary>
-    public Task SetHiddenIdsAsync(IEnumerable<string> ids, CancellationToken cancellationToken = default) =>
-        ReplaceAsync(ids, null, cancellationToken);
-
-    /// <summary>Replaces the hidden groups; blank names are dropped.</summary>
-    public Task SetHiddenGroupsAsync(IEnumerable<string> groups, CancellationToken cancellationToken = default) =>
-        ReplaceAsync(null, groups, cancellationToken);
-
     /// <summary>Vuelve a mostrar todos los canales y grupos.</summary>
-    public Task ShowAllAsync(CancellationToken cancellationToken = default) =>
-        ReplaceAsync([], [], cancellationToken);
+    public async Task ShowAllAsync(CancellationToken cancellationToken = default)
+    {
+        await _gate.WaitAsync(cancellationToken);
+        try
+        {
+            await EnsureLoadedLockedAsync(cancellationToken);
+            _ids.Clear();
+            _groups.Clear();
+            await PersistLockedAsync(cancellationToken);
+        }
+        finally { _gate.Release(); }
+        Changed?.Invoke();
+    }
 
     private async Task<bool> ToggleAsync(HashSet<string> set, string value, CancellationToken cancellationToken)
     {
@@ -101,28 +104,6 @@ public sealed class ChannelVisibilityService
         finally { _gate.Release(); }
         Changed?.Invoke();
         return hidden;
-    }
-
-    private async Task ReplaceAsync(IEnumerable<string>? ids, IEnumerable<string>? groups, CancellationToken cancellationToken)
-    {
-        await _gate.WaitAsync(cancellationToken);
-        try
-        {
-            await EnsureLoadedLockedAsync(cancellationToken);
-            if (ids is not null)
-            {
-                _ids.Clear();
-                _ids.UnionWith(ids.Where(id => !string.IsNullOrWhiteSpace(id)).Select(id => id.Trim()));
-            }
-            if (groups is not null)
-            {
-                _groups.Clear();
-                _groups.UnionWith(groups.Where(group => !string.IsNullOrWhiteSpace(group)).Select(group => group.Trim()));
-            }
-            await PersistLockedAsync(cancellationToken);
-        }
-        finally { _gate.Release(); }
-        Changed?.Invoke();
     }
 
     /// <summary>The same path SyncCoordinator writes remote "channels-hidden" changes to.</summary>
