@@ -16,11 +16,8 @@ public static class AppEndpoints
 
     public static void Map(WebApplication app)
     {
-        app.MapGet("/health", (ServerState state) =>
-        {
-            lock (state.Gate)
-                return Results.Json(new { status = "ok", startedAt = state.StartedAt, uptimeSeconds = (long)(state.Now - state.StartedAt).TotalSeconds });
-        });
+        // The client reads only the status of this answer.
+        app.MapGet("/health", () => Results.Json(new { status = "ok" }));
 
         app.MapGet("/api/app/notices", (HttpContext context, ServerState state) =>
         {

@@ -9,7 +9,7 @@ public static class ProfileEndpoints
 
     private sealed record ProfileRequest(string? Name, string? Avatar, string? AccentColor, bool? IsGuest, bool? IsKids, int? KidsMaxAge);
     private sealed record PinRequest(string? Pin, Guid? DeviceId);
-    private sealed record SessionRequest(Guid? DeviceId, string? DeviceName, string? Platform);
+    private sealed record SessionRequest(string? DeviceName);
     private sealed record PresenceRequest(
         Guid? DeviceId, string? DeviceName, string? ContentId, string? Title, string? Kind, string? SeriesId,
         string? SeriesTitle, int? SeasonNumber, int? EpisodeNumber, string? PosterUrl,
@@ -116,7 +116,7 @@ public static class ProfileEndpoints
 
         app.MapPost("/api/profiles/{profileId:guid}/sessions", async (Guid profileId, HttpContext context, ServerState state) =>
         {
-            var body = await Api.ReadBodyAsync<SessionRequest>(context.Request) ?? new SessionRequest(null, null, null);
+            var body = await Api.ReadBodyAsync<SessionRequest>(context.Request) ?? new SessionRequest(null);
             lock (state.Gate)
             {
                 if (!Api.TryAuthenticate(context, state, out var caller)) return Api.Unauthorized();
@@ -141,7 +141,6 @@ public static class ProfileEndpoints
                         new Dictionary<string, object?> { ["limit"] = account.Data.MaxConnections, ["active"] = activeDevices });
 
                 var device = account.Devices[caller.DeviceId];
-                var now = state.Now;
                 var session = new ProfileSession
                 {
                     Id = Guid.NewGuid(),
@@ -149,9 +148,7 @@ public static class ProfileEndpoints
                     ProfileId = profile.Id,
                     DeviceId = caller.DeviceId,
                     DeviceName = string.IsNullOrWhiteSpace(body.DeviceName) ? device.Name : body.DeviceName.Trim(),
-                    Platform = string.IsNullOrWhiteSpace(body.Platform) ? device.Platform : body.Platform.Trim(),
-                    StartedAt = now,
-                    LastSeenAt = now
+                    LastSeenAt = state.Now
                 };
                 state.Sessions[session.Id] = session;
                 return Results.Json(SessionDto(session));

@@ -21,7 +21,6 @@ public sealed class ServerState
     public object Gate { get; } = new();
     public DataFile Data { get; }
     public TimeProvider Time { get; }
-    public DateTimeOffset StartedAt { get; }
 
     public Dictionary<string, Account> Accounts { get; } = new(StringComparer.OrdinalIgnoreCase);
     public Dictionary<string, Token> AccessTokens { get; } = new(StringComparer.Ordinal);
@@ -39,7 +38,6 @@ public sealed class ServerState
     {
         Data = data;
         Time = time;
-        StartedAt = time.GetUtcNow();
         foreach (var account in data.Accounts)
         {
             var created = new Account(account, StableId("account:" + account.Username.Trim().ToLowerInvariant()));
@@ -226,8 +224,6 @@ public sealed class ProfileSession
     public Guid ProfileId { get; init; }
     public Guid DeviceId { get; init; }
     public string DeviceName { get; init; } = "";
-    public string Platform { get; init; } = "";
-    public DateTimeOffset StartedAt { get; init; }
     public DateTimeOffset LastSeenAt { get; set; }
 }
 
