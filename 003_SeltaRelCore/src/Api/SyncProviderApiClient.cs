@@ -409,7 +409,7 @@ public sealed class SyncProviderApiClient : IRemoteSeltaRelApi
     };
 
     // Lee el campo "code" de un cuerpo de error JSON.
-    private static string? ReadCode(string? detail)
+    internal static string? ReadCode(string? detail)
     {
         // Only text that looks like a JSON object is parsed. A "code" that is not a string gives
         // null.

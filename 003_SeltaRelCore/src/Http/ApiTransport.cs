@@ -1,6 +1,6 @@
 using System.Net;
 using System.Text;
-using System.Text.Json;
+using SeltaRel.Core.Api;
 using SeltaRel.Core.Configuration;
 
 namespace SeltaRel.Core.Http;
@@ -94,23 +94,7 @@ public sealed class ApiTransport : IApiTransport
             var detail = body.Length > 300 ? body[..300] : body;
             throw new SeltaRelApiException(
                 string.IsNullOrWhiteSpace(detail) ? $"HTTP {(int)response.StatusCode}" : detail,
-                (int)response.StatusCode, endpoint, code: ReadCode(body));
-        }
-    }
-
-    /// <summary>The "code" string of a JSON error body, if there is one.</summary>
-    private static string? ReadCode(string body)
-    {
-        try
-        {
-            using var document = JsonDocument.Parse(body);
-            return document.RootElement.ValueKind == JsonValueKind.Object
-                && document.RootElement.TryGetProperty("code", out var code)
-                && code.ValueKind == JsonValueKind.String ? code.GetString() : null;
-        }
-        catch (JsonException)
-        {
-            return null;
+                (int)response.StatusCode, endpoint, code: SyncProviderApiClient.ReadCode(body));
         }
     }
 }
