@@ -859,15 +859,15 @@ public class PlayerView : ComponentBase, IAsyncDisposable
         builder.CloseElement();
         if (!IsLive)
         {
-            AddMarkupButton(builder, 35, "Retroceder 10 segundos", BackTenSvg, () => CallAsync("seekBy", -10));
-            AddMarkupButton(builder, 36, "Adelantar 10 segundos", ForwardTenSvg, () => CallAsync("seekBy", 10));
+            AddIconButton(builder, 35, "Retroceder 10 segundos", null, () => CallAsync("seekBy", -10), BackTenSvg);
+            AddIconButton(builder, 36, "Adelantar 10 segundos", null, () => CallAsync("seekBy", 10), ForwardTenSvg);
         }
         if (HasChannelSteps)
         {
             AddIconButton(builder, 37, IsLive ? "Canal siguiente" : "Episodio siguiente", IsLive ? "chevron-down" : "chevron-right",
                 () => OnChannelStep.InvokeAsync(1));
         }
-        AddMarkupButton(builder, 38, _muted ? "Activar sonido" : "Silenciar", _muted ? MutedSvg : VolumeSvg, ToggleMuteAsync);
+        AddIconButton(builder, 38, _muted ? "Activar sonido" : "Silenciar", null, ToggleMuteAsync, _muted ? MutedSvg : VolumeSvg);
         builder.CloseElement();
 
         builder.OpenElement(39, "div");
@@ -891,7 +891,7 @@ public class PlayerView : ComponentBase, IAsyncDisposable
         {
             AddIconButton(builder, 50, "Ajustes de reproducción", "settings", () => ToggleMenu("settings"));
         }
-        AddMarkupButton(builder, 51, "Pantalla completa", FullscreenSvg, () => CallAsync("toggleFullscreen"));
+        AddIconButton(builder, 51, "Pantalla completa", null, () => CallAsync("toggleFullscreen"), FullscreenSvg);
         builder.CloseElement();
 
         builder.CloseElement();
@@ -899,7 +899,8 @@ public class PlayerView : ComponentBase, IAsyncDisposable
         builder.CloseRegion();
     }
 
-    private void AddIconButton(RenderTreeBuilder builder, int sequence, string label, string icon, Func<Task> action)
+    /// <summary>An icon-only button: the named Icon glyph, or the player's own SVG markup when one is given.</summary>
+    private void AddIconButton(RenderTreeBuilder builder, int sequence, string label, string? icon, Func<Task> action, string? svg = null)
     {
         builder.OpenRegion(sequence);
         builder.OpenElement(0, "button");
@@ -908,24 +909,17 @@ public class PlayerView : ComponentBase, IAsyncDisposable
         builder.AddAttribute(3, "aria-label", label);
         builder.AddAttribute(4, "title", label);
         builder.AddAttribute(5, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, action));
-        builder.OpenComponent<Icon>(6);
-        builder.AddComponentParameter(7, "Name", icon);
-        builder.AddComponentParameter(8, "Size", 22);
-        builder.CloseComponent();
-        builder.CloseElement();
-        builder.CloseRegion();
-    }
-
-    private void AddMarkupButton(RenderTreeBuilder builder, int sequence, string label, string svg, Func<Task> action)
-    {
-        builder.OpenRegion(sequence);
-        builder.OpenElement(0, "button");
-        builder.AddAttribute(1, "class", "icon-btn");
-        builder.AddAttribute(2, "type", "button");
-        builder.AddAttribute(3, "aria-label", label);
-        builder.AddAttribute(4, "title", label);
-        builder.AddAttribute(5, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, action));
-        builder.AddMarkupContent(6, svg);
+        if (svg is not null)
+        {
+            builder.AddMarkupContent(6, svg);
+        }
+        else
+        {
+            builder.OpenComponent<Icon>(7);
+            builder.AddComponentParameter(8, "Name", icon);
+            builder.AddComponentParameter(9, "Size", 22);
+            builder.CloseComponent();
+        }
         builder.CloseElement();
         builder.CloseRegion();
     }
