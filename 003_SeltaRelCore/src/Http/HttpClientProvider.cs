@@ -24,17 +24,7 @@ public sealed class HttpClientProvider : IHttpClientProvider, IDisposable
             {
                 var addresses = await resolver.ResolveAsync(context.DnsEndPoint.Host, token);
                 if (addresses.Count == 0) throw new SocketException((int)SocketError.HostNotFound);
-                var socket = new Socket(SocketType.Stream, ProtocolType.Tcp) { NoDelay = true };
-                try
-                {
-                    await socket.ConnectAsync([.. addresses], context.DnsEndPoint.Port, token);
-                    return new NetworkStream(socket, ownsSocket: true);
-                }
-                catch
-                {
-                    socket.Dispose();
-                    throw;
-                }
+                return await DnsOverHttpsResolver.ConnectAsync([.. addresses], context.DnsEndPoint.Port, token);
             }
         };
         Standard = Create(options, options.StandardTimeout);
