@@ -313,5 +313,5 @@ public static class ApiJson
     }
 
     private static bool SameElement(JsonElement a, JsonElement b) =>
-        a.ValueKind == b.ValueKind && a.GetRawText().Length == b.GetRawText().Length && a.GetRawText() == b.GetRawText();
+        a.ValueKind == b.ValueKind && a.GetRawText() == b.GetRawText();
 }
