@@ -459,12 +459,9 @@ public class PlayerView : ComponentBase, IAsyncDisposable
         {
             return await RefreshStream(_cts.Token);
         }
-        catch (Exception error) when (error is not OperationCanceledException)
+        catch (Exception)
         {
-            return null;
-        }
-        catch (OperationCanceledException)
-        {
+            // A failed or cancelled refresh is the same as no fresh address.
             return null;
         }
     }
