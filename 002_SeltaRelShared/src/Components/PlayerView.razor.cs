@@ -227,25 +227,19 @@ public class PlayerView : ComponentBase, IAsyncDisposable
         _buffering = true;
         _introSkipped = false;
         _recapSkipped = false;
-        try
-        {
-            await _player.InvokeVoidAsync("load", _cts.Token, url, MimeType, IsLive ? 0 : start, Autoplay);
-        }
-        catch (Exception error) when (IsInteropFailure(error))
-        {
-        }
+        await CallAsync("load", url, MimeType, IsLive ? 0 : start, Autoplay);
     }
 
-    private Task CallAsync(string method, params object?[] args)
+    private async Task CallAsync(string method, params object?[] args)
     {
-        return _player is null ? Task.CompletedTask : InvokeQuietAsync(_player, method, args);
-    }
+        if (_player is null)
+        {
+            return;
+        }
 
-    private async Task InvokeQuietAsync(IJSObjectReference player, string method, object?[] args)
-    {
         try
         {
-            await player.InvokeVoidAsync(method, _cts.Token, args);
+            await _player.InvokeVoidAsync(method, _cts.Token, args);
         }
         catch (Exception error) when (IsInteropFailure(error))
         {
