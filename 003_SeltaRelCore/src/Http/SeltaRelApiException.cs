@@ -1,3 +1,5 @@
+using SeltaRel.Core.Models;
+
 namespace SeltaRel.Core.Http;
 
 /// <summary>
@@ -50,8 +52,8 @@ public sealed class SeltaRelApiException : Exception
                 return $"El servicio no responde. Se volverá a intentar en {seconds} s.";
             }
             if (IsNetworkError) return "No se pudo conectar con el servicio. Revisa tu conexión a internet.";
-            if (Code is "profile_playing") return "Este perfil ya está reproduciendo en otro dispositivo.";
-            if (Code is "account_connection_limit") return "Se alcanzó el límite de conexiones simultáneas de tu cuenta.";
+            // The account server's playback refusals read as everywhere else in the app.
+            if (Code is "profile_playing" or "account_connection_limit") return ClientErrorInfo.Describe(Code).Message;
             return StatusCode switch
             {
                 401 or 403 => "El servicio rechazó el acceso. Vuelve a iniciar sesión.",
