@@ -766,22 +766,15 @@ public class PlayerView : ComponentBase, IAsyncDisposable
     private void RenderSkip(RenderTreeBuilder builder, int sequence)
     {
         builder.OpenRegion(sequence);
-        if (ActiveSkip is { } segment)
+        var segment = ActiveSkip;
+        if (segment is not null || InCredits)
         {
             builder.OpenElement(0, "button");
             builder.AddAttribute(1, "class", "btn btn--primary player__skip");
             builder.AddAttribute(2, "type", "button");
-            builder.AddAttribute(3, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => CallAsync("seek", segment.Target)));
-            builder.AddContent(4, segment.Label);
-            builder.CloseElement();
-        }
-        else if (InCredits)
-        {
-            builder.OpenElement(5, "button");
-            builder.AddAttribute(6, "class", "btn btn--primary player__skip");
-            builder.AddAttribute(7, "type", "button");
-            builder.AddAttribute(8, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OnNext.InvokeAsync()));
-            builder.AddContent(9, NextLabel ?? "Siguiente episodio");
+            builder.AddAttribute(3, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this,
+                () => segment is not null ? CallAsync("seek", segment.Target) : OnNext.InvokeAsync()));
+            builder.AddContent(4, segment?.Label ?? NextLabel ?? "Siguiente episodio");
             builder.CloseElement();
         }
         builder.CloseRegion();
