@@ -11,8 +11,8 @@ public static class SeltaRelServiceCollectionExtensions
 {
     /// <summary>
     /// Registers Core's services. The head registers its platform services first
-    /// (IKeyValueStore, IFileStore, IDeviceIdentity, IDeviceEnvironment, IExternalLauncher and
-    /// logging); the platform services it leaves out fall back to Core's inert ones. No bare
+    /// (IKeyValueStore, IFileStore, DeepLinkService, IDeviceIdentity, IDeviceEnvironment,
+    /// IExternalLauncher and logging); the platform services it leaves out fall back to Core's inert ones. No bare
     /// HttpClient is registered: the clients that need one create and dispose their own.
     /// </summary>
     public static IServiceCollection AddSeltaRelCore(this IServiceCollection services, Action<SeltaRelOptions> configure, ServiceLifetime lifetime)
@@ -30,7 +30,6 @@ public static class SeltaRelServiceCollectionExtensions
         services.TryAddSingleton<INativePlaybackService, NullNativePlaybackService>();
         services.TryAddSingleton<IAppUpdateInstaller, NullAppUpdateInstaller>();
         services.TryAddSingleton<ICalendarService, NullCalendarService>();
-        services.TryAdd(ServiceDescriptor.Describe(typeof(DeepLinkService), typeof(DeepLinkService), lifetime));
 
         void Add<TService, TImplementation>() where TImplementation : TService
             => services.Add(ServiceDescriptor.Describe(typeof(TService), typeof(TImplementation), lifetime));

@@ -27,6 +27,7 @@ public class CoreServicesTests
         services.AddSingleton(typeof(ILogger<>), typeof(NullLogger<>));
         services.AddSingleton<IKeyValueStore>(new MemoryStore());
         services.AddSingleton<IFileStore>(new DirectoryFileStore(Path.Combine(root, "data"), Path.Combine(root, "cache")));
+        services.AddSingleton<DeepLinkService>();
         var device = new TestDevice();
         services.AddSingleton<IDeviceIdentity>(device);
         services.AddSingleton<IDeviceEnvironment>(device);
