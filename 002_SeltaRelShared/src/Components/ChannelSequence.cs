@@ -30,8 +30,8 @@ public static class ChannelSequence
 
     /// <summary>
     /// Channels of the scope in guide order. "events" keeps the channels with a sports event today,
-    /// ordered by their first start; "sports" keeps the channels flagged or named as sports. A
-    /// category that matches no channel gives the whole guide, so the player always has a list.
+    /// ordered by their first start. A category that matches no channel gives the whole guide, so
+    /// the player always has a list. The "sports" list is built by Watch itself, never here.
     /// </summary>
     public static IEnumerable<LiveChannel> Build(LiveCatalog catalog, string scope, string? category, DateTimeOffset now)
     {
@@ -43,8 +43,6 @@ public static class ChannelSequence
                     .Where(SportsEventMatcher.IsSports)
                     .Select(entry => entry.Channel)
                     .DistinctBy(channel => channel.Id, StringComparer.OrdinalIgnoreCase);
-            case "sports":
-                return catalog.Channels.Where(channel => SportsLiveList.IsSportsEntry(channel) || SportsContentFilter.IsSportsItem(channel.Channel));
             case "category" when !string.IsNullOrWhiteSpace(category):
                 var group = catalog.Channels
                     .Where(channel => string.Equals(channel.CategoryName?.Trim(), category.Trim(), StringComparison.OrdinalIgnoreCase))
