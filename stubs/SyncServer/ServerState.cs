@@ -18,7 +18,6 @@ public sealed class ServerState
 
     public object Gate { get; } = new();
     public DataFile Data { get; }
-    public TimeProvider Time { get; }
 
     public Dictionary<string, Account> Accounts { get; } = new(StringComparer.OrdinalIgnoreCase);
     public Dictionary<string, Token> AccessTokens { get; } = new(StringComparer.Ordinal);
@@ -29,10 +28,9 @@ public sealed class ServerState
     public Dictionary<(Guid ProfileId, Guid DeviceId), DateTimeOffset> PinUnlocks { get; } = new();
     private long _lastChangeId;
 
-    public ServerState(DataFile data, TimeProvider time)
+    public ServerState(DataFile data)
     {
         Data = data;
-        Time = time;
         foreach (var account in data.Accounts)
         {
             var created = new Account(account, StableId("account:" + account.Username.Trim().ToLowerInvariant()));
@@ -55,7 +53,7 @@ public sealed class ServerState
         }
     }
 
-    public DateTimeOffset Now => Time.GetUtcNow();
+    public DateTimeOffset Now => DateTimeOffset.UtcNow;
 
     /// <summary>Ids made from a name stay the same from one start to the next.</summary>
     public static Guid StableId(string seed) => new(SHA256.HashData(Encoding.UTF8.GetBytes(seed))[..16]);

@@ -8,7 +8,7 @@ public static class SyncServerApp
 {
     public const string DefaultUrl = "http://127.0.0.1:5180";
 
-    public static WebApplication Build(string[] args, TimeProvider? time = null)
+    public static WebApplication Build(string[] args)
     {
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions
         {
@@ -22,7 +22,7 @@ public static class SyncServerApp
         var dataPath = string.IsNullOrWhiteSpace(configured)
             ? Path.Combine(AppContext.BaseDirectory, "data.json")
             : Path.GetFullPath(configured);
-        var state = new ServerState(DataFile.Load(dataPath), time ?? TimeProvider.System);
+        var state = new ServerState(DataFile.Load(dataPath));
         builder.Services.AddSingleton(state);
 
         var app = builder.Build();
