@@ -1,7 +1,6 @@
 // Stand-in for the sync/account server: app-level endpoints. Notices, referrals and releases come
 // from the data file and the caller's account; crash reports, client metrics and connection tests
-// are checked and accepted (nothing here reads them back); the connection test also downloads a
-// block of test bytes.
+// are accepted and kept in memory; the connection test also downloads a block of test bytes.
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -101,20 +100,28 @@ public static class AppEndpoints
             return Results.File(archive.ToArray(), "application/zip", Path.GetFileName(context.Request.Path.Value));
         });
 
-        app.MapPost("/api/crash", async (HttpContext context) =>
+        app.MapPost("/api/crash", async (HttpContext context, ServerState state) =>
         {
             var body = await ReadJsonObjectAsync(context.Request);
             if (body is null || !HasText(body.Value, "message"))
                 return Api.Error(400, "invalid_report", "El informe de fallo no es válido.");
+            lock (state.Gate)
+                state.Keep(state.Crashes, new KeptReport(null, null, state.Now, body.Value.GetRawText()));
             return Results.NoContent();
         });
 
-        // The token is optional here: a signed-out device sends metrics too.
-        app.MapPost("/api/client-metrics", async (HttpContext context) =>
+        // The token is optional here: metrics from a signed-out device are kept without an account.
+        app.MapPost("/api/client-metrics", async (HttpContext context, ServerState state) =>
         {
             var body = await ReadJsonObjectAsync(context.Request);
             if (body is null || !HasText(body.Value, "event"))
                 return Api.Error(400, "invalid_metric", "La métrica no es válida.");
+            var deviceId = Api.ParseGuid(context.Request.Headers["X-Device-Id"]);
+            lock (state.Gate)
+            {
+                var username = Api.TryAuthenticate(context, state, out var caller) ? caller.Account.Username : null;
+                state.Keep(state.Metrics, new KeptReport(username, deviceId ?? (username is null ? null : caller.DeviceId), state.Now, body.Value.GetRawText()));
+            }
             return Results.NoContent();
         });
 
@@ -124,7 +131,10 @@ public static class AppEndpoints
             if (body is null || !HasText(body.Value, "verdict"))
                 return Api.Error(400, "invalid_report", "El resultado de la prueba no es válido.");
             lock (state.Gate)
-                if (!Api.TryAuthenticate(context, state, out _)) return Api.Unauthorized();
+            {
+                if (!Api.TryAuthenticate(context, state, out var caller)) return Api.Unauthorized();
+                state.Keep(state.ConnectionTests, new KeptReport(caller.Account.Username, caller.DeviceId, state.Now, body.Value.GetRawText()));
+            }
             return Results.NoContent();
         });
 

@@ -1,6 +1,6 @@
 // Stand-in for the sync/account server: everything it keeps in memory (accounts loaded from the
-// data file, tokens, devices, profiles, profile sessions, sync changes, favourites and presence).
-// Every read and write happens under Gate.
+// data file, tokens, devices, profiles, profile sessions, sync changes, favourites, presence and the
+// reports it accepts). Every read and write happens under Gate.
 using System.Security.Cryptography;
 using System.Text;
 
@@ -15,6 +15,8 @@ public sealed class ServerState
     public static readonly TimeSpan SessionTimeout = TimeSpan.FromMinutes(15);
     /// <summary>A PIN entered on a device lets that device open the profile for this long.</summary>
     public static readonly TimeSpan PinUnlockLifetime = TimeSpan.FromHours(12);
+    /// <summary>Kept reports (crashes, metrics, connection tests) are capped; the oldest go first.</summary>
+    public const int MaxKeptReports = 1000;
 
     public object Gate { get; } = new();
     public DataFile Data { get; }
@@ -26,6 +28,9 @@ public sealed class ServerState
     public List<SyncChange> Changes { get; } = [];
     public Dictionary<(Guid ProfileId, Guid DeviceId), Presence> Presence { get; } = new();
     public Dictionary<(Guid ProfileId, Guid DeviceId), DateTimeOffset> PinUnlocks { get; } = new();
+    public List<KeptReport> Crashes { get; } = [];
+    public List<KeptReport> Metrics { get; } = [];
+    public List<KeptReport> ConnectionTests { get; } = [];
     private long _lastChangeId;
 
     public ServerState(DataFile data)
@@ -102,6 +107,12 @@ public sealed class ServerState
             Sessions.Remove(session.Id);
         foreach (var key in PinUnlocks.Where(pair => pair.Value <= now).Select(pair => pair.Key).ToArray())
             PinUnlocks.Remove(key);
+    }
+
+    public void Keep(List<KeptReport> list, KeptReport report)
+    {
+        list.Add(report);
+        if (list.Count > MaxKeptReports) list.RemoveRange(0, list.Count - MaxKeptReports);
     }
 
     /// <summary>
@@ -243,3 +254,6 @@ public sealed record Presence(
     double DurationSeconds,
     bool IsPlaying,
     DateTimeOffset UpdatedAt);
+
+/// <summary>A report the server accepted: who sent it (when known), when, and its body as sent.</summary>
+public sealed record KeptReport(string? Username, Guid? DeviceId, DateTimeOffset ReceivedAt, string Body);
