@@ -53,7 +53,6 @@ export function setImage(img, key, base64, contentType) {
     releaseImage(img);
     const url = URL.createObjectURL(base64ToBlob(base64, contentType));
     imageUrls.set(img, url);
-    if (key) img.dataset.key = key;
     img.src = url;
 }
 
@@ -262,7 +261,6 @@ export function enableKeyboardAvoidance(containerSelector) {
     const update = () => {
         const inset = viewport ? Math.max(0, window.innerHeight - viewport.height - viewport.offsetTop) : 0;
         container.style.setProperty('--keyboard-inset', inset + 'px');
-        container.classList.toggle('keyboard-open', inset > 80);
         const active = document.activeElement;
         if (inset > 80 && active && container.contains(active) && active.matches(TEXT_INPUT)) {
             active.scrollIntoView({ block: 'center', behavior: 'smooth' });
@@ -283,7 +281,6 @@ export function disableKeyboardAvoidance() {
     container.removeEventListener('focusin', onFocus);
     if (viewport) viewport.removeEventListener('resize', update);
     container.style.removeProperty('--keyboard-inset');
-    container.classList.remove('keyboard-open');
     avoidance = null;
 }
 
