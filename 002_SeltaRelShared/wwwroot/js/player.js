@@ -16,6 +16,8 @@ async function loadHls() {
 
 const HLS_MIME = 'application/vnd.apple.mpegurl';
 const IDLE_MS = 3500;
+const FORMAT_ERROR = 'El formato del video no es compatible con este reproductor.';
+const LOAD_ERROR = 'No se pudo cargar la señal. Revisa tu conexión o inténtalo más tarde.';
 const THREE_LETTER = { spa: 'es', esp: 'es', eng: 'en', por: 'pt', fre: 'fr', fra: 'fr', ita: 'it', ger: 'de', deu: 'de' };
 
 function primary(lang) {
@@ -86,9 +88,7 @@ class Player {
             if (this.hls) return;
             const code = video.error ? video.error.code : 0;
             // Code 4 covers an unreachable address as well as an unknown format.
-            this.fail(code === 3
-                ? 'El formato del video no es compatible con este reproductor.'
-                : 'No se pudo cargar la señal. Revisa tu conexión o inténtalo más tarde.');
+            this.fail(code === 3 ? FORMAT_ERROR : LOAD_ERROR);
         });
         on(video.textTracks, 'addtrack', event => this.watchTrack(event.track));
         on(video.textTracks, 'change', () => this.renderCues());
@@ -203,9 +203,7 @@ class Player {
                 hls.recoverMediaError();
                 return;
             }
-            this.fail(data.type === Hls.ErrorTypes.MEDIA_ERROR
-                ? 'El formato del video no es compatible con este reproductor.'
-                : 'No se pudo cargar la señal. Revisa tu conexión o inténtalo más tarde.');
+            this.fail(data.type === Hls.ErrorTypes.MEDIA_ERROR ? FORMAT_ERROR : LOAD_ERROR);
         });
         hls.attachMedia(video);
         hls.loadSource(url);
