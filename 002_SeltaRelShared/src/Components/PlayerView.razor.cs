@@ -494,6 +494,10 @@ public class PlayerView : ComponentBase, IAsyncDisposable
             case "digit" when IsLive && OnChannelNumber.HasDelegate:
                 TypeDigit(value);
                 break;
+            case "mute":
+                await ToggleMuteAsync();
+                StateHasChanged();
+                break;
             case "back":
                 if (_menu is not null)
                 {

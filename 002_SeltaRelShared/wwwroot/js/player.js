@@ -427,7 +427,7 @@ class Player {
                 this.toggleFullscreen();
                 break;
             case 'm':
-                this.toggleMute();
+                this.call('OnPlayerKey', 'mute', 0);
                 break;
             default:
                 if (/^[0-9]$/.test(event.key)) this.call('OnPlayerKey', 'digit', Number(event.key));
