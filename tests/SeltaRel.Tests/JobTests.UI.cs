@@ -174,7 +174,7 @@ public class JobTests
     }
 
     [Fact]
-    public async Task Job17_SyncSettings_SendPendingPushesAFavouriteToTheServer()
+    public async Task Job17_SyncSettings_SendPendingPushesAFavouriteAndARetryClearsTheError()
     {
         await using var server = await SyncStandIn.StartAsync();
         await using var ctx = await Ui.SignedInAsync(server);
@@ -184,6 +184,14 @@ public class JobTests
         cut.Find(".toast", "1 cambios enviados.");
         lock (server.State.Gate)
             Assert.Contains(server.State.Changes, change => change.ToString()!.Contains("demo-movie-06"));
+        // The server unreachable, then back: the successful retry leaves no earlier error on the page.
+        ctx.Get<SyncApiClient>().ConfigureBaseUrl($"http://127.0.0.1:{LoopbackServer.FreePort()}/");
+        await cut.ClickAsync("button", "Sincronizar ahora");
+        cut.Find("p.hint strong", "Sin conexión");
+        ctx.Get<SyncApiClient>().ConfigureBaseUrl(server.Url);
+        await cut.ClickAsync("button", "Reintentar");
+        cut.Find("p", "Sincronización completada");
+        Assert.Empty(cut.FindAll("p.hint strong"));
     }
 
     [Fact]

@@ -326,7 +326,8 @@ namespace SeltaRel.Shared.Pages
         }
 
         /// <summary>
-        /// Failures never propagate. They become _lastError, the inline message and an error toast.
+        /// Failures never propagate. They become _lastError, the inline message and an error toast;
+        /// a later success clears _lastError.
         /// </summary>
         private async Task SyncNowAsync()
         {
@@ -334,6 +335,7 @@ namespace SeltaRel.Shared.Pages
             {
                 var result = await Coordinator.SyncNowAsync();
                 _message = $"Sincronización completada: {result.Pulled} recibidos, {result.Pushed} enviados, {result.Failed} con error.";
+                _lastError = null;
                 Toasts.Success(_message);
             }
             catch (Exception exception)
@@ -354,6 +356,7 @@ namespace SeltaRel.Shared.Pages
                 Outbox.DropEmptySnapshots();
                 var result = await Coordinator.SyncNowAsync();
                 _message = $"Restauración completada: {result.Pulled} datos recuperados, {result.Failed} con error.";
+                _lastError = null;
                 Toasts.Success(_message);
             }
             catch (Exception exception)
@@ -373,6 +376,7 @@ namespace SeltaRel.Shared.Pages
                 if (ProfileSessions.Current is null && Sync.IsConfigured) await ProfileSessions.StartForActiveProfileAsync();
                 var flushed = await Outbox.FlushAsync();
                 _message = $"{flushed} cambios enviados.";
+                _lastError = null;
                 Toasts.Success(_message);
             }
             catch (Exception exception)
