@@ -19,6 +19,16 @@ public class JobTests
         cut.WaitForAssertion(() => Assert.Matches("^/(watch|title)/", ctx.At()), Ui.Wait);
     }
 
+    // Rows lose the titles an earlier row shows, but the top 10 keeps its ten beside the twenty recommendations.
+    [Fact]
+    public async Task Home_TopTenRowKeepsItsTitlesAfterTheRecommendations()
+    {
+        await using var ctx = await Ui.DemoAsync();
+        var cut = ctx.Open("/home");
+        var topTen = cut.Find(".media-row", "Top 10 de la semana");
+        Assert.Equal(10, topTen.QuerySelectorAll(".media-row__track > *").Length);
+    }
+
     [Fact]
     public async Task Job05_MoviesAndSeries_ShowOnlyTheirKindAndRefresh()
     {

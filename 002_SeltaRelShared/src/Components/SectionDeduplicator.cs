@@ -1,11 +1,13 @@
 using SeltaRel.Core.Models;
+using SeltaRel.Core.Services;
 
 namespace SeltaRel.Shared.Components;
 
 /// <summary>
 /// Shows each title once across a set of rows: the first section that holds it keeps it, later
 /// sections lose it. Titles are the same when kind and id match (id ignoring case), so a movie and
-/// a series that share a numeric id both stay.
+/// a series that share a numeric id both stay. Rows Core keeps intact (HomeRows.IsKeptIntact:
+/// editorial, top 10, discovery) lose nothing.
 /// </summary>
 public static class SectionDeduplicator
 {
@@ -26,7 +28,8 @@ public static class SectionDeduplicator
                 continue;
             }
 
-            var items = section.Items.Where(item => seen.Add($"{item.Kind}:{item.Id}")).ToArray();
+            var intact = HomeRows.IsKeptIntact(section.Id);
+            var items = section.Items.Where(item => seen.Add($"{item.Kind}:{item.Id}") || intact).ToArray();
             if (items.Length == section.Items.Count)
             {
                 result.Add(section);

@@ -416,7 +416,7 @@ public class SpotlightCarousel : ComponentBase, IDisposable
 
     /// <summary>
     /// Fallback for hosts that don't supply a route selector: /watch/live/&lt;id&gt;
-    /// for live channels and /title/&lt;kind&gt;/&lt;id&gt; for everything else, with
+    /// for live channels and events and /title/&lt;kind&gt;/&lt;id&gt; for everything else, with
     /// the item's display data carried in the query string.
     /// </summary>
     private static string DefaultDetailHref(MediaItem item)
@@ -424,7 +424,7 @@ public class SpotlightCarousel : ComponentBase, IDisposable
         // Escaped because the id is placed in a path segment.
         var id = Uri.EscapeDataString(item.Id);
 
-        if (item.Kind == ContentKind.Channel)
+        if (item.Kind is ContentKind.Channel or ContentKind.Event)
         {
             // A data: URL can't safely travel in a query string, so it is
             // dropped and the channel's default artwork is used instead.

@@ -755,9 +755,7 @@ public sealed class CatalogService
             var recommendedKeys = section.Items.Select(RecommendationService.Key).ToHashSet(StringComparer.OrdinalIgnoreCase);
             foreach (var existing in feed.Sections.Where(other => !other.Id.Equals(section.Id, StringComparison.OrdinalIgnoreCase)))
             {
-                if (existing.Id.StartsWith("editorial:", StringComparison.OrdinalIgnoreCase)
-                    || existing.Id.Equals("home:top10", StringComparison.OrdinalIgnoreCase)
-                    || HomeRows.IsDiscovery(existing.Id))
+                if (HomeRows.IsKeptIntact(existing.Id))
                 {
                     sections.Add(existing);
                     continue;

@@ -22,4 +22,10 @@ public static class HomeRows
     /// <summary>True when this row is one of ours rather than a real category.</summary>
     public static bool IsDiscovery(string id) =>
         IsFresh(id) || string.Equals(id, TopRatedId, StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>Editorial, top-10 and discovery rows keep all their items when other rows lose repeats.</summary>
+    public static bool IsKeptIntact(string id) =>
+        id.StartsWith("editorial:", StringComparison.OrdinalIgnoreCase)
+        || string.Equals(id, "home:top10", StringComparison.OrdinalIgnoreCase)
+        || IsDiscovery(id);
 }
