@@ -257,5 +257,6 @@ public class JobTests
         cut.Find("form.quick-search", "").Submit();
         cut.Find(".media-card__title", "Neón");
         Assert.Equal("/search?q=ne%C3%B3n", ctx.At());
+        Assert.Equal(ctx.Get<NavigationManager>().Uri + "#page-content", cut.Find("a.skip-link", "").GetAttribute("href"));
     }
 }

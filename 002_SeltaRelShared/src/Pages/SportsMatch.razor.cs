@@ -30,6 +30,7 @@ public class SportsMatch : ComponentBase, IDisposable
     [Inject] private ICalendarService Calendar { get; set; } = default!;
     [Inject] private EventReminderService Reminders { get; set; } = default!;
     [Inject] private SportsEventsService SportsFeed { get; set; } = default!;
+    [Inject] private NavigationManager Navigation { get; set; } = default!;
 
     private readonly CancellationTokenSource _cts = new();
     private SportsMatchModel? _match;
@@ -212,7 +213,8 @@ public class SportsMatch : ComponentBase, IDisposable
         builder.OpenElement(82, "div");
         builder.AddAttribute(83, "class", "match-actions");
         // One channel links straight to the player. Several channels jump to the "donde-verlo"
-        // section. No channels, or a finished match, show no primary button.
+        // section (through the page's own address: a bare fragment resolves against <base href="/">).
+        // No channels, or a finished match, show no primary button.
         if (match.Channels.Count == 1 && !match.IsFinished)
         {
             builder.OpenElement(84, "a");
@@ -229,7 +231,7 @@ public class SportsMatch : ComponentBase, IDisposable
         {
             builder.OpenElement(91, "a");
             builder.AddAttribute(92, "class", "btn btn--primary");
-            builder.AddAttribute(93, "href", "#donde-verlo");
+            builder.AddAttribute(93, "href", Navigation.Uri.Split('#')[0] + "#donde-verlo");
             builder.OpenComponent<Icon>(94);
             builder.AddComponentParameter(95, "Name", "live");
             builder.AddComponentParameter(96, "Size", 16);
