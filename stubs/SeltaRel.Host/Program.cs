@@ -30,6 +30,9 @@ builder.Services.AddSingleton<SeltaRel.Core.Services.IDeviceEnvironment>(device)
 builder.Services.AddSingleton<CircuitServicesAccessor>();
 builder.Services.AddScoped<CircuitHandler, CircuitServicesHandler>();
 builder.Services.AddSingleton<SeltaRel.Core.Services.IExternalLauncher, HostExternalLauncher>();
+builder.Services.AddSingleton<SeltaRel.Core.Services.IEventNotifier, HostEventNotifier>();
+builder.Services.AddSingleton<SeltaRel.Core.Services.ICalendarService>(services =>
+    new HostCalendarService(Path.Combine(dataDirectory, "cache"), services.GetRequiredService<ILogger<HostCalendarService>>()));
 
 builder.Services.AddSeltaRelCore(options =>
 {

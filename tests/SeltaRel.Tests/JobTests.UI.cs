@@ -136,6 +136,28 @@ public class JobTests
         cut.WaitForAssertion(() => Assert.NotNull(cut.Find("a[href='/watch/live/demo-channel-02?list=sports']", "")), Ui.Wait);
     }
 
+    // The host's notifier and calendar on a match that has not started: the reminder is kept across a
+    // new visit and cancelled, and the calendar entry is an .ics file in the cache folder.
+    [Fact]
+    public async Task Job14_SportsMatch_ReminderAndCalendarOnAnUpcomingMatch()
+    {
+        await using var server = await SyncStandIn.StartAsync();
+        await using var ctx = await Ui.SignedInAsync(server);
+        var cut = ctx.Open("/sports/match/espn-liga-prueba-2");
+        await cut.ClickAsync("button", "Recordarme");
+        cut.Find(".toast", "Te avisaremos cuando empiece Norte vs Sur.");
+        ctx.Get<NavigationManager>().NavigateTo("/sports");
+        ctx.Get<NavigationManager>().NavigateTo("/sports/match/espn-liga-prueba-2");
+        await cut.ClickAsync("button[aria-pressed='true']", "Aviso activado");
+        cut.Find(".toast", "Aviso cancelado.");
+        Assert.Empty(await ctx.Get<EventReminderService>().GetAllAsync());
+        await cut.ClickAsync("button", "Añadir al calendario");
+        var files = ctx.Get<IFileStore>();
+        var ics = Assert.Single(await files.ListFilesAsync(StorageArea.Cache, "", "*.ics"));
+        Assert.Contains("SUMMARY:Norte vs Sur", await files.ReadTextAsync(StorageArea.Cache, ics));
+        Assert.Empty(cut.FindAll(".toast--warning, .toast--error"));
+    }
+
     [Fact]
     public async Task Job15_SportsTeams_SearchAndFollowAreStored()
     {

@@ -63,9 +63,8 @@ public sealed class SyncServerTests
         await using var device = await SignedInDeviceAsync(server);
 
         var today = await device.Get<SportsEventsService>().GetMatchesAsync(0);
-        var match = Assert.Single(today.Matches);
+        var match = Assert.Single(today.Matches, item => item.IsLive);
         Assert.Equal("Locales vs Visitantes", match.Title);
-        Assert.True(match.IsLive);
         Assert.Equal(1, match.HomeScore);
 
         var api = device.Get<SyncApiClient>();

@@ -41,6 +41,8 @@ internal static class Ui
         ctx.Services.AddSingleton<IDeviceEnvironment>(new HostDeviceEnvironment());
         ctx.Services.AddSingleton<CircuitServicesAccessor>();
         ctx.Services.AddSingleton<IExternalLauncher, HostExternalLauncher>();
+        ctx.Services.AddSingleton<IEventNotifier, HostEventNotifier>();
+        ctx.Services.AddSingleton<ICalendarService>(new HostCalendarService(Path.Combine(data, "cache"), NullLogger<HostCalendarService>.Instance));
         ctx.Services.AddSeltaRelCore(options =>
         {
             options.ProviderMode = ProviderRouting.BackendDistributed;
@@ -133,8 +135,8 @@ internal sealed class SyncStandIn : IAsyncDisposable
 
     /// <summary>
     /// ana: runs a year more, two connections, two profiles (Peques with a PIN); luis: has run out;
-    /// eva: runs a month more, one connection. A notice, a sports agenda with one live match and a
-    /// league table, and, when given, a newer Windows release. On a free port unless a URL is given.
+    /// eva: runs a month more, one connection. A notice, a sports agenda with one live match, one in
+    /// three hours and a league table, and, when given, a newer Windows release. On a free port unless a URL is given.
     /// </summary>
     public static async Task<SyncStandIn> StartAsync(string? newerVersion = null, string? url = null)
     {
@@ -153,7 +155,9 @@ internal sealed class SyncStandIn : IAsyncDisposable
               "sports": { "utcOffset": "UTC", "leagues": [ { "key": "liga-prueba", "name": "Liga de Prueba", "sportKind": "soccer" } ],
                 "matches": [ { "id": "liga-prueba-1", "leagueKey": "liga-prueba", "startsAt": "{{now.AddMinutes(-30):O}}", "durationMinutes": 110,
                   "homeTeam": "Locales", "awayTeam": "Visitantes", "homeScore": 1, "awayScore": 0,
-                  "channels": [ { "channelId": "c1", "channelName": "Canal 1", "channelNumber": "1" } ] } ],
+                  "channels": [ { "channelId": "c1", "channelName": "Canal 1", "channelNumber": "1" } ] },
+                  { "id": "liga-prueba-2", "leagueKey": "liga-prueba", "startsAt": "{{now.AddHours(3):O}}", "durationMinutes": 110,
+                  "homeTeam": "Norte", "awayTeam": "Sur", "channels": [ { "channelId": "c2", "channelName": "Canal 2", "channelNumber": "2" } ] } ],
                 "standings": [ { "league": "liga-prueba", "season": "2026", "groups": [ { "name": "General", "teams": [
                   { "team": "Visitantes", "wins": 1, "ties": 0, "losses": 1, "goalsFor": 2, "goalsAgainst": 2 },
                   { "team": "Locales", "wins": 2, "ties": 0, "losses": 0, "goalsFor": 4, "goalsAgainst": 1 } ] } ] } ] },
