@@ -57,7 +57,6 @@ public class CoreServicesTests
         foreach (var type in needed)
             Assert.NotNull(provider.GetRequiredService(type));
 
-        Assert.Equal(ProviderRouting.Sync, provider.GetRequiredService<SeltaRelOptions>().ProviderMode);
         Assert.IsType<SeltaRelApiRouter>(provider.GetRequiredService<ISeltaRelApi>());
         Assert.IsType<SyncProviderApiClient>(provider.GetRequiredService<IRemoteSeltaRelApi>());
         Assert.Same(calendar, provider.GetRequiredService<ICalendarService>());

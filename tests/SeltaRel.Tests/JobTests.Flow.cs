@@ -20,6 +20,9 @@ public class JobFlowTests
         Assert.Equal(AccountStatus.Active, ctx.Get<AccountSessionService>().GetState().Status);
         Assert.False(ctx.Get<SessionState>().IsActivated);
         Assert.Equal("/activation", ctx.At());
+        // At the next start the splash sends the stored, refused account back here.
+        ctx.Get<NavigationManager>().NavigateTo("/");
+        cut.WaitForAssertion(() => Assert.Equal("/activation", ctx.At()), Ui.Wait);
     }
 
     // The account's own expiry stands in for the licence only while the provider has not refused it.

@@ -6,7 +6,7 @@ using SeltaRel.Core.Services;
 
 namespace SeltaRel.Tests;
 
-/// <summary>One test per user-facing job of PLAN.md, in demo mode where the job uses the catalogue.</summary>
+/// <summary>One test per thing a user does in the program (a page, a flow), in demo mode where it uses the catalogue.</summary>
 public class JobTests
 {
     [Fact]
@@ -231,8 +231,8 @@ public class JobTests
     {
         await using var server = await SyncStandIn.StartAsync(newerVersion: "9.9.0");
         await using var ctx = Ui.Create(options => { options.SyncApiBaseUrl = server.Url; options.ValidateAppVersion = true; });
-        Assert.Equal(BootStatus.UpdateRequired, (await ctx.Get<BootstrapService>().BootAsync()).Status);
-        var cut = ctx.Open("/update");
+        var cut = ctx.Open("/");
+        cut.WaitForAssertion(() => Assert.Equal("/update", ctx.At()), Ui.Wait);
         cut.Find(".version-compare__item--new", "v9.9.0");
         await cut.ClickAsync("button", "Descargar para Windows");
         cut.Find(".toast", "Abriendo la descarga de la actualización");

@@ -1,7 +1,6 @@
 using Bunit;
 using Bunit.TestDoubles;
 using Microsoft.AspNetCore.Components;
-using SeltaRel.Core.Configuration;
 using SeltaRel.Core.Services;
 using Xunit;
 
@@ -42,33 +41,6 @@ public class SharedBootTests
         cut.WaitForAssertion(() => Assert.Contains("Tu lista está vacía", cut.Markup), Ui.Wait);
     }
 
-    // Splash: a required update (the server offers a newer version) goes to /update.
-    [Fact]
-    public async Task Root_WithNewerVersion_GoesToUpdate()
-    {
-        await using var server = new LoopbackServer(request => Task.FromResult(request.Url.PathAndQuery.StartsWith("/api/provider/version")
-            ? Reply.Json("{\"version\":\"99.0.0\",\"downloadUrl\":\"http://127.0.0.1/app.msix\"}")
-            : Reply.Json("{}", 429)));
-        await using var ctx = SignedIn(options => { options.SyncApiBaseUrl = server.BaseUrl; options.ValidateAppVersion = true; });
-        var cut = ctx.Open("/");
-        cut.WaitForAssertion(() => Assert.Equal("/update", ctx.At()), Ui.Wait);
-    }
-
-    // Splash: a licence the provider refuses sends the signed-in account back to /activation.
-    [Fact]
-    public async Task Root_WithRefusedLicence_GoesToActivation()
-    {
-        await using var server = new LoopbackServer(request => Task.FromResult(request.Url.PathAndQuery.StartsWith("/api/provider/license")
-            ? Reply.Json("{\"code\":\"license_refused\"}", 403)
-            : Reply.Json("{}", 429)));
-        await using var ctx = SignedIn(options => options.SyncApiBaseUrl = server.BaseUrl);
-        var cut = ctx.Open("/");
-        cut.WaitForAssertion(() => Assert.Equal("/activation", ctx.At()), Ui.Wait);
-        var session = ctx.Get<SessionState>();
-        Assert.Equal(BootStatus.NeedsLogin, session.Status);
-        Assert.False(session.IsActivated);
-    }
-
     // MainLayout: a session that is not started (back to the splash, which then boots), needs login
     // or needs an update leaves the page.
     [Theory]
@@ -82,15 +54,6 @@ public class SharedBootTests
         var cut = ctx.Open("/activity");
         var nav = (BunitNavigationManager)ctx.Get<NavigationManager>();
         cut.WaitForAssertion(() => Assert.Contains(nav.History, entry => entry.Uri == expected), Ui.Wait);
-    }
-
-    /// <summary>An account signed in on an earlier run: its name and an access token are stored.</summary>
-    private static BunitContext SignedIn(Action<SeltaRelOptions> configure)
-    {
-        var ctx = Ui.Create(options => { options.SkipAppUpdates = true; configure(options); });
-        ctx.Get<IAppSettings>().AccountUsername = "cliente";
-        ctx.Get<IKeyValueStore>().Set("seltarel.syncApi.accessToken", "token");
-        return ctx;
     }
 
     private static void Apply(BunitContext ctx, BootStatus status) =>

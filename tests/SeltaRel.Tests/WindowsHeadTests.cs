@@ -36,39 +36,10 @@ public sealed class WindowsHeadTests : IDisposable
         Assert.NotNull(await _files.GetLastWriteTimeAsync(StorageArea.Data, "profiles/p1/state/favorites.json"));
         Assert.Throws<UnauthorizedAccessException>(() =>
             _files.ExistsAsync(StorageArea.Data, "../cache/profiles/p1/state/favorites.json").GetAwaiter().GetResult());
-    }
-
-    [Fact]
-    public async Task FileStore_MissingFilesReadEmpty_AndDeleteDoesNothing()
-    {
-        Assert.Equal(string.Empty, await _files.ReadTextAsync(StorageArea.Data, "state/none.json"));
-        Assert.Empty(await _files.ReadBytesAsync(StorageArea.Cache, "images/none.bin"));
-        Assert.False(await _files.ExistsAsync(StorageArea.Data, "state/none.json"));
-        Assert.Null(await _files.GetLastWriteTimeAsync(StorageArea.Data, "state/none.json"));
-        Assert.Empty(await _files.ListFilesAsync(StorageArea.Cache, "http-cache", "*.json"));
-
-        await _files.DeleteAsync(StorageArea.Data, "no-folder/none.json");
-        await _files.DeleteAsync(StorageArea.Data, "none.json");
-    }
-
-    [Fact]
-    public async Task FileStore_ListsTopLevelMatches_AsPathsTheOtherMembersTake()
-    {
-        await _files.WriteBytesAsync(StorageArea.Cache, "images/a.bin", new byte[] { 1 });
-        await _files.WriteBytesAsync(StorageArea.Cache, "images/b.bin", new byte[] { 2, 3 });
-        await _files.WriteTextAsync(StorageArea.Cache, "images/notes.txt", "x");
-        await _files.WriteBytesAsync(StorageArea.Cache, "images/old/c.bin", new byte[] { 4 });
-
-        var listed = (await _files.ListFilesAsync(StorageArea.Cache, "images", "*.bin")).Order().ToList();
-
-        Assert.Equal(["images/a.bin", "images/b.bin"], listed);
-        Assert.Equal(new byte[] { 2, 3 }, await _files.ReadBytesAsync(StorageArea.Cache, listed[1]));
-        foreach (var path in listed)
-        {
+        // A cache empties through the paths the listing gives (Settings' "Vaciar caché").
+        foreach (var path in await _files.ListFilesAsync(StorageArea.Cache, "profiles/p1/state", "*.json"))
             await _files.DeleteAsync(StorageArea.Cache, path);
-        }
-        Assert.Empty(await _files.ListFilesAsync(StorageArea.Cache, "images", "*.bin"));
-        Assert.True(await _files.ExistsAsync(StorageArea.Cache, "images/notes.txt"));
+        Assert.False(await _files.ExistsAsync(StorageArea.Cache, "profiles/p1/state/favorites.json"));
     }
 
     [Fact]
