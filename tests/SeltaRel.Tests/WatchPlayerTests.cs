@@ -42,6 +42,29 @@ public class WatchPlayerTests
         await ended;
     }
 
+    // Once the series is loaded, Watch keeps its player for another episode, which loads at its own
+    // start position, not where the last one was.
+    [Fact]
+    public async Task AnotherEpisode_LoadsAtItsOwnStartPosition()
+    {
+        await using var ctx = await Ui.DemoAsync();
+        var cut = ctx.Open("/watch/episode/demo-series-01-s1e1?series=demo-series-01&season=1&episode=1");
+        WaitForPlayer(cut, view => view.HasNext && view.HasChannelSteps);
+        await cut.ClickAsync("button", "Siguiente");
+        var player = WaitForPlayer(cut, view => view.ContentId == "demo-series-01-s1e2" && view.HasChannelSteps);
+        // Under 30 s, so no resume prompt takes the player's place.
+        await cut.InvokeAsync(() => player.Instance.OnPlayerTime(25, 90));
+        Assert.Equal(25, (await ctx.Get<WatchHistoryService>().GetAsync("demo-series-01-s1e2"))!.PositionSeconds);
+        var loads = ctx.JSInterop.Invocations["load"].Count;
+
+        await cut.ClickAsync(".player button[aria-label='Episodio anterior']", "");
+
+        cut.WaitForAssertion(() => Assert.Equal(loads + 1, ctx.JSInterop.Invocations["load"].Count), Ui.Wait);
+        Assert.Equal("demo-series-01-s1e1", player.Instance.ContentId);
+        Assert.Equal(player.Instance.StartPosition, ctx.JSInterop.Invocations["load"][^1].Arguments[2]);
+        Assert.Equal(0.0, player.Instance.StartPosition);
+    }
+
     [Fact]
     public async Task ChannelStep_OpensTheNextChannel()
     {

@@ -89,6 +89,8 @@ public class PlayerView : ComponentBase, IAsyncDisposable
     private bool? _native;
     private bool _nativeRunning;
     private string? _paramUrl;
+    private string? _paramContentId;
+    private bool _newItemPending;
     private string? _loadedUrl;
     private bool _reloadPending;
 
@@ -134,13 +136,18 @@ public class PlayerView : ComponentBase, IAsyncDisposable
     protected override void OnParametersSet()
     {
         _native ??= NativeEligible && Settings.NativePlayback && Native.IsSupported && !string.IsNullOrWhiteSpace(StreamUrl);
-        if (!string.Equals(_paramUrl, StreamUrl, StringComparison.Ordinal))
+        // Watch keeps this player for the next item: another item loads at its own start position,
+        // even from the same address.
+        var newItem = !string.Equals(_paramContentId, ContentId, StringComparison.Ordinal);
+        _paramContentId = ContentId;
+        if (newItem || !string.Equals(_paramUrl, StreamUrl, StringComparison.Ordinal))
         {
             _paramUrl = StreamUrl;
             // A refresh the player asked for comes back as the address it already plays.
-            if (_player is not null && !string.Equals(StreamUrl, _loadedUrl, StringComparison.Ordinal))
+            if (_player is not null && (newItem || !string.Equals(StreamUrl, _loadedUrl, StringComparison.Ordinal)))
             {
                 _reloadPending = true;
+                _newItemPending |= newItem;
             }
         }
     }
@@ -171,6 +178,13 @@ public class PlayerView : ComponentBase, IAsyncDisposable
         if (_reloadPending && !string.IsNullOrWhiteSpace(StreamUrl))
         {
             _reloadPending = false;
+            if (_newItemPending)
+            {
+                // Read here, not when the parameters came: the old item's time reports may arrive
+                // until this render is done.
+                _newItemPending = false;
+                _position = StartPosition;
+            }
             await LoadAsync(StreamUrl, IsLive ? 0 : _position);
         }
     }
@@ -379,13 +393,15 @@ public class PlayerView : ComponentBase, IAsyncDisposable
     }
 
     [JSInvokable]
-    public Task OnPlayerState(bool playing, bool buffering)
+    public Task OnPlayerState(bool playing, bool buffering, bool muted)
     {
         if (_disposed)
         {
             return Task.CompletedTask;
         }
 
+        // The video's own state: a start the browser refused with sound goes on muted.
+        _muted = muted;
         _playing = playing;
         _buffering = buffering || (!_started && playing);
         if (playing && _error is not null)

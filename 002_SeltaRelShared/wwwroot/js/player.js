@@ -126,7 +126,7 @@ class Player {
     state(buffering) {
         const playing = !this.video.paused && !this.video.ended;
         if (!playing) this.wake();
-        this.call('OnPlayerState', playing, !!buffering && playing);
+        this.call('OnPlayerState', playing, !!buffering && playing, this.video.muted);
     }
 
     wake() {
