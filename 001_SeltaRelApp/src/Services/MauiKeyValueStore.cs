@@ -104,6 +104,9 @@ public sealed class MauiKeyValueStore : IKeyValueStore
 					stored = legacy;
 				}
 			}
+			// Tokens written through Preferences before the load are newer than the secure copies.
+			syncToken = await MoveLegacyTokenAsync(SecureSyncTokenKey, syncToken);
+			refreshToken = await MoveLegacyTokenAsync(SecureRefreshTokenKey, refreshToken);
 
 			lock (_gate)
 			{
@@ -117,6 +120,16 @@ public sealed class MauiKeyValueStore : IKeyValueStore
 		{
 			_secureReady = false;
 		}
+	}
+
+	private static async Task<string?> MoveLegacyTokenAsync(string key, string? stored)
+	{
+		var legacy = ReadLegacyPreference(key);
+		if (legacy is null)
+			return stored;
+		await SecureStorage.Default.SetAsync(key, legacy);
+		Preferences.Default.Remove(key);
+		return legacy;
 	}
 
 	private static string? ReadLegacyPreference(string key)
