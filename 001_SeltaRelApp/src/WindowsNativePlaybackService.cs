@@ -79,8 +79,8 @@ public sealed class WindowsNativePlaybackService : SeltaRel.Core.Services.INativ
                     if (request.StartPositionSeconds > 0 && !request.IsLive)
                     { try { player.PlaybackSession.Position = TimeSpan.FromSeconds(request.StartPositionSeconds); } catch { } }
                 };
-                player.MediaEnded += (_, _) => Finish(false);
-                player.MediaFailed += (_, args) => Finish(true, args.ErrorMessage);
+                player.MediaEnded += (_, _) => MainThread.BeginInvokeOnMainThread(() => Finish(false));
+                player.MediaFailed += (_, args) => MainThread.BeginInvokeOnMainThread(() => Finish(true, args.ErrorMessage));
                 var element = new Microsoft.UI.Xaml.Controls.MediaPlayerElement
                 {
                     AreTransportControlsEnabled = true,
