@@ -376,8 +376,11 @@ public class CatalogBrowser : ComponentBase, IAsyncDisposable
 
     private async Task SelectCategoryAsync(string? categoryId)
     {
-        // Re-selecting the current category does nothing, unless a load is still running, in which
-        // case the category is requested again.
+        _groupsOpen = false;
+        _view = "all";
+        _activeKey = null;
+        // The panel closes and the grid view returns first. Re-selecting the current category then
+        // loads nothing, unless a load is still running, in which case it is requested again.
         if (_selectedCategory == categoryId && !_loading)
         {
             return;
