@@ -150,7 +150,7 @@ public class ChannelRow : ComponentBase
         // Progress is clamped to 0..1 before scaling. For example, 0.456 gives "width:45.6%", and
         // values outside the range give 0% or 100%.
         var percent = Math.Clamp(NowProgram.Progress, 0d, 1d) * 100d;
-        builder.AddAttribute(49, "style", $"width:{percent:0.#}%");
+        builder.AddAttribute(49, "style", FormattableString.Invariant($"width:{percent:0.#}%"));
         builder.CloseElement();
         builder.CloseElement();
 

@@ -134,7 +134,7 @@ public class ChannelScheduleDialog : ComponentBase
                         builder.AddAttribute(49, "class", "epg-progress");
                         builder.AddAttribute(50, "aria-hidden", "true");
                         builder.OpenElement(51, "span");
-                        builder.AddAttribute(52, "style", $"width:{percent:0.#}%");
+                        builder.AddAttribute(52, "style", FormattableString.Invariant($"width:{percent:0.#}%"));
                         builder.CloseElement();
                         builder.CloseElement();
                     }

@@ -594,7 +594,7 @@ public class ContentDetail : ComponentBase, IAsyncDisposable
                     builder.OpenElement(251, "span");
                     // The value is clamped so stored progress outside 0..1 keeps the bar within
                     // its track. The format keeps one decimal, so 0.4567 gives "width:45.7%".
-                    builder.AddAttribute(252, "style", "width:" + $"{Math.Clamp(barValue, 0d, 1d) * 100d:0.#}%");
+                    builder.AddAttribute(252, "style", FormattableString.Invariant($"width:{Math.Clamp(barValue, 0d, 1d) * 100d:0.#}%"));
                     builder.CloseElement();
                     builder.CloseElement();
                 }
