@@ -773,7 +773,7 @@ public class CatalogBrowser : ComponentBase, IAsyncDisposable
         // The index is clamped because the hero list can change between renders while _heroIndex
         // keeps its old value, e.g. from 5 personal picks to a shorter top-rated list.
         var hero = heroes[Math.Min(_heroIndex, heroes.Count - 1)];
-        var image = hero.BackdropUrl ?? hero.PosterUrl;
+        var image = string.IsNullOrWhiteSpace(hero.BackdropUrl) ? hero.PosterUrl : hero.BackdropUrl;
 
         builder.OpenRegion(sequence);
         builder.OpenElement(0, "section");

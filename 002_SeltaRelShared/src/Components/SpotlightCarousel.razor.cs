@@ -99,7 +99,7 @@ public class SpotlightCarousel : ComponentBase, IDisposable
                 builder.OpenComponent<CachedImage>(20);
                 // Uses the backdrop, or the poster when no backdrop is set. SpotlightImageClass
                 // picks the matching crop style.
-                builder.AddComponentParameter(21, "Src", item.BackdropUrl ?? item.PosterUrl);
+                builder.AddComponentParameter(21, "Src", string.IsNullOrWhiteSpace(item.BackdropUrl) ? item.PosterUrl : item.BackdropUrl);
                 builder.AddComponentParameter(22, "Alt", "");
                 builder.AddComponentParameter(23, "FallbackText", item.Initial);
                 builder.AddComponentParameter(24, "Class", SpotlightImageClass(item));

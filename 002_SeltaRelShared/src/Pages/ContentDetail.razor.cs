@@ -211,7 +211,7 @@ public class ContentDetail : ComponentBase, IAsyncDisposable
         builder.AddAttribute(18, "class", "detail-hero");
 
         builder.OpenComponent<CachedImage>(19);
-        builder.AddComponentParameter(20, "Src", _item.BackdropUrl ?? _item.PosterUrl);
+        builder.AddComponentParameter(20, "Src", string.IsNullOrWhiteSpace(_item.BackdropUrl) ? _item.PosterUrl : _item.BackdropUrl);
         builder.AddComponentParameter(21, "Alt", _item.Title);
         builder.AddComponentParameter(22, "FallbackText", _item.Initial);
         builder.AddComponentParameter(23, "Class", "detail-hero__backdrop");

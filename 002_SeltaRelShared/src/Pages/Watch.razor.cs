@@ -239,7 +239,7 @@ public class Watch : ComponentBase, IAsyncDisposable
             builder.AddComponentParameter(74, "IsLive", IsLive);
             builder.AddComponentParameter(75, "NativeEligible", NeedsNativePlayback(_item));
             builder.AddComponentParameter(76, "ResolveNativeChannel", new Func<string, CancellationToken, Task<string?>>(ResolveNativeChannelAsync));
-            builder.AddComponentParameter(77, "PosterUrl", _item.BackdropUrl ?? _item.PosterUrl);
+            builder.AddComponentParameter(77, "PosterUrl", string.IsNullOrWhiteSpace(_item.BackdropUrl) ? _item.PosterUrl : _item.BackdropUrl);
             builder.AddComponentParameter(78, "StartPosition", _startPosition);
             builder.AddComponentParameter(79, "Autoplay", true);
             builder.AddComponentParameter(80, "NowPlaying", _nowPlaying);
