@@ -149,7 +149,15 @@ public class Activity : ComponentBase, IDisposable
 
     private async Task MarkReadAsync(string id)
     {
-        await Workspace.MarkNotificationReadAsync(id);
+        try
+        {
+            await Workspace.MarkNotificationReadAsync(id);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            _error = "Comprueba tu conexión e inténtalo de nuevo.";
+            return;
+        }
         // The list is reloaded from the service rather than patched locally. That happens only
         // after the mark call completes.
         await ReloadAsync();
