@@ -178,6 +178,10 @@ public partial class MyList : ComponentBase, IDisposable
             _confirmClearHistory = false;
             Toasts.Success("Historial de reproducción vaciado.");
         }
+        catch (Exception error) when (error is not OperationCanceledException)
+        {
+            Toasts.Error($"No se pudo vaciar el historial: {error.Message}");
+        }
         finally
         {
             _busy = false;
@@ -197,6 +201,10 @@ public partial class MyList : ComponentBase, IDisposable
             await Favorites.ClearAsync(_cts.Token);
             _confirmClearFavorites = false;
             Toasts.Success("Favoritos eliminados.");
+        }
+        catch (Exception error) when (error is not OperationCanceledException)
+        {
+            Toasts.Error($"No se pudieron eliminar los favoritos: {error.Message}");
         }
         finally
         {
