@@ -749,6 +749,9 @@ public class SportsMatch : ComponentBase, IDisposable
         if (string.Equals(_loadedKey, key, StringComparison.Ordinal))
             return;
         _loadedKey = key;
+        _liveCts?.Cancel();
+        _liveCts?.Dispose();
+        _liveCts = null;
         _loading = true;
         await LoadAsync();
     }
@@ -870,7 +873,7 @@ public class SportsMatch : ComponentBase, IDisposable
                     // Schedule lookup with the page's Id and query values. A null result leaves
                     // the current _match in place.
                     var refreshed = await FindAsync();
-                    if (refreshed != null)
+                    if (refreshed != null && !ct.IsCancellationRequested)
                     {
                         _match = refreshed;
                         await InvokeAsync(StateHasChanged);
@@ -884,7 +887,7 @@ public class SportsMatch : ComponentBase, IDisposable
                 // Detail is requested for the match passed in when the loop started, not for the
                 // refreshed _match.
                 var detail = await SportsFeed.GetMatchDetailAsync(match, ct);
-                if (detail != null)
+                if (detail != null && !ct.IsCancellationRequested)
                 {
                     _detail = detail;
                     await InvokeAsync(StateHasChanged);
