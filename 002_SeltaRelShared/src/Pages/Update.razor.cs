@@ -270,6 +270,7 @@ namespace SeltaRel.Shared.Pages;
                         {
                             _autoStarted = true;
                             await DownloadAsync();
+                            StateHasChanged();
                         }
                     }
 
