@@ -25,6 +25,17 @@ public class WatchPlayerTests
     }
 
     [Fact]
+    public async Task SessionCheckFailure_ShowsTheErrorPanel()
+    {
+        await using var server = await SyncStandIn.StartAsync();
+        await using var ctx = await Ui.SignedInAsync(server);
+        // The account server stops answering, so the profile-session check before playback fails.
+        ctx.Get<SyncApiClient>().ConfigureBaseUrl($"http://127.0.0.1:{LoopbackServer.FreePort()}/");
+        var cut = ctx.Open("/watch/live/c1");
+        cut.Find(".watch-error", "No se pudo iniciar la reproducción");
+    }
+
+    [Fact]
     public async Task EndOfEpisode_OffersTheNextOne()
     {
         await using var ctx = await Ui.DemoAsync();

@@ -49,6 +49,12 @@ public class Watch : ComponentBase, IAsyncDisposable
     private string? _errorDetails;
     private string? _errorCode;
     private string? _loadedKey;
+    /// <summary>
+    /// The most recently queued load; each new load waits for it so loads never overlap.
+    /// </summary>
+    private Task _pendingLoad = Task.CompletedTask;
+    /// <summary>Numbers the queued loads; a queued load that is no longer the latest is skipped.</summary>
+    private int _loadVersion;
     private bool _loading = true;
     private bool _retrying;
     private bool _closing;
@@ -452,7 +458,26 @@ public class Watch : ComponentBase, IAsyncDisposable
         _loading = true;
         // Not awaited. LoadAsync catches its own failures and calls StateHasChanged when done,
         // while _loading keeps the loading view up meanwhile.
-        _ = LoadAsync(id);
+        _pendingLoad = LoadAfterAsync(_pendingLoad, ++_loadVersion, id);
+    }
+
+    private async Task LoadAfterAsync(Task previous, int version, string id)
+    {
+        try
+        {
+            await previous;
+        }
+        catch (Exception)
+        {
+        }
+
+        // Only the latest queued load runs, and none once DisposeAsync has cancelled _cts.
+        if (version != _loadVersion || _cts.IsCancellationRequested)
+        {
+            return;
+        }
+
+        await LoadAsync(id);
     }
 
     private async Task LoadAsync(string id)
@@ -503,6 +528,10 @@ public class Watch : ComponentBase, IAsyncDisposable
                 var info = ClientErrorInfo.FromException(error);
                 _error = info.Message;
                 _errorCode = info.ShowCode ? info.CodeLine : null;
+                if (!_cts.IsCancellationRequested)
+                {
+                    await InvokeAsync(StateHasChanged);
+                }
                 return;
             }
             catch (Exception error) when (error is not OperationCanceledException)
@@ -515,6 +544,10 @@ public class Watch : ComponentBase, IAsyncDisposable
                     ? "No se pudo validar la conexión con el servidor. Inténtalo de nuevo."
                     : info.Message;
                 _errorCode = info.ShowCode ? info.CodeLine : null;
+                if (!_cts.IsCancellationRequested)
+                {
+                    await InvokeAsync(StateHasChanged);
+                }
                 return;
             }
         }
@@ -1573,7 +1606,8 @@ public class Watch : ComponentBase, IAsyncDisposable
             // LoadAsync does not set the key, so after a retry the next parameter set reloads
             // again even with an unchanged route.
             _loadedKey = null;
-            await LoadAsync(id);
+            _pendingLoad = LoadAfterAsync(_pendingLoad, ++_loadVersion, id);
+            await _pendingLoad;
         }
         finally
         {
