@@ -466,6 +466,10 @@ public sealed class AccountSessionService
         {
             _logger.LogDebug("El servicio de cuentas pidió esperar; se conserva el estado local");
         }
+        catch (SyncApiException exception)
+        {
+            _logger.LogWarning("El servicio de cuentas no respondió correctamente; se conserva el estado local ({Status})", exception.StatusCode);
+        }
         catch (HttpRequestException)
         {
         }
