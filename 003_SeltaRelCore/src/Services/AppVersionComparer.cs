@@ -41,12 +41,17 @@ public static class AppVersionComparer
             }
             else if (digits.Length > 0)
             {
-                parts.Add(int.Parse(digits));
+                if (!int.TryParse(digits, out var value)) return null;
+                parts.Add(value);
                 digits = string.Empty;
             }
             if (parts.Count >= 4) break;
         }
-        if (digits.Length > 0 && parts.Count < 4) parts.Add(int.Parse(digits));
+        if (digits.Length > 0 && parts.Count < 4)
+        {
+            if (!int.TryParse(digits, out var last)) return null;
+            parts.Add(last);
+        }
 
         return parts.Count == 0 ? null : [.. parts];
     }
