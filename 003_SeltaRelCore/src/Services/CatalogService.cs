@@ -48,6 +48,7 @@ public sealed class CatalogService
     private DateTimeOffset _vodVersionAt = DateTimeOffset.MinValue;
     private IReadOnlyList<CatalogSection> _vodSections = [];
     private DateTimeOffset _vodSectionsAt = DateTimeOffset.MinValue;
+    private long _vodSectionsVersion = -1;
     private IReadOnlyList<VodCategoryInfo> _vodCategories = [];
     private DateTimeOffset _vodCategoriesAt = DateTimeOffset.MinValue;
     private IReadOnlyList<CatalogSection> _providerGenreSections = [];
@@ -2238,7 +2239,7 @@ public sealed class CatalogService
             {
                 // Cached sections count only while the recorded VOD version still equals the
                 // requested one and are younger than 15 minutes. A new version forces a download.
-                if (_vodSections.Count > 0 && _vodVersion == version && DateTimeOffset.UtcNow - _vodSectionsAt < TimeSpan.FromMinutes(15))
+                if (_vodSections.Count > 0 && _vodSectionsVersion == version && DateTimeOffset.UtcNow - _vodSectionsAt < TimeSpan.FromMinutes(15))
                 {
                     return _vodSections;
                 }
@@ -2252,7 +2253,7 @@ public sealed class CatalogService
             {
                 lock (_sync)
                 {
-                    if (_vodSections.Count > 0 && _vodVersion == version && DateTimeOffset.UtcNow - _vodSectionsAt < TimeSpan.FromMinutes(15))
+                    if (_vodSections.Count > 0 && _vodSectionsVersion == version && DateTimeOffset.UtcNow - _vodSectionsAt < TimeSpan.FromMinutes(15))
                     {
                         return _vodSections;
                     }
@@ -2268,6 +2269,7 @@ public sealed class CatalogService
                 {
                     _vodSections = fetched.Sections;
                     _vodSectionsAt = DateTimeOffset.UtcNow;
+                    _vodSectionsVersion = version;
                 }
 
                 return _vodSections.Count > 0 ? _vodSections : fetched.Sections;
