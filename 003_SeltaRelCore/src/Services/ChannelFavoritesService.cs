@@ -73,6 +73,7 @@ public sealed class ChannelFavoritesService
         try
         {
             await EnsureLoadedLockedAsync(cancellationToken);
+            profileId = _loadedProfileId ?? _profiles.ActiveProfile.Id;
             // Matching ignores case, and the id keeps the casing it had when first added.
             var index = _ids.FindIndex(id => id.Equals(channelId, StringComparison.OrdinalIgnoreCase));
             favorite = index < 0;
@@ -106,6 +107,7 @@ public sealed class ChannelFavoritesService
         try
         {
             await EnsureLoadedLockedAsync(cancellationToken);
+            profileId = _loadedProfileId ?? _profiles.ActiveProfile.Id;
             _ids.Clear();
             await PersistLockedAsync(cancellationToken);
         }
@@ -152,8 +154,9 @@ public sealed class ChannelFavoritesService
     private static string MarkerKey(string profileId) => "seltarel.channelsFavoritesPublished." + profileId;
 
     /// <summary>
-    /// Must be called under the gate. _loadedProfileId is set before reading, so a missing or
-    /// unreadable file leaves an empty list that is not re-read on every call.
+    /// Must be called under the gate. _loadedProfileId is set once the file is read, so a missing or
+    /// unparsable file leaves an empty list that is not re-read on every call, while a failed read
+    /// is retried.
     /// </summary>
     private async Task EnsureLoadedLockedAsync(CancellationToken cancellationToken)
     {
@@ -163,7 +166,7 @@ public sealed class ChannelFavoritesService
             return;
         }
         _ids.Clear();
-        _loadedProfileId = profileId;
+        _loadedProfileId = null;
         try
         {
             var json = await _files.ReadTextAsync(StorageArea.Data, FilePath(profileId), cancellationToken);
@@ -176,9 +179,15 @@ public sealed class ChannelFavoritesService
                     _ids.AddRange(loaded.Where(id => !string.IsNullOrWhiteSpace(id)));
                 }
             }
+            _loadedProfileId = profileId;
         }
         catch (Exception exception) when (exception is not OperationCanceledException)
         {
+            // Unparsable content counts as an empty list, which the next save replaces.
+            if (exception is JsonException)
+            {
+                _loadedProfileId = profileId;
+            }
             _logger.LogWarning(exception, "No se pudo cargar la lista de canales favoritos");
         }
     }
@@ -187,6 +196,11 @@ public sealed class ChannelFavoritesService
 
     private async Task PersistLockedAsync(CancellationToken cancellationToken)
     {
+        // A list that failed to load is never written, so the file on disk is kept.
+        if (_loadedProfileId is null)
+        {
+            return;
+        }
         var profileId = _loadedProfileId ?? _profiles.ActiveProfile.Id;
         try
         {

@@ -86,6 +86,7 @@ public sealed class ChannelNumberingService
         try
         {
             await EnsureLoadedLockedAsync(cancellationToken);
+            profileId = _loadedProfileId ?? _profiles.ActiveProfile.Id;
             if (normalized is null)
             {
                 _numbers.Remove(channelId);
@@ -120,6 +121,7 @@ public sealed class ChannelNumberingService
         try
         {
             await EnsureLoadedLockedAsync(cancellationToken);
+            profileId = _loadedProfileId ?? _profiles.ActiveProfile.Id;
             _numbers.Clear();
             await PersistLockedAsync(profileId, cancellationToken);
         }
@@ -193,7 +195,7 @@ public sealed class ChannelNumberingService
     private void OnProfileChanged() => Changed?.Invoke();
 
     /// <summary>
-    /// profileId comes from the caller, which reads it before taking the gate.
+    /// profileId comes from the caller, which reads it under the gate once the list is loaded.
     /// </summary>
     private async Task PersistLockedAsync(string profileId, CancellationToken cancellationToken)
     {
