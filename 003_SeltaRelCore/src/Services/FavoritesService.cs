@@ -139,12 +139,13 @@ public sealed class FavoritesService
     {
         if (!IsAllowed(item))
             return false;
-        var owningProfileId = _loadedProfileId ?? ActiveProfileId;
+        string owningProfileId;
         await _gate.WaitAsync(cancellationToken);
         bool favorite;
         try
         {
             await EnsureLoadedLockedAsync(cancellationToken);
+            owningProfileId = _loadedProfileId ?? ActiveProfileId;
             var index = _items.FindIndex(candidate =>
                 candidate.Id.Equals(item.Id, StringComparison.OrdinalIgnoreCase));
             favorite = index < 0;
@@ -211,11 +212,12 @@ public sealed class FavoritesService
 
     public async Task ClearAsync(CancellationToken cancellationToken = default)
     {
-        var owningProfileId = _loadedProfileId ?? ActiveProfileId;
+        string owningProfileId;
         await _gate.WaitAsync(cancellationToken);
         try
         {
             await EnsureLoadedLockedAsync(cancellationToken);
+            owningProfileId = _loadedProfileId ?? ActiveProfileId;
             _items.Clear();
             // Tombstones are cleared too, and a single "all" delete replaces the per-item
             // removals.
