@@ -60,6 +60,23 @@ public static class HistoryTombstone
 
     private static string ItemsPathFor(string profileId) => ProfileStoragePaths.State(profileId, "history-removed.txt");
 
+    private static Dictionary<string, DateTimeOffset> ParseItems(string text)
+    {
+        var result = new Dictionary<string, DateTimeOffset>(StringComparer.OrdinalIgnoreCase);
+        foreach (var line in text.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        {
+            var tab = line.IndexOf('\t');
+            // A line needs a non-empty id, a tab, then a parsable time, and anything else is
+            // skipped. When an id repeats, its last line wins.
+            if (tab > 0 && DateTimeOffset.TryParse(line[(tab + 1)..], CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var when))
+            {
+                result[line[..tab]] = when;
+            }
+        }
+
+        return result;
+    }
+
     /// <summary>Ids the owner deliberately removed, keyed by id, most recent removal winning.</summary>
     public static async Task<Dictionary<string, DateTimeOffset>> ReadItemsAsync(IFileStore files, string profileId, CancellationToken ct = default)
     {
@@ -68,16 +85,7 @@ public static class HistoryTombstone
         try
         {
             var text = await files.ReadTextAsync(StorageArea.Data, ItemsPathFor(profileId), ct) ?? string.Empty;
-            foreach (var line in text.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
-            {
-                var tab = line.IndexOf('\t');
-                // A line needs a non-empty id, a tab, then a parsable time, and anything else is
-                // skipped. When an id repeats, its last line wins.
-                if (tab > 0 && DateTimeOffset.TryParse(line[(tab + 1)..], CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var when))
-                {
-                    result[line[..tab]] = when;
-                }
-            }
+            result = ParseItems(text);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
@@ -94,7 +102,7 @@ public static class HistoryTombstone
     {
         try
         {
-            var current = await ReadItemsAsync(files, profileId, ct);
+            var current = ParseItems(await files.ReadTextAsync(StorageArea.Data, ItemsPathFor(profileId), ct) ?? string.Empty);
             foreach (var id in ids.Where(id => !string.IsNullOrWhiteSpace(id)))
             {
                 // An older removal time never replaces a newer one for the same id.
