@@ -175,9 +175,9 @@ public sealed class ImageCacheService
         }
         catch (OperationCanceledException)
         {
-            // Cancellation returns null without recording a failure, so the next request retries
-            // at once.
-            return null;
+            // The load never uses a caller token, so cancellation here is a client timeout; it is
+            // recorded as a failure so later requests wait for the retry delay.
+            return MarkFailed(key);
         }
         catch (Exception ex)
         {
