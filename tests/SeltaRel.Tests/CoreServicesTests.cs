@@ -65,6 +65,16 @@ public class CoreServicesTests
         Assert.Null(provider.GetService<HttpClient>());
     }
 
+    // ---------- Sports and kids rules of the catalogue ----------
+
+    [Fact]
+    public void KidsPolicy_TvY7IsForSevenAndUp()
+    {
+        var show = new MediaItem { Id = "k1", Title = "Dibujos", Kind = ContentKind.Series, Rating = "TV-Y7" };
+        Assert.False(KidsContentPolicy.IsAllowed(show, 3));
+        Assert.True(KidsContentPolicy.IsAllowed(show, 7));
+    }
+
     // ---------- SportsTeamFavoritesService ----------
 
     [Fact]

@@ -27,7 +27,7 @@ public static class KidsContentPolicy
         var value = rating.Trim().ToUpperInvariant().Replace(" ", string.Empty);
         return value switch
         {
-            "ATP" or "AA" or "TP" or "TV-Y" or "TV-G" or "APTO" or "TV-Y7"
+            "ATP" or "AA" or "TP" or "TV-Y" or "TV-G" or "APTO"
                 or "TODOS" or "TODOPUBLICO" or "TODOPÚBLICO" or "G" => 0,
             "PG" or "TV-PG" => 8,
             "PG-13" or "TV-14" => 13,
@@ -37,7 +37,7 @@ public static class KidsContentPolicy
             "14+" or "14" => 14,
             "13+" or "13" => 13,
             "12+" or "12" => 12,
-            "7+" or "6+" or "6" or "7" => 7,
+            "7+" or "6+" or "6" or "7" or "TV-Y7" => 7,
             "3+" or "3" => 3,
             _ => ParseNumeric(value)
         };
