@@ -345,6 +345,8 @@ public sealed class ProfileSessionClient : IAsyncDisposable
             if (response.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.NotFound
                 or HttpStatusCode.Conflict)
             {
+                // A session replaced meanwhile is not the one the server rejected.
+                if (!ReferenceEquals(Current, state)) return false;
                 _lastConfirmedAt = DateTimeOffset.MinValue;
                 // Stopped before awaiting the body so no further ticks fire against a dead
                 // session.
@@ -352,6 +354,7 @@ public sealed class ProfileSessionClient : IAsyncDisposable
                 _heartbeat = null;
                 var localProfileId = _activeLocalProfileId;
                 var conflict = await ReadConflictAsync(response, CancellationToken.None);
+                if (!ReferenceEquals(Current, state)) return false;
                 Current = null;
                 _activeLocalProfileId = null;
                 if (localProfileId is not null) _store.Remove(Key(localProfileId));
