@@ -329,9 +329,9 @@ public sealed class RecommendationService
         foreach (var item in ordered)
         {
             if (picked.Count >= limit) break;
-            // The series is recorded before the category and platform caps are checked, so a
-            // series whose first item is rejected by a cap gets no item from this pass.
-            if (!string.IsNullOrWhiteSpace(item.SeriesId) && !usedSeries.Add(item.SeriesId)) continue;
+            // The series is recorded only once one of its items passes the category and platform
+            // caps, so a series rejected by a cap stays available for later items.
+            if (!string.IsNullOrWhiteSpace(item.SeriesId) && usedSeries.Contains(item.SeriesId)) continue;
             var category = item.CategoryName ?? item.Kind.ToString();
             if (categoryCounts.GetValueOrDefault(category) >= maxPerCategory) continue;
             // Despite the variable name, this cap counts platforms (the first entry of
@@ -339,6 +339,7 @@ public sealed class RecommendationService
             var genre = PlatformOf(item);
             if (genre is not null && genreCounts.GetValueOrDefault(genre) >= maxPerGenre) continue;
             picked.Add(item);
+            if (!string.IsNullOrWhiteSpace(item.SeriesId)) usedSeries.Add(item.SeriesId);
             categoryCounts[category] = categoryCounts.GetValueOrDefault(category) + 1;
             if (genre is not null) genreCounts[genre] = genreCounts.GetValueOrDefault(genre) + 1;
         }
