@@ -84,7 +84,7 @@ public static partial class SportsChannelNames
     [GeneratedRegex(@"\b(HD|SD|FHD|4K)\s*$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex Quality();
     [GeneratedRegex(@"^\s*[A-Z]{2,3}\s*\|\s*", RegexOptions.CultureInvariant)] private static partial Regex CodePrefix();
-    [GeneratedRegex(@"^\s*EVENTS?\s*\d*\s*:?\s*", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)] private static partial Regex EventPrefix();
+    [GeneratedRegex(@"^\s*EVENTS?(?!\p{L})\s*\d*\s*:?\s*", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)] private static partial Regex EventPrefix();
     [GeneratedRegex(@"^\s*(Spain|Espa(?:n|ñ)a|Mexico|M(?:e|é)xico|Argentina|Chile|Colombia|Peru|Per(?:u|ú)|Uruguay|Brazil|Brasil|Portugal|USA|Canada|Latam|Latino)\s*:\s*", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex CountryPrefix();
     [GeneratedRegex(@"\s*[-–]\s*(LAT|LATAM|GUAT|GT|COL|MEX|ARG|CHI|PER|URU|ESP|USA|CAN)\s*$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)] private static partial Regex RegionSuffix();
