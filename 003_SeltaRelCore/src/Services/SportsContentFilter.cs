@@ -87,9 +87,10 @@ public static class SportsContentFilter
 
         // Phrases are searched in the normalised text, so "Fórmula-1" and "FORMULA  1" both match
         // "formula 1".
+        string padded = " " + normalized + " ";
         foreach (string phrase in Phrases)
         {
-            if (normalized.Contains(phrase, StringComparison.Ordinal))
+            if (padded.Contains(" " + phrase + " ", StringComparison.Ordinal))
             {
                 return true;
             }
