@@ -68,6 +68,17 @@ public class CoreServicesTests
     // ---------- Sports and kids rules of the catalogue ----------
 
     [Fact]
+    public void SportsRecognition_MatchesWholeWordsAndTheirLongerForms()
+    {
+        var channel = new LiveChannel(new MediaItem { Id = "c1", Title = "Canal 7", Kind = ContentKind.Channel }, []);
+        Assert.True(SportsEventMatcher.IsSports(channel, new EpgProgram("NCAA Football: Alabama vs Auburn", null, null)));
+        var sportsChannel = new LiveChannel(new MediaItem { Id = "c2", Title = "Fox Sports", Kind = ContentKind.Channel }, []);
+        Assert.True(SportsEventMatcher.IsSports(sportsChannel, new EpgProgram("América vs Chivas", null, null)));
+        Assert.False(SportsContentFilter.IsSportsItem(new MediaItem { Id = "s1", Title = "La serie animada", Kind = ContentKind.Series }));
+        Assert.True(SportsContentFilter.IsSportsSection("Serie A en vivo"));
+    }
+
+    [Fact]
     public void KidsPolicy_TvY7IsForSevenAndUp()
     {
         var show = new MediaItem { Id = "k1", Title = "Dibujos", Kind = ContentKind.Series, Rating = "TV-Y7" };

@@ -15,17 +15,17 @@ public static class SportsEventMatcher
 {
     private static readonly string[] Keywords =
     {
-        "deporte", "deportes", "deportiv", "sport",
+        "deporte", "deportes", "deportiv", "deportivo", "deportiva", "deportivos", "deportivas", "sport", "sports",
         "fútbol", "futbol", "soccer",
         "nba", "nfl", "mlb", "nhl", "wnba",
         "béisbol", "beisbol", "baseball",
-        "baloncesto", "basket", "basquet",
+        "baloncesto", "basket", "basketball", "basquet",
         "fútbol americano", "football",
         "tenis", "tennis", "golf",
         "ufc", "mma", "boxeo",
         "lucha libre", "wwe", "aew",
         "motor", "motogp", "f1", "fórmula 1", "formula 1", "gran premio", "grand prix",
-        "champions", "mundial", "olimp", "hockey",
+        "champions", "mundial", "olimp", "olimpiada", "olimpiadas", "olímpico", "olímpicos", "olimpico", "olimpicos", "hockey",
     };
 
     private static readonly string[] JunkTitles =
@@ -104,9 +104,10 @@ public static class SportsEventMatcher
         && Regex.IsMatch(title, @"(?<![\p{L}])(upcoming|tba|tbd|to be announced|coming soon)(?![\p{L}])", RegexOptions.IgnoreCase);
 
     /// <summary>
-    /// Junk and show titles match as case-insensitive substrings anywhere in the title.
+    /// Junk titles match case-insensitively with no letter directly before or after; show titles
+    /// match as case-insensitive substrings anywhere in the title.
     /// </summary>
-    private static bool IsJunk(string title) => JunkTitles.Any(t => title.Contains(t, StringComparison.OrdinalIgnoreCase));
+    private static bool IsJunk(string title) => JunkTitles.Any(t => Regex.IsMatch(title, @"(?<![\p{L}])" + Regex.Escape(t) + @"(?![\p{L}])", RegexOptions.IgnoreCase));
     private static bool IsShow(string title) => ShowTitles.Any(t => title.Contains(t, StringComparison.OrdinalIgnoreCase));
 
     /// <summary>True when <paramref name="value"/> names a sport, on a word boundary (not a substring).</summary>
