@@ -343,7 +343,7 @@ public static class SportsPoster
     /// h - " or "8.30 | ".
     /// </summary>
     private static readonly Regex LeadingTime = new(
-        @"^\s*\d{1,2}[:.]\d{2}\s*(h|hrs|hs)?\s*[-–|·:]?\s*",
+        @"^\s*\d{1,2}[:.]\d{2}\s*(hrs|hs|h)?\s*[-–|·:]?\s*",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
     /// <summary>
     /// Matches a two-number date header with an optional clock, am/pm and "CDMX" tag, e.g. "12/05
