@@ -41,7 +41,9 @@ public static class StreamLinkLifetime
     /// devuelve un valor por defecto silencioso: el llamador decide cómo
     /// degradar cuando no hay dato.
     /// </summary>
-    public static TimeSpan? TryGetLifetime(string? url)
+    public static TimeSpan? TryGetLifetime(string? url) => TryGetLifetimeAt(url, DateTimeOffset.UtcNow);
+
+    private static TimeSpan? TryGetLifetimeAt(string? url, DateTimeOffset reference)
     {
         if (string.IsNullOrWhiteSpace(url) ||
             !Uri.TryCreate(url, UriKind.Absolute, out var uri) ||
@@ -76,7 +78,7 @@ public static class StreamLinkLifetime
 
         // The signed form is only consulted when no validminutes parameter is present.
         return TryGetSignedExpiry(uri, out var expiresAt)
-            ? SignedExpiryLifetime(expiresAt)
+            ? SignedExpiryLifetime(expiresAt, reference)
             : null;
     }
 
@@ -126,14 +128,14 @@ public static class StreamLinkLifetime
 
     /// <summary>
     /// Convierte un vencimiento firmado absoluto en una vigencia relativa al
-    /// reloj del dispositivo: positiva mientras el enlace siga vigente,
+    /// instante de referencia: positiva mientras el enlace siga vigente,
     /// mínima (1 s) si ya caducó y <c>null</c> si supera las 24 h.
     /// </summary>
-    private static TimeSpan? SignedExpiryLifetime(DateTimeOffset expiresAt)
+    private static TimeSpan? SignedExpiryLifetime(DateTimeOffset expiresAt, DateTimeOffset reference)
     {
-        // This is measured against the device clock at call time, so repeated calls on the same
-        // link give shrinking values.
-        var remaining = expiresAt - DateTimeOffset.UtcNow;
+        // This is measured against the given reference instant, so later reference instants on the
+        // same link give shrinking values.
+        var remaining = expiresAt - reference;
         if (remaining <= TimeSpan.Zero)
         {
             // An expired link yields a tiny lifetime rather than null, so the delay math still
@@ -153,9 +155,11 @@ public static class StreamLinkLifetime
     /// <c>null</c> cuando <see cref="TryGetLifetime"/> no puede determinar la
     /// vida útil o el límite no es positivo.
     /// </summary>
-    public static TimeSpan? GetRefreshDelay(string? url)
+    public static TimeSpan? GetRefreshDelay(string? url) => GetRefreshDelayAt(url, DateTimeOffset.UtcNow);
+
+    private static TimeSpan? GetRefreshDelayAt(string? url, DateTimeOffset reference)
     {
-        if (TryGetLifetime(url) is not { } lifetime)
+        if (TryGetLifetimeAt(url, reference) is not { } lifetime)
         {
             return null;
         }
@@ -188,7 +192,7 @@ public static class StreamLinkLifetime
     /// </summary>
     public static TimeSpan? GetRemainingDelay(string? url, DateTimeOffset loadedAt, DateTimeOffset? now = null)
     {
-        if (GetRefreshDelay(url) is not { } delay)
+        if (GetRefreshDelayAt(url, loadedAt) is not { } delay)
         {
             return null;
         }
@@ -205,7 +209,7 @@ public static class StreamLinkLifetime
     public static bool ShouldRenew(string? url, DateTimeOffset loadedAt, DateTimeOffset? now = null)
     {
         // With no lifetime data the link is renewed now rather than waited on.
-        if (GetRefreshDelay(url) is not { } refreshDelay)
+        if (GetRefreshDelayAt(url, loadedAt) is not { } refreshDelay)
         {
             return true;
         }
