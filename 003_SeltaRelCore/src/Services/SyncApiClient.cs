@@ -319,7 +319,7 @@ public sealed class SyncApiClient : IDisposable
         // This call sits outside the try, so its exceptions propagate instead of becoming
         // NetworkError.
         var deviceId = await GetDeviceIdAsync(ct);
-        using var request = new HttpRequestMessage(HttpMethod.Post, new Uri(baseUri, "api/auth/refresh"))
+        using var request = new HttpRequestMessage(HttpMethod.Post, new Uri(baseUri.AbsoluteUri.TrimEnd('/') + "/api/auth/refresh"))
         {
             Content = JsonContent.Create(new { refreshToken, deviceId })
         };
@@ -365,7 +365,7 @@ public sealed class SyncApiClient : IDisposable
                 "service_unavailable",
                 "El servicio de cuentas no está configurado.");
 
-        using var request = new HttpRequestMessage(HttpMethod.Post, new Uri(baseUri, "api/auth/login"))
+        using var request = new HttpRequestMessage(HttpMethod.Post, new Uri(baseUri.AbsoluteUri.TrimEnd('/') + "/api/auth/login"))
         {
             Content = JsonContent.Create(new { deviceId, deviceName, platform, username, password })
         };
@@ -387,7 +387,7 @@ public sealed class SyncApiClient : IDisposable
         if (!Uri.TryCreate(_store.Get(BaseUrlKey), UriKind.Absolute, out var baseUri))
             throw new SyncApiException(System.Net.HttpStatusCode.ServiceUnavailable, "service_unavailable", "El servicio de cuentas no está configurado.");
         var deviceId = await GetDeviceIdAsync(ct);
-        using var request = new HttpRequestMessage(HttpMethod.Post, new Uri(baseUri, "api/auth/device/start"))
+        using var request = new HttpRequestMessage(HttpMethod.Post, new Uri(baseUri.AbsoluteUri.TrimEnd('/') + "/api/auth/device/start"))
         {
             Content = JsonContent.Create(new { deviceId, deviceName, platform })
         };
@@ -402,7 +402,7 @@ public sealed class SyncApiClient : IDisposable
     {
         if (!Uri.TryCreate(_store.Get(BaseUrlKey), UriKind.Absolute, out var baseUri))
             throw new SyncApiException(System.Net.HttpStatusCode.ServiceUnavailable, "service_unavailable", "El servicio de cuentas no está configurado.");
-        using var request = new HttpRequestMessage(HttpMethod.Get, new Uri(baseUri, "api/auth/device/poll?deviceCode=" + Uri.EscapeDataString(deviceCode)));
+        using var request = new HttpRequestMessage(HttpMethod.Get, new Uri(baseUri.AbsoluteUri.TrimEnd('/') + "/api/auth/device/poll?deviceCode=" + Uri.EscapeDataString(deviceCode)));
         using var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct);
         // 202 means the user has not approved yet. The client then waits the 2-second default
         // interval.
@@ -439,7 +439,7 @@ public sealed class SyncApiClient : IDisposable
         if (!Uri.TryCreate(_store.Get(BaseUrlKey), UriKind.Absolute, out var baseUri) || string.IsNullOrWhiteSpace(deviceCode)) return;
         try
         {
-            using var request = new HttpRequestMessage(HttpMethod.Post, new Uri(baseUri, "api/auth/device/cancel"))
+            using var request = new HttpRequestMessage(HttpMethod.Post, new Uri(baseUri.AbsoluteUri.TrimEnd('/') + "/api/auth/device/cancel"))
             {
                 Content = JsonContent.Create(new { deviceCode })
             };
@@ -608,11 +608,11 @@ public sealed class SyncApiClient : IDisposable
                 message = errorValue.GetString() ?? message;
             if (root.TryGetProperty("code", out var codeValue) && codeValue.ValueKind == JsonValueKind.String)
                 code = codeValue.GetString();
-            if (root.TryGetProperty("limit", out var limitValue) && limitValue.TryGetInt32(out var limitInt))
+            if (root.TryGetProperty("limit", out var limitValue) && limitValue.ValueKind == JsonValueKind.Number && limitValue.TryGetInt32(out var limitInt))
                 limit = limitInt;
-            if (root.TryGetProperty("active", out var activeValue) && activeValue.TryGetInt32(out var activeInt))
+            if (root.TryGetProperty("active", out var activeValue) && activeValue.ValueKind == JsonValueKind.Number && activeValue.TryGetInt32(out var activeInt))
                 active = activeInt;
-            if (root.TryGetProperty("retryAfterSeconds", out var retryValue) && retryValue.TryGetInt32(out var retryInt))
+            if (root.TryGetProperty("retryAfterSeconds", out var retryValue) && retryValue.ValueKind == JsonValueKind.Number && retryValue.TryGetInt32(out var retryInt))
                 retryAfterSeconds = retryInt;
             // expiresAt is taken only from a string that parses as a date-time offset.
             if (root.TryGetProperty("expiresAt", out var expiresValue) && expiresValue.ValueKind == JsonValueKind.String
@@ -636,9 +636,9 @@ public sealed class SyncApiClient : IDisposable
             return false;
         try
         {
-            // The health check uses no token and no refresh, and resolves "health" against the
-            // stored base URL.
-            using var response = await _http.GetAsync(new Uri(baseUri, "health"), ct);
+            // The health check uses no token and no refresh, and appends "health" to the stored
+            // base URL.
+            using var response = await _http.GetAsync(new Uri(baseUri.AbsoluteUri.TrimEnd('/') + "/health"), ct);
             return response.IsSuccessStatusCode;
         }
         catch (HttpRequestException)
