@@ -425,8 +425,9 @@ public sealed class SyncCoordinator
             var localModified = await _files.GetLastWriteTimeAsync(StorageArea.Data, path, ct);
             if (localModified is not null && localModified.Value.ToUniversalTime() > change.UpdatedAt.ToUniversalTime().AddMinutes(2))
                 return;
-            // Settings are applied in memory before the payload is written to disk.
-            ApplyPreferencesSnapshot(change.PayloadJson);
+            // For the active profile, settings are applied in memory before the payload is written to disk.
+            if (localProfileId == _profiles.ActiveProfile.Id)
+                ApplyPreferencesSnapshot(change.PayloadJson);
             await _files.WriteTextAsync(StorageArea.Data, path, change.PayloadJson, ct);
             return;
         }
