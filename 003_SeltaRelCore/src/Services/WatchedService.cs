@@ -232,6 +232,8 @@ public sealed class WatchedService
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             _logger.LogWarning(ex, "No se pudo leer la lista de vistos");
+            // Not counted as loaded: the next access reads again and nothing is written over the file.
+            _loadedProfileId = null;
         }
     }
 
@@ -240,6 +242,8 @@ public sealed class WatchedService
         var builder = new StringBuilder();
         foreach (var (key, stamp) in _marks.OrderByDescending(pair => pair.Value))
             builder.Append(stamp.ToString(CultureInfo.InvariantCulture)).Append('\t').Append(key.Replace('\t', ' ').Replace('\n', ' ').Replace('\r', ' ')).Append('\n');
+
+        if (_loadedProfileId is null) return;
 
         // Writes to the profile that was loaded, not whatever is active now, so a profile switch
         // never receives another profile's marks.
