@@ -1,4 +1,4 @@
-// Stand-in for the MAUI BlazorWebView host on Linux. The Windows head (001_SeltaRelApp,
+// Stand-in for the MAUI BlazorWebView host on Linux. The Windows head (SeltaRel.App,
 // MauiProgram.CreateMauiApp) registers platform services, DeepLinkService, AddSeltaRelCore and the
 // scoped InteropService/ToastService, then shows SeltaRel.Shared.Routes in a BlazorWebView. This app
 // does the same in the same order, with Linux stand-ins for the platform services (the others fall
@@ -10,7 +10,7 @@ using SeltaRel.Host.Components;
 using SeltaRel.Host.Services;
 
 var builder = WebApplication.CreateBuilder(args);
-// 002's scripts and stylesheet are served as _content/SeltaRel.Shared/... from the build output in
+// SeltaRel.Shared's scripts and stylesheet are served as _content/SeltaRel.Shared/... from the build output in
 // any environment, not only in Development.
 builder.WebHost.UseStaticWebAssets();
 

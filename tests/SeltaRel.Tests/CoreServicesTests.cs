@@ -42,10 +42,10 @@ public class CoreServicesTests
         await using var provider = services.BuildServiceProvider(new ServiceProviderOptions { ValidateOnBuild = true, ValidateScopes = true });
         Type[] needed =
         [
-            // 001 App
+            // SeltaRel.App
             typeof(BootstrapService), typeof(AppLifecycleService), typeof(ProfileSessionClient), typeof(SyncCoordinator),
             typeof(AppUpdateService), typeof(IAppUpdateInstaller), typeof(IDeviceEnvironment), typeof(IAppSettings), typeof(SeltaRelOptions),
-            // 002 pages and components
+            // SeltaRel.Shared pages and components
             typeof(SessionState), typeof(SyncApiClient), typeof(CatalogService), typeof(ProfileWorkspaceService), typeof(UserProfileService),
             typeof(WatchHistoryService), typeof(FavoritesService), typeof(SportsEventsService), typeof(IExternalLauncher), typeof(WatchedService),
             typeof(NavigationRailState), typeof(AccountSessionService), typeof(TimezoneService), typeof(SyncOutboxService),

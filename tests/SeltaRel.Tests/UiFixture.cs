@@ -16,7 +16,7 @@ namespace SeltaRel.Tests;
 
 /// <summary>
 /// The app as the Linux host joins it: the host's platform services over a temp data folder,
-/// AddSeltaRelCore, the scoped 002 services, and Routes rendered with bUnit at an address.
+/// AddSeltaRelCore, the scoped SeltaRel.Shared services, and Routes rendered with bUnit at an address.
 /// </summary>
 internal static class Ui
 {
