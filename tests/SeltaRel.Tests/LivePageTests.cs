@@ -9,7 +9,7 @@ namespace SeltaRel.Tests;
 public class LivePageTests
 {
     [Fact]
-    public async Task Job10_LiveGuide_GroupsFollowTheCatalogueAndOpenOnTheStartCategory()
+    public async Task LiveGuide_GroupsFollowTheCatalogueAndOpenOnTheStartCategory()
     {
         await using var ctx = await Ui.DemoAsync();
         ctx.Get<IAppSettings>().LiveStartCategory = "noticias";

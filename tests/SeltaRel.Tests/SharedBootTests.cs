@@ -13,7 +13,7 @@ namespace SeltaRel.Tests;
 public class SharedBootTests
 {
     [Fact]
-    public async Task Job01_Start_WithNoAccountBootsToActivation()
+    public async Task Start_WithNoAccountBootsToActivation()
     {
         await using var ctx = Ui.Create();
         var cut = ctx.Open("/");

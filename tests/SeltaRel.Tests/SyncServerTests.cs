@@ -35,7 +35,7 @@ public sealed class SyncServerTests
     }
 
     [Fact]
-    public async Task Job23_BackgroundSync_ProfileAndFavouriteMadeOnOneDeviceArriveOnTheOther()
+    public async Task BackgroundSync_ProfileAndFavouriteMadeOnOneDeviceArriveOnTheOther()
     {
         await using var server = await SyncStandIn.StartAsync();
         await using var first = await SignedInDeviceAsync(server);

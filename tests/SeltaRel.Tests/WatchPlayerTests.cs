@@ -10,7 +10,7 @@ namespace SeltaRel.Tests;
 public class WatchPlayerTests
 {
     [Fact]
-    public async Task Job09_Watch_ProgressSavesHistoryThatContinueWatchingOffers()
+    public async Task Watch_ProgressSavesHistoryThatContinueWatchingOffers()
     {
         await using var ctx = await Ui.DemoAsync();
         var cut = ctx.Open("/watch/title/demo-movie-01?kind=Movie&title=Prueba");

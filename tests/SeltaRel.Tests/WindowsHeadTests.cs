@@ -25,7 +25,7 @@ public sealed class WindowsHeadTests : IDisposable
     }
 
     [Fact]
-    public async Task Job27_PlatformServices_FileStoreKeepsEachAreaUnderItsRootAndCreatesFolders()
+    public async Task PlatformServices_FileStoreKeepsEachAreaUnderItsRootAndCreatesFolders()
     {
         await _files.WriteTextAsync(StorageArea.Data, "profiles/p1/state/favorites.json", "datos");
         await _files.WriteTextAsync(StorageArea.Cache, "profiles/p1/state/favorites.json", "caché");
@@ -60,7 +60,7 @@ public sealed class WindowsHeadTests : IDisposable
     }
 
     [Fact]
-    public async Task Job26_CrashReporting_UploadSendsInOrderAndKeepsWhatTheServerDidNotTake()
+    public async Task CrashReporting_UploadSendsInOrderAndKeepsWhatTheServerDidNotTake()
     {
         for (var i = 1; i <= 3; i++)
         {

@@ -7,10 +7,10 @@ using SeltaRel.Core.Services;
 namespace SeltaRel.Tests;
 
 /// <summary>One test per thing a user does in the program (a page, a flow), in demo mode where it uses the catalogue.</summary>
-public class JobTests
+public class PageTests
 {
     [Fact]
-    public async Task Job04_Home_ShowsRowsAndPonmeAlgoOpensAPick()
+    public async Task Home_ShowsRowsAndPonmeAlgoOpensAPick()
     {
         await using var ctx = await Ui.DemoAsync();
         var cut = ctx.Open("/home");
@@ -30,7 +30,7 @@ public class JobTests
     }
 
     [Fact]
-    public async Task Job05_MoviesAndSeries_ShowOnlyTheirKindAndRefresh()
+    public async Task MoviesAndSeries_ShowOnlyTheirKindAndRefresh()
     {
         await using var ctx = await Ui.DemoAsync();
         var cut = ctx.Open("/series");
@@ -41,7 +41,7 @@ public class JobTests
     }
 
     [Fact]
-    public async Task Job06_Discover_MoodChipShowsMatchingTitles()
+    public async Task Discover_MoodChipShowsMatchingTitles()
     {
         await using var ctx = await Ui.DemoAsync();
         var cut = ctx.Open("/discover");
@@ -52,7 +52,7 @@ public class JobTests
     }
 
     [Fact]
-    public async Task Job07_Search_SuggestionRunsSearchAndIsRemembered()
+    public async Task Search_SuggestionRunsSearchAndIsRemembered()
     {
         await using var ctx = await Ui.DemoAsync();
         var cut = ctx.Open("/search");
@@ -64,7 +64,7 @@ public class JobTests
     }
 
     [Fact]
-    public async Task Job08_TitleDetail_EpisodeWatchedAndFavouriteAreStored()
+    public async Task TitleDetail_EpisodeWatchedAndFavouriteAreStored()
     {
         await using var ctx = await Ui.DemoAsync();
         var cut = ctx.Open("/title/series/demo-series-02");
@@ -81,7 +81,7 @@ public class JobTests
     }
 
     [Fact]
-    public async Task Job11_MyList_FilterRemoveAndClear()
+    public async Task MyList_FilterRemoveAndClear()
     {
         await using var ctx = await Ui.DemoAsync();
         var favorites = ctx.Get<FavoritesService>();
@@ -103,7 +103,7 @@ public class JobTests
     }
 
     [Fact]
-    public async Task Job12_Activity_MarkReadClearsTheUnreadMark()
+    public async Task Activity_MarkReadClearsTheUnreadMark()
     {
         await using var ctx = await Ui.DemoAsync();
         await ctx.Get<ProfileWorkspaceService>().AddNotificationAsync("sync", "Perfil sincronizado", "Tus datos están al día.");
@@ -115,7 +115,7 @@ public class JobTests
     }
 
     [Fact]
-    public async Task Job13_Sports_SportFilterKeepsOnlyItsMatches()
+    public async Task Sports_SportFilterKeepsOnlyItsMatches()
     {
         await using var ctx = await Ui.DemoAsync();
         var cut = ctx.Open("/sports");
@@ -126,7 +126,7 @@ public class JobTests
     }
 
     [Fact]
-    public async Task Job14_SportsMatch_OpenedFromTheAgendaShowsWhereToWatch()
+    public async Task SportsMatch_OpenedFromTheAgendaShowsWhereToWatch()
     {
         await using var ctx = await Ui.DemoAsync();
         var cut = ctx.Open("/sports");
@@ -139,7 +139,7 @@ public class JobTests
     // The host's notifier and calendar on a match that has not started: the reminder is kept across a
     // new visit and cancelled, and the calendar entry is an .ics file in the cache folder.
     [Fact]
-    public async Task Job14_SportsMatch_ReminderAndCalendarOnAnUpcomingMatch()
+    public async Task SportsMatch_ReminderAndCalendarOnAnUpcomingMatch()
     {
         await using var server = await SyncStandIn.StartAsync();
         await using var ctx = await Ui.SignedInAsync(server);
@@ -159,7 +159,7 @@ public class JobTests
     }
 
     [Fact]
-    public async Task Job15_SportsTeams_SearchAndFollowAreStored()
+    public async Task SportsTeams_SearchAndFollowAreStored()
     {
         await using var ctx = await Ui.DemoAsync();
         var cut = ctx.Open("/sports/teams");
@@ -175,7 +175,7 @@ public class JobTests
     }
 
     [Fact]
-    public async Task Job16_Settings_CompactSidebarCollapsesTheRailAndIsKept()
+    public async Task Settings_CompactSidebarCollapsesTheRailAndIsKept()
     {
         await using var ctx = await Ui.DemoAsync();
         var cut = ctx.Open("/settings");
@@ -206,7 +206,7 @@ public class JobTests
     }
 
     [Fact]
-    public async Task Job17_SyncSettings_SendPendingPushesAFavouriteAndARetryClearsTheError()
+    public async Task SyncSettings_SendPendingPushesAFavouriteAndARetryClearsTheError()
     {
         await using var server = await SyncStandIn.StartAsync();
         await using var ctx = await Ui.SignedInAsync(server);
@@ -227,7 +227,7 @@ public class JobTests
     }
 
     [Fact]
-    public async Task Job19_Update_OffersTheNewVersionAndSkipRemembersIt()
+    public async Task Update_OffersTheNewVersionAndSkipRemembersIt()
     {
         await using var server = await SyncStandIn.StartAsync(newerVersion: "9.9.0");
         await using var ctx = Ui.Create(options => { options.SyncApiBaseUrl = server.Url; options.ValidateAppVersion = true; });
@@ -242,7 +242,7 @@ public class JobTests
     }
 
     [Fact]
-    public async Task Job20_Apps_ShowsDownloadsWithTheInstalledVersion()
+    public async Task Apps_ShowsDownloadsWithTheInstalledVersion()
     {
         await using var ctx = await Ui.DemoAsync();
         var cut = ctx.Open("/apps");
@@ -251,7 +251,7 @@ public class JobTests
     }
 
     [Fact]
-    public async Task Job21_ProfileGate_PinThenTastesChooseAndKeepTheProfile()
+    public async Task ProfileGate_PinThenTastesChooseAndKeepTheProfile()
     {
         await using var server = await SyncStandIn.StartAsync();
         await using var ctx = await Ui.SignedInAsync(server);
@@ -269,7 +269,7 @@ public class JobTests
     }
 
     [Fact]
-    public async Task Job22_Shell_RailCollapsesAndQuickSearchOpensResults()
+    public async Task Shell_RailCollapsesAndQuickSearchOpensResults()
     {
         await using var ctx = await Ui.DemoAsync();
         var cut = ctx.Open("/home");

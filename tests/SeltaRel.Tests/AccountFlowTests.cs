@@ -6,11 +6,11 @@ using SeltaRel.Shared;
 
 namespace SeltaRel.Tests;
 
-/// <summary>The jobs of getting in: the splash, sign-in on /activation, demo mode and the devices page.</summary>
-public class JobFlowTests
+/// <summary>Getting in: the splash, sign-in on /activation, demo mode and the devices page.</summary>
+public class AccountFlowTests
 {
     [Fact]
-    public async Task Job02_Activation_TypedCredentialsSignInAndTheLicenceRefusalIsShown()
+    public async Task Activation_TypedCredentialsSignInAndTheLicenceRefusalIsShown()
     {
         await using var server = await SyncStandIn.StartAsync();
         await using var ctx = Ui.Create(options => options.SyncApiBaseUrl = server.Url);
@@ -74,7 +74,7 @@ public class JobFlowTests
     }
 
     [Fact]
-    public async Task Job03_DemoMode_EnteredFromActivationAndLeftFromSettings()
+    public async Task DemoMode_EnteredFromActivationAndLeftFromSettings()
     {
         await using var ctx = Ui.Create();
         var cut = ctx.Open("/activation");
@@ -89,7 +89,7 @@ public class JobFlowTests
     }
 
     [Fact]
-    public async Task Job18_Devices_SignOutOfTheOtherDeviceRevokesIt()
+    public async Task Devices_SignOutOfTheOtherDeviceRevokesIt()
     {
         await using var server = await SyncStandIn.StartAsync();
         await using var other = Ui.Create(options => options.SyncApiBaseUrl = server.Url);
