@@ -6,8 +6,8 @@ namespace SeltaRel.Core.Api;
 
 public sealed class DemoSeltaRelApi : ISeltaRelApi
 {
-    private const string HlsStream = "https://test-streams.mux.dev/x36xhzz/x36xhzz.m3u8";
-    private const string HlsStream2 = "https://demo.unified-streaming.com/k8s/features/stable/video/tears-of-steel/tears-of-steel.ism/.m3u8";
+    private const string MuxTestStream = "https://test-streams.mux.dev/x36xhzz/x36xhzz.m3u8";
+    private const string TearsOfSteelStream = "https://demo.unified-streaming.com/k8s/features/stable/video/tears-of-steel/tears-of-steel.ism/.m3u8";
 
     private readonly IAppSettings _settings;
     /// <summary>
@@ -66,7 +66,7 @@ public sealed class DemoSeltaRelApi : ISeltaRelApi
         => Delayed(BuildLiveCatalog(), cancellationToken);
 
     public Task<StreamLink> GetLiveStreamAsync(string usercode, string channelId, CancellationToken cancellationToken = default)
-        => Delayed(new StreamLink(HlsStream, "hls", 200, null, "application/vnd.apple.mpegurl", null), cancellationToken);
+        => Delayed(new StreamLink(MuxTestStream, "hls", 200, null, "application/vnd.apple.mpegurl", null), cancellationToken);
 
     public Task<StreamLink> GetLiveDirectStreamAsync(string usercode, string channelId, CancellationToken cancellationToken = default)
         => Delayed<StreamLink>(null!, cancellationToken);
@@ -137,7 +137,7 @@ public sealed class DemoSeltaRelApi : ISeltaRelApi
 
     public Task<StreamLink> GetVodStreamAsync(string registroId, string usercode, CancellationToken cancellationToken = default)
         => Delayed(new StreamLink(
-            registroId.GetHashCode() % 2 == 0 ? HlsStream : HlsStream2,
+            registroId.GetHashCode() % 2 == 0 ? MuxTestStream : TearsOfSteelStream,
             "hls",
             200,
             null,

@@ -167,17 +167,17 @@ public sealed class CatalogService
     {
         // A missing session throws here, outside the try. API failures only yield an empty page.
         var usercode = RequireUsercode();
-        var page1 = CatalogPage.Empty;
+        var catalogPage = CatalogPage.Empty;
         try
         {
-            page1 = await _api.GetAllCatalogAsync(usercode, page, limit, kind, cancellationToken);
+            catalogPage = await _api.GetAllCatalogAsync(usercode, page, limit, kind, cancellationToken);
         }
         catch (Exception exception) when (exception is not OperationCanceledException)
         {
             _logger.LogDebug(exception, "No se pudo cargar la página del catálogo completo");
         }
 
-        return ApplyKids(page1);
+        return ApplyKids(catalogPage);
     }
 
     public Task<long> GetCatalogVersionAsync(CancellationToken cancellationToken = default)

@@ -19,10 +19,10 @@ public static class ProfileRemoteMap
         try
         {
             // Current format: remote id maps to local profile id.
-            var m = JsonSerializer.Deserialize<Dictionary<string, Guid>>(json);
-            if (m is not null)
+            var map = JsonSerializer.Deserialize<Dictionary<string, Guid>>(json);
+            if (map is not null)
             {
-                return m;
+                return map;
             }
         }
         catch (JsonException)
@@ -34,7 +34,7 @@ public static class ProfileRemoteMap
         try
         {
             using var doc = JsonDocument.Parse(json);
-            var tmp = new Dictionary<string, Guid>();
+            var inverted = new Dictionary<string, Guid>();
             foreach (var prop in doc.RootElement.EnumerateObject())
             {
                 if (Guid.TryParse(prop.Name, out var pid)
@@ -43,12 +43,12 @@ public static class ProfileRemoteMap
                     // Values that parse as a Guid are skipped.
                     if (!Guid.TryParse(prop.Value.GetString(), out _))
                     {
-                        tmp[prop.Value.GetString()!] = pid;
+                        inverted[prop.Value.GetString()!] = pid;
                     }
                 }
             }
 
-            return tmp;
+            return inverted;
         }
         catch (JsonException)
         {

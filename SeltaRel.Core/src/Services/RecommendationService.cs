@@ -283,8 +283,8 @@ public sealed class RecommendationService
             // The 1.2 factor applies only to genre, category and kind points added so far;
             // feedback, series, platform, rating and later bonuses are added unscaled afterwards.
             if (now is { } at && GenresOf(item).Any(genre => TimeGenres(at.Hour).Contains(genre))) score *= 1.2;
-            if (feedback.TryGetValue(item.Id, out var itemLikedRe) && itemLikedRe) score += 60;
-            else if (item.SeriesId is { } seriesKeyRe && feedback.TryGetValue(seriesKeyRe, out var seriesLikedRe) && seriesLikedRe) score += 40;
+            if (feedback.TryGetValue(item.Id, out var itemLikedForScore) && itemLikedForScore) score += 60;
+            else if (item.SeriesId is { } seriesKeyForScore && feedback.TryGetValue(seriesKeyForScore, out var seriesLikedForScore) && seriesLikedForScore) score += 40;
             if (!string.IsNullOrWhiteSpace(item.SeriesId) && (interestSeriesIds.Contains(item.SeriesId) || recentSeriesKeys.Contains(item.SeriesId))) score += 55; // interés activo en la serie
             if (PlatformOf(item) is { } itemPlatform)
             {

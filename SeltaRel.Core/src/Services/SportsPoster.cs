@@ -385,7 +385,7 @@ public static class SportsPoster
 
     public static string BuildSvg(EpgProgram program, LiveChannel channel)
     {
-        const int W = 800, H = 450, centerY = 450 / 2;
+        const int W = 800, H = 450, centerY = H / 2;
         var title = string.IsNullOrWhiteSpace(program.Title)
             ? channel.Name
             : program.Title.Trim();
