@@ -258,8 +258,7 @@ public sealed class SyncProviderApiClient : IRemoteSeltaRelApi
 
     public async Task<IReadOnlyList<MediaItem>> GetSpotlightAsync(CancellationToken cancellationToken = default)
     {
-        var payload = await SendAsync<List<MediaItem>>(HttpMethod.Get, "/api/provider/home/spotlight", null, cancellationToken);
-        return payload;
+        return await SendAsync<List<MediaItem>>(HttpMethod.Get, "/api/provider/home/spotlight", null, cancellationToken);
     }
 
     public Task SetFavoriteAsync(string registroId, string usercode, bool favorite, CancellationToken cancellationToken = default) =>
@@ -280,8 +279,7 @@ public sealed class SyncProviderApiClient : IRemoteSeltaRelApi
 
     public async Task<IReadOnlyList<string>> SuggestAsync(string query, CancellationToken cancellationToken = default)
     {
-        var payload = await SendAsync<List<string>>(HttpMethod.Get, "/api/provider/search/suggest?q=" + Uri.EscapeDataString(query), null, cancellationToken);
-        return payload;
+        return await SendAsync<List<string>>(HttpMethod.Get, "/api/provider/search/suggest?q=" + Uri.EscapeDataString(query), null, cancellationToken);
     }
 
     private async Task<T> SendAsync<T>(HttpMethod method, string path, object? body, CancellationToken cancellationToken)

@@ -30,7 +30,6 @@ public sealed class AppUpdateService
     // and polling the endpoint on every call would be wasteful.
     private string? _cachedPlatform;
     private string? _cachedInstalled;
-    private DateTimeOffset _cachedAt;
     private DateTimeOffset _cachedUntil;
     private AppUpdateInfo? _cachedResult;
     private readonly object _cacheLock = new();
@@ -214,9 +213,8 @@ public sealed class AppUpdateService
             _cachedPlatform = platform;
             _cachedInstalled = installedVersion;
             _cachedResult = result;
-            _cachedAt = _time.GetUtcNow();
             // Expiry is fixed at store time, so changing CacheDuration affects only later entries.
-            _cachedUntil = _cachedAt + CacheDuration;
+            _cachedUntil = _time.GetUtcNow() + CacheDuration;
         }
     }
 

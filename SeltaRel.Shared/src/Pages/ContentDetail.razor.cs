@@ -1017,7 +1017,7 @@ public class ContentDetail : ComponentBase, IAsyncDisposable
         _item is null
             ? Array.Empty<MediaItem>()
             : _item.Kind == ContentKind.Series
-                ? CurrentSeason?.Episodes ?? (IReadOnlyList<MediaItem>)Array.Empty<MediaItem>()
+                ? CurrentSeason?.Episodes ?? Array.Empty<MediaItem>()
                 : new[] { _item };
 
     /// <summary>

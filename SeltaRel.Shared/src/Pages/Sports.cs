@@ -115,7 +115,7 @@ public class Sports : ComponentBase, IDisposable
         if (_featured.Count > 0)
         {
             builder.OpenComponent<SpotlightCarousel>(22);
-            builder.AddComponentParameter(23, "Items", (IReadOnlyList<MediaItem>)_featured);
+            builder.AddComponentParameter(23, "Items", _featured);
             builder.AddComponentParameter(24, "HrefSelector", new Func<MediaItem, string>(MatchHref));
             builder.CloseComponent();
         }
@@ -247,7 +247,7 @@ public class Sports : ComponentBase, IDisposable
         builder.CloseElement();
 
         builder.OpenComponent<SportsTicker>(103);
-        builder.AddComponentParameter(104, "Items", (IReadOnlyList<MediaItem>)_ticker);
+        builder.AddComponentParameter(104, "Items", _ticker);
         builder.CloseComponent();
 
         builder.OpenElement(105, "button");

@@ -257,7 +257,7 @@ public class Watch : ComponentBase, IAsyncDisposable
             builder.AddComponentParameter(86, "HasChannelSteps", HasChannelSteps);
             builder.AddComponentParameter(87, "IsEpisodeList", IsEpisodeList);
             builder.AddComponentParameter(88, "ChannelListTitle", ChannelListLabel);
-            builder.AddComponentParameter(89, "Channels", (IReadOnlyList<PlayerChannel>)_channelOptions);
+            builder.AddComponentParameter(89, "Channels", _channelOptions);
             builder.AddComponentParameter(90, "CurrentChannelId", ChannelId);
             builder.AddComponentParameter(91, "Seasons", _seasonNumbers);
             builder.AddComponentParameter(92, "SelectedSeason", SelectedSeason);
