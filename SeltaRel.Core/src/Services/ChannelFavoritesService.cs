@@ -170,6 +170,8 @@ public sealed class ChannelFavoritesService
         try
         {
             var json = await _files.ReadTextAsync(StorageArea.Data, FilePath(profileId), cancellationToken);
+            // Unparsable content counts as an empty list, which the next save replaces.
+            _loadedProfileId = profileId;
             if (!string.IsNullOrWhiteSpace(json))
             {
                 var loaded = JsonSerializer.Deserialize<List<string>>(json, SeltaRelJsonContext.Default.ListString);
@@ -179,15 +181,9 @@ public sealed class ChannelFavoritesService
                     _ids.AddRange(loaded.Where(id => !string.IsNullOrWhiteSpace(id)));
                 }
             }
-            _loadedProfileId = profileId;
         }
         catch (Exception exception) when (exception is not OperationCanceledException)
         {
-            // Unparsable content counts as an empty list, which the next save replaces.
-            if (exception is JsonException)
-            {
-                _loadedProfileId = profileId;
-            }
             _logger.LogWarning(exception, "No se pudo cargar la lista de canales favoritos");
         }
     }
@@ -201,7 +197,7 @@ public sealed class ChannelFavoritesService
         {
             return;
         }
-        var profileId = _loadedProfileId ?? _profiles.ActiveProfile.Id;
+        var profileId = _loadedProfileId;
         try
         {
             var json = JsonSerializer.Serialize(_ids, SeltaRelJsonContext.Default.ListString);

@@ -239,14 +239,14 @@ public sealed class WatchedService
 
     private async Task PersistLockedAsync(CancellationToken cancellationToken)
     {
+        if (_loadedProfileId is null) return;
+
         var builder = new StringBuilder();
         foreach (var (key, stamp) in _marks.OrderByDescending(pair => pair.Value))
             builder.Append(stamp.ToString(CultureInfo.InvariantCulture)).Append('\t').Append(key.Replace('\t', ' ').Replace('\n', ' ').Replace('\r', ' ')).Append('\n');
 
-        if (_loadedProfileId is null) return;
-
         // Writes to the profile that was loaded, not whatever is active now, so a profile switch
         // never receives another profile's marks.
-        await _files.WriteTextAsync(StorageArea.Data, PathFor(_loadedProfileId ?? ActiveProfileId), builder.ToString(), cancellationToken);
+        await _files.WriteTextAsync(StorageArea.Data, PathFor(_loadedProfileId), builder.ToString(), cancellationToken);
     }
 }
