@@ -319,7 +319,7 @@ public sealed class SyncApiClient : IDisposable
         // This call sits outside the try, so its exceptions propagate instead of becoming
         // NetworkError.
         var deviceId = await GetDeviceIdAsync(ct);
-        using var request = new HttpRequestMessage(HttpMethod.Post, new Uri(baseUri.AbsoluteUri.TrimEnd('/') + "/api/auth/refresh"))
+        using var request = new HttpRequestMessage(HttpMethod.Post, Endpoint(baseUri, "/api/auth/refresh"))
         {
             Content = JsonContent.Create(new { refreshToken, deviceId })
         };
@@ -365,7 +365,7 @@ public sealed class SyncApiClient : IDisposable
                 "service_unavailable",
                 "El servicio de cuentas no está configurado.");
 
-        using var request = new HttpRequestMessage(HttpMethod.Post, new Uri(baseUri.AbsoluteUri.TrimEnd('/') + "/api/auth/login"))
+        using var request = new HttpRequestMessage(HttpMethod.Post, Endpoint(baseUri, "/api/auth/login"))
         {
             Content = JsonContent.Create(new { deviceId, deviceName, platform, username, password })
         };
@@ -387,7 +387,7 @@ public sealed class SyncApiClient : IDisposable
         if (!Uri.TryCreate(_store.Get(BaseUrlKey), UriKind.Absolute, out var baseUri))
             throw new SyncApiException(System.Net.HttpStatusCode.ServiceUnavailable, "service_unavailable", "El servicio de cuentas no está configurado.");
         var deviceId = await GetDeviceIdAsync(ct);
-        using var request = new HttpRequestMessage(HttpMethod.Post, new Uri(baseUri.AbsoluteUri.TrimEnd('/') + "/api/auth/device/start"))
+        using var request = new HttpRequestMessage(HttpMethod.Post, Endpoint(baseUri, "/api/auth/device/start"))
         {
             Content = JsonContent.Create(new { deviceId, deviceName, platform })
         };
@@ -402,7 +402,7 @@ public sealed class SyncApiClient : IDisposable
     {
         if (!Uri.TryCreate(_store.Get(BaseUrlKey), UriKind.Absolute, out var baseUri))
             throw new SyncApiException(System.Net.HttpStatusCode.ServiceUnavailable, "service_unavailable", "El servicio de cuentas no está configurado.");
-        using var request = new HttpRequestMessage(HttpMethod.Get, new Uri(baseUri.AbsoluteUri.TrimEnd('/') + "/api/auth/device/poll?deviceCode=" + Uri.EscapeDataString(deviceCode)));
+        using var request = new HttpRequestMessage(HttpMethod.Get, Endpoint(baseUri, "/api/auth/device/poll?deviceCode=" + Uri.EscapeDataString(deviceCode)));
         using var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct);
         // 202 means the user has not approved yet. The client then waits the 2-second default
         // interval.
@@ -439,7 +439,7 @@ public sealed class SyncApiClient : IDisposable
         if (!Uri.TryCreate(_store.Get(BaseUrlKey), UriKind.Absolute, out var baseUri) || string.IsNullOrWhiteSpace(deviceCode)) return;
         try
         {
-            using var request = new HttpRequestMessage(HttpMethod.Post, new Uri(baseUri.AbsoluteUri.TrimEnd('/') + "/api/auth/device/cancel"))
+            using var request = new HttpRequestMessage(HttpMethod.Post, Endpoint(baseUri, "/api/auth/device/cancel"))
             {
                 Content = JsonContent.Create(new { deviceCode })
             };
@@ -638,7 +638,7 @@ public sealed class SyncApiClient : IDisposable
         {
             // The health check uses no token and no refresh, and appends "health" to the stored
             // base URL.
-            using var response = await _http.GetAsync(new Uri(baseUri.AbsoluteUri.TrimEnd('/') + "/health"), ct);
+            using var response = await _http.GetAsync(Endpoint(baseUri, "/health"), ct);
             return response.IsSuccessStatusCode;
         }
         catch (HttpRequestException)
@@ -994,6 +994,9 @@ public sealed class SyncApiClient : IDisposable
         }
         return response;
     }
+
+    /// <summary>The path is appended to the stored base URL, so a base with a path segment keeps it.</summary>
+    private static Uri Endpoint(Uri baseUri, string path) => new(baseUri.AbsoluteUri.TrimEnd('/') + path);
 
     private async Task<HttpResponseMessage> SendCoreAsync(HttpMethod method, string path, object? body, CancellationToken ct, string? ifNoneMatch = null)
     {

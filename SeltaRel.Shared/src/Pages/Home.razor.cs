@@ -831,8 +831,9 @@ public class Home : ComponentBase, IDisposable
                 // DistinctBy keeps the first event seen for each channel id, so ToDictionary
                 // cannot meet a duplicate key. From here on every event lookup is by channel id,
                 // which means at most one event per channel.
-                _scheduledById = events.DistinctBy(item => item.Channel.Id, StringComparer.OrdinalIgnoreCase).ToDictionary(item => item.Channel.Id, item => item, StringComparer.OrdinalIgnoreCase);
-                _events = events.DistinctBy(item => item.Channel.Id, StringComparer.OrdinalIgnoreCase).Select(ToEventItem).ToArray();
+                var distinct = events.DistinctBy(item => item.Channel.Id, StringComparer.OrdinalIgnoreCase).ToArray();
+                _scheduledById = distinct.ToDictionary(item => item.Channel.Id, item => item, StringComparer.OrdinalIgnoreCase);
+                _events = distinct.Select(ToEventItem).ToArray();
                 var now = DateTimeOffset.Now;
                 // The lead picks are ordered live first (true sorts before false when descending),
                 // then by earliest start. A null StartsAt sorts before any date, and at most three
