@@ -107,10 +107,14 @@ public class InteropCallbackTests
         cut.WaitForAssertion(() => Assert.Contains(catalog.Invocations["unwatch"], i => Equals(i.Arguments[0], sectionId)), Ui.Wait);
     }
 
-    /// <summary>Passes every call to the demo API except the whole-catalogue page, which holds 60 films.</summary>
+    /// <summary>
+    /// Passes every call to the demo API except the whole-catalogue page, which holds 60 films,
+    /// and the category list, one category whose name counts the calls.
+    /// </summary>
     public class LongCatalog : DispatchProxy
     {
         private ISeltaRelApi _inner = null!;
+        private int _categoryCalls;
 
         public static ISeltaRelApi Wrap(ISeltaRelApi inner)
         {
@@ -121,7 +125,9 @@ public class InteropCallbackTests
 
         protected override object? Invoke(MethodInfo? method, object?[]? args)
         {
-            if (method!.Name != nameof(ISeltaRelApi.GetAllCatalogAsync)) return method.Invoke(_inner, args);
+            if (method!.Name == nameof(ISeltaRelApi.GetVodCategoriesAsync))
+                return Task.FromResult<IReadOnlyList<VodCategoryInfo>>([new("accion", $"Acción {++_categoryCalls}", 60, "movie")]);
+            if (method.Name != nameof(ISeltaRelApi.GetAllCatalogAsync)) return method.Invoke(_inner, args);
             var items = Enumerable.Range(1, 60)
                 .Select(i => new MediaItem { Id = $"film-{i}", Title = $"Película {i}", Kind = ContentKind.Movie })
                 .ToArray();

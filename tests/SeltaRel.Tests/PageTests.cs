@@ -1,8 +1,12 @@
 using Bunit;
 using Xunit;
 using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
+using SeltaRel.Core.Api;
 using SeltaRel.Core.Models;
 using SeltaRel.Core.Services;
+using SeltaRel.Shared.Components;
 
 namespace SeltaRel.Tests;
 
@@ -248,6 +252,19 @@ public class PageTests
         var cut = ctx.Open("/apps");
         Assert.EndsWith(".zip", cut.Find("a.apps-card__action", "Descargar para Windows").GetAttribute("href"));
         cut.Find(".apps-card__meta", "APK · " + ctx.Get<IDeviceEnvironment>().AppVersion + " ·");
+    }
+
+    [Fact]
+    public async Task Catalog_RefreshFetchesTheCategoriesAgain()
+    {
+        await using var ctx = Ui.Create();
+        ctx.Services.Replace(ServiceDescriptor.Singleton<ISeltaRelApi>(sp =>
+            InteropCallbackTests.LongCatalog.Wrap(new DemoSeltaRelApi(sp.GetRequiredService<IAppSettings>()))));
+        ctx.Get<SessionState>().SetUsercode("demo");
+        var cut = ctx.Render<CatalogBrowser>(p => p.Add(x => x.Kind, ContentKind.Movie));
+        cut.WaitForAssertion(() => Assert.Contains("Acción 1", cut.Markup), Ui.Wait);
+        await cut.InvokeAsync(() => cut.FindAll("button").First(b => b.TextContent.Contains("Actualizar")).Click());
+        cut.WaitForAssertion(() => Assert.Contains("Acción 2", cut.Markup), Ui.Wait);
     }
 
     [Fact]

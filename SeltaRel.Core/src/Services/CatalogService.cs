@@ -128,13 +128,13 @@ public sealed class CatalogService
         return ApplyKids(feed);
     }
 
-    public async Task<IReadOnlyList<VodCategoryInfo>> GetVodCategoriesAsync(CancellationToken cancellationToken = default)
+    public async Task<IReadOnlyList<VodCategoryInfo>> GetVodCategoriesAsync(CancellationToken cancellationToken = default, bool forceRefresh = false)
     {
         lock (_sync)
         {
             // An empty list is never served from cache. Failures below return an empty list and
             // leave the previous cache in place.
-            if (_vodCategories.Count > 0 && DateTimeOffset.UtcNow - _vodCategoriesAt < TimeSpan.FromMinutes(10))
+            if (!forceRefresh && _vodCategories.Count > 0 && DateTimeOffset.UtcNow - _vodCategoriesAt < TimeSpan.FromMinutes(10))
             {
                 return _vodCategories;
             }

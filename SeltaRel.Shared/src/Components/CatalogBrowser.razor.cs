@@ -351,7 +351,7 @@ public class CatalogBrowser : ComponentBase, IAsyncDisposable
             // Categories are awaited and collections are not. A failure while loading categories
             // falls into the general catch below and shows the error panel, even though the
             // sections were already set.
-            await LoadCategoriesAsync();
+            await LoadCategoriesAsync(forceRefresh);
             _ = LoadCollectionsAsync();
         }
         catch (OperationCanceledException)
@@ -561,7 +561,7 @@ public class CatalogBrowser : ComponentBase, IAsyncDisposable
     /// </summary>
     private static string SentinelId(CatalogSection section) => "catalog-more-" + section.Id;
 
-    private async Task LoadCategoriesAsync()
+    private async Task LoadCategoriesAsync(bool forceRefresh = false)
     {
         // Cleared first, so a reload replaces the list instead of adding to it.
         _categories.Clear();
@@ -576,7 +576,7 @@ public class CatalogBrowser : ComponentBase, IAsyncDisposable
 
         // Keeps only categories with titles and of the open kind, highest count first and then by
         // name. For any other kind, all categories are accepted.
-        foreach (var category in (await Catalog.GetVodCategoriesAsync(_cts.Token))
+        foreach (var category in (await Catalog.GetVodCategoriesAsync(_cts.Token, forceRefresh))
                      .Where(category => category.Count > 0)
                      .Where(category => wanted is null || string.Equals(category.Kind, wanted, StringComparison.OrdinalIgnoreCase))
                      .OrderByDescending(category => category.Count)
