@@ -97,6 +97,25 @@ public class CoreServicesTests
         Assert.Equal(string.Empty, SportsTeamFavoritesService.Normalize(null));
     }
 
+    // A profile whose workspace file cannot be read never takes the previous profile's lists, tastes or feedback.
+    [Fact]
+    public async Task Workspace_UnreadableProfileFile_KeepsThePreviousProfileOut()
+    {
+        var data = Directory.CreateTempSubdirectory("seltarel-ws").FullName;
+        var files = new DirectoryFileStore(data, data);
+        var profiles = new UserProfileService(new MemoryStore(), TimeProvider.System);
+        var workspace = new ProfileWorkspaceService(files, profiles, TimeProvider.System);
+        var ana = profiles.Create("Ana");
+        var leo = profiles.Create("Leo");
+        profiles.Activate(ana.Id);
+        await workspace.SetFeedbackAsync("film-1", true);
+
+        await files.WriteTextAsync(StorageArea.Data, $"profiles/{leo.Id}/workspace.json", "{roto");
+        profiles.Activate(leo.Id);
+        await Assert.ThrowsAsync<JsonException>(() => workspace.GetFeedbackAsync());
+        await Assert.ThrowsAsync<JsonException>(() => workspace.GetFeedbackAsync());
+    }
+
     [Fact]
     public async Task TeamToggle_WithoutServer_KeepsLocalCopyAndLimit()
     {

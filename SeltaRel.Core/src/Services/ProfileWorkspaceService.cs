@@ -285,9 +285,9 @@ public sealed class ProfileWorkspaceService
     {
         var profileId = _profiles.ActiveProfile.Id;
         if (_state is not null && _loadedProfileId == profileId) return;
-        _loadedProfileId = profileId;
         var content = await _files.ReadTextAsync(StorageArea.Data, Path(profileId), ct);
         _state = string.IsNullOrWhiteSpace(content) ? new State() : JsonSerializer.Deserialize<State>(content) ?? new State();
+        _loadedProfileId = profileId;
     }
 
     /// <summary>
