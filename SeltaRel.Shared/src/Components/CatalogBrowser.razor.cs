@@ -561,7 +561,7 @@ public class CatalogBrowser : ComponentBase, IAsyncDisposable
     /// </summary>
     private static string SentinelId(CatalogSection section) => "catalog-more-" + section.Id;
 
-    private async Task LoadCategoriesAsync(bool forceRefresh = false)
+    private async Task LoadCategoriesAsync(bool forceRefresh)
     {
         // Cleared first, so a reload replaces the list instead of adding to it.
         _categories.Clear();
